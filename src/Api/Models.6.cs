@@ -1,0 +1,217 @@
+#nullable enable
+
+using Newtonsoft.Json;
+
+namespace MelveVo.Plugin.Marketplace.Ebay.Api;
+
+public class OrderPricingSummary
+{
+    [JsonProperty("priceSubtotal")]
+    public Amount? PriceSubtotal { get; set; }
+    [JsonProperty("priceDiscount")]
+    public Amount? PriceDiscount { get; set; }
+    [JsonProperty("deliveryCost")]
+    public Amount? DeliveryCost { get; set; }
+    [JsonProperty("deliveryDiscount")]
+    public Amount? DeliveryDiscount { get; set; }
+    [JsonProperty("adjustment")]
+    public Amount? Adjustment { get; set; }
+    [JsonProperty("fee")]
+    public Amount? Fee { get; set; }
+    [JsonProperty("tax")]
+    public Amount? Tax { get; set; }
+    [JsonProperty("total")]
+    public Amount? Total { get; set; }
+}
+
+public class PaymentSummary
+{
+    [JsonProperty("payments")]
+    public List<Payment>? Payments { get; set; }
+    [JsonProperty("refunds")]
+    public List<OrderRefund>? Refunds { get; set; }
+    [JsonProperty("totalDueSeller")]
+    public Amount? TotalDueSeller { get; set; }
+}
+
+public class Payment
+{
+    [JsonProperty("paymentMethod")]
+    public string? PaymentMethod { get; set; }
+    [JsonProperty("paymentStatus")]
+    public string? PaymentStatus { get; set; }
+    [JsonProperty("paymentDate")]
+    public string? PaymentDate { get; set; }
+    [JsonProperty("amount")]
+    public Amount? Amount { get; set; }
+}
+
+public class OrderRefund
+{
+    [JsonProperty("amount")]
+    public Amount? Amount { get; set; }
+    [JsonProperty("refundDate")]
+    public string? RefundDate { get; set; }
+    [JsonProperty("refundStatus")]
+    public string? RefundStatus { get; set; }
+}
+
+public class OrderProgram
+{
+    [JsonProperty("fulfillmentProgram")]
+    public EbayFulfillmentProgram? FulfillmentProgram { get; set; }
+}
+
+public class EbayFulfillmentProgram
+{
+    [JsonProperty("fulfilledBy")]
+    public string? FulfilledBy { get; set; }
+}
+
+public class CreateCancelRequest
+{
+    [JsonProperty("legacyOrderId")]
+    public string? LegacyOrderId { get; set; }
+    [JsonProperty("cancelReason")]
+    public string? CancelReason { get; set; }
+    [JsonProperty("buyerPaid")]
+    public bool? BuyerPaid { get; set; }
+    [JsonProperty("buyerPaidDate")]
+    public DateTimeValue? BuyerPaidDate { get; set; }
+}
+
+public class DateTimeValue
+{
+    [JsonProperty("value")]
+    public string? Value { get; set; }
+}
+
+public class CreateCancelResponse
+{
+    [JsonProperty("cancelId")]
+    public string? CancelId { get; set; }
+    [JsonProperty("orderEligibilityResult")]
+    public OrderEligibilityResult? OrderEligibilityResult { get; set; }
+    [JsonProperty("warnings")]
+    public List<EbayError>? Warnings { get; set; }
+}
+
+public class OrderEligibilityResult
+{
+    [JsonProperty("eligible")]
+    public bool? Eligible { get; set; }
+    [JsonProperty("failureReason")]
+    public List<string>? FailureReason { get; set; }
+    [JsonProperty("eligibleCancelReason")]
+    public List<string>? EligibleCancelReason { get; set; }
+    [JsonProperty("legacyOrderId")]
+    public string? LegacyOrderId { get; set; }
+}
+
+public class FindCancelResponse
+{
+    [JsonProperty("cancellations")]
+    public List<CancelSummary>? Cancellations { get; set; }
+    [JsonProperty("total")]
+    public int? Total { get; set; }
+}
+
+public class CancelSummary
+{
+    [JsonProperty("cancelId")]
+    public string? CancelId { get; set; }
+    [JsonProperty("legacyOrderId")]
+    public string? LegacyOrderId { get; set; }
+    [JsonProperty("cancelState")]
+    public string? CancelState { get; set; }
+    [JsonProperty("cancelStatus")]
+    public string? CancelStatus { get; set; }
+    [JsonProperty("requestorType")]
+    public string? RequestorType { get; set; }
+    [JsonProperty("cancelReason")]
+    public string? CancelReason { get; set; }
+    [JsonProperty("cancelRequestDate")]
+    public DateTimeValue? CancelRequestDate { get; set; }
+}
+
+public class BaseCategoryTree
+{
+    [JsonProperty("categoryTreeId")]
+    public string? CategoryTreeId { get; set; }
+    [JsonProperty("categoryTreeVersion")]
+    public string? CategoryTreeVersion { get; set; }
+}
+
+public class CategorySuggestionResponse
+{
+    [JsonProperty("categorySuggestions")]
+    public List<CategorySuggestion>? CategorySuggestions { get; set; }
+    [JsonProperty("categoryTreeId")]
+    public string? CategoryTreeId { get; set; }
+}
+
+public class CategorySuggestion
+{
+    [JsonProperty("category")]
+    public TaxonomyCategory? Category { get; set; }
+    [JsonProperty("categoryTreeNodeAncestors")]
+    public List<AncestorReference>? CategoryTreeNodeAncestors { get; set; }
+    [JsonProperty("categoryTreeNodeLevel")]
+    public int? CategoryTreeNodeLevel { get; set; }
+}
+
+public class TaxonomyCategory
+{
+    [JsonProperty("categoryId")]
+    public string? CategoryId { get; set; }
+    [JsonProperty("categoryName")]
+    public string? CategoryName { get; set; }
+}
+
+public class AncestorReference
+{
+    [JsonProperty("categoryId")]
+    public string? CategoryId { get; set; }
+    [JsonProperty("categoryName")]
+    public string? CategoryName { get; set; }
+    [JsonProperty("categoryTreeNodeLevel")]
+    public int? CategoryTreeNodeLevel { get; set; }
+}
+
+public class AspectMetadata
+{
+    [JsonProperty("aspects")]
+    public List<Aspect>? Aspects { get; set; }
+}
+
+public class Aspect
+{
+    [JsonProperty("localizedAspectName")]
+    public string? LocalizedAspectName { get; set; }
+    [JsonProperty("aspectConstraint")]
+    public AspectConstraint? AspectConstraint { get; set; }
+    [JsonProperty("aspectValues")]
+    public List<AspectValue>? AspectValues { get; set; }
+}
+
+public class AspectConstraint
+{
+    [JsonProperty("aspectRequired")]
+    public bool? AspectRequired { get; set; }
+    [JsonProperty("aspectUsage")]
+    public string? AspectUsage { get; set; }
+    [JsonProperty("aspectDataType")]
+    public string? AspectDataType { get; set; }
+    [JsonProperty("aspectMode")]
+    public string? AspectMode { get; set; }
+    [JsonProperty("itemToAspectCardinality")]
+    public string? ItemToAspectCardinality { get; set; }
+    [JsonProperty("aspectEnabledForVariations")]
+    public bool? AspectEnabledForVariations { get; set; }
+}
+
+public class AspectValue
+{
+    [JsonProperty("localizedValue")]
+    public string? LocalizedValue { get; set; }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using FluentValidation;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Nop.Web.Framework.Models;
+using Nop.Web.Framework.Mvc.ModelBinding;
+
+namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Models;
+
+#region LogSearchModel
+
+/// <summary>
+/// Represents log search model
+/// </summary>
+public record LogSearchModel : BaseSearchModel
+{
+    #region Ctor
+
+    public LogSearchModel()
+    {
+        AvailableAccounts = new List<SelectListItem>();
+        AvailableLogTypes = new List<SelectListItem>();
+        AvailableLogLevels = new List<SelectListItem>();
+    }
+
+    #endregion
+
+    #region Properties
+
+    /// <summary>
+    /// Gets or sets filter start date/time by UTC
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.CreatedFrom")]
+    [UIHint("DateNullable")]
+    public DateTime? CreatedFrom { get; set; }
+
+    /// <summary>
+    /// Gets or sets filter end date/time by UTC
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.CreatedTo")]
+    [UIHint("DateNullable")]
+    public DateTime? CreatedTo { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search account id
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.Account")]
+    public int AccountId { get; set; }
+
+    /// <summary>
+    /// Gets or sets available accounts
+    /// </summary>
+    public IList<SelectListItem> AvailableAccounts { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search log type id
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.LogType")]
+    public int LogTypeId { get; set; }
+
+    /// <summary>
+    /// Gets or sets available log types
+    /// </summary>
+    public IList<SelectListItem> AvailableLogTypes { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search log level id
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.LogLevel")]
+    public int LogLevelId { get; set; }
+
+    /// <summary>
+    /// Gets or sets available log levels
+    /// </summary>
+    public IList<SelectListItem> AvailableLogLevels { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search order id
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.OrderId")]
+    [UIHint("Int32Nullable")]
+    public int? OrderId { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search product id
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.ProductId")]
+    [UIHint("Int32Nullable")]
+    public int? ProductId { get; set; }
+
+    /// <summary>
+    /// Gets or sets the search text
+    /// </summary>
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.SearchText")]
+    public string SearchText { get; set; }
+
+    #endregion
+}
+
+#endregion
+
+#region LogListModel
+
+/// <summary>
+/// Represents a log list model
+/// </summary>
+public record LogListModel : BasePagedListModel<LogModel>
+{
+}
+#endregion
