@@ -37,6 +37,11 @@ public class EbayDefaults
     public static string OAuthCallbackPath => $"{SystemName}/oauth/callback";
 
     /// <summary>
+    /// Gets the OAuth callback path from the site root
+    /// </summary>
+    public static string CallbackPath => $"/{OAuthCallbackPath}";
+
+    /// <summary>
     /// Gets the account deletion notification route name
     /// </summary>
     public static string AccountDeletionRouteName => "Plugin.Marketplace.Ebay.AccountDeletion";
@@ -70,25 +75,25 @@ public class EbayDefaults
     /// Gets the schedule task definition of imports order
     /// </summary>
     public static (string Type, string Name, int Seconds) ImportOrdersTask =>
-        ($"{nameof(ImportOrdersTask)}FromSchedule.{SystemName}", "eBay - import orders", 600);
+        ($"MelveVo.Plugin.Marketplace.Ebay.Tasks.{nameof(ImportOrdersTask)}", "eBay - import orders", 600);
 
     /// <summary>
     /// Gets the schedule task definition of sending tracking information
     /// </summary>
     public static (string Type, string Name, int Seconds) SendTrackingTask =>
-        ($"{nameof(SendTrackingTask)}FromSchedule.{SystemName}", "eBay - send tracking", 600);
+        ($"MelveVo.Plugin.Marketplace.Ebay.Tasks.{nameof(SendTrackingTask)}", "eBay - send tracking", 600);
 
     /// <summary>
     /// Gets the schedule task definition of uploading listings
     /// </summary>
     public static (string Type, string Name, int Seconds) UploadListingsTask =>
-        ($"{nameof(UploadListingsTask)}FromSchedule.{SystemName}", "eBay - upload listings", 1800);
+        ($"MelveVo.Plugin.Marketplace.Ebay.Tasks.{nameof(UploadListingsTask)}", "eBay - upload listings", 1800);
 
     /// <summary>
     /// Gets the schedule task definition of synchronizing price and quantity
     /// </summary>
     public static (string Type, string Name, int Seconds) SyncPriceQuantityTask =>
-        ($"{nameof(SyncPriceQuantityTask)}FromSchedule.{SystemName}", "eBay - sync price and quantity", 900);
+        ($"MelveVo.Plugin.Marketplace.Ebay.Tasks.{nameof(SyncPriceQuantityTask)}", "eBay - sync price and quantity", 900);
 
     #endregion
 
@@ -235,6 +240,26 @@ public class EbayDefaults
     /// Gets the path of the marketplace public key endpoint
     /// </summary>
     public static string NotificationPublicKeyPath => "/commerce/notification/v1/public_key";
+
+    /// <summary>
+    /// Gets the header of the request body digest
+    /// </summary>
+    public static string ApiContentDigestHeader => "Content-Digest";
+
+    /// <summary>
+    /// Gets the header of the signing key (JWE)
+    /// </summary>
+    public static string ApiSignatureKeyHeader => "x-ebay-signature-key";
+
+    /// <summary>
+    /// Gets the header of the signature parameters
+    /// </summary>
+    public static string ApiSignatureInputHeader => "Signature-Input";
+
+    /// <summary>
+    /// Gets the header of the request signature
+    /// </summary>
+    public static string ApiSignatureHeader => "Signature";
 
     /// <summary>
     /// Gets the program of policies
@@ -442,6 +467,11 @@ public class EbayDefaults
     public static string LocationType => "WAREHOUSE";
 
     /// <summary>
+    /// Gets the status of an enabled inventory location
+    /// </summary>
+    public static string Enabled => "ENABLED";
+
+    /// <summary>
     /// Gets the format of the warehouse key (with the store identifier)
     /// </summary>
     public static string MerchantLocationKeyFormat => "Store_{0}";
@@ -504,7 +534,7 @@ public class EbayDefaults
     /// <summary>
     /// Gets the batch of products whose price and stock balance are sent to eBay in a single request
     /// </summary>
-    public static int PriceQuantityPageSize => 500;
+    public static int PriceQuantityPageSize => 25;
 
     /// <summary>
     /// Gets the maximum number of product rows processed in a single pass by the synchronization tasks
@@ -642,6 +672,16 @@ public class EbayDefaults
     public static string EbayFulfillmentShippingMethod => "Fulfilled by eBay";
 
     /// <summary>
+    /// Gets the order note of an order fulfilled by eBay
+    /// </summary>
+    public static string OrderNoteGeneratedByEbayFulfillment => "The order is fulfilled by eBay.";
+
+    /// <summary>
+    /// Gets the order note of an order eligible for an eBay supported fulfillment
+    /// </summary>
+    public static string OrderNoteEbaySupportedFulfillment => "eBay supports the fulfillment of this order; the shipping label can be bought on eBay.";
+
+    /// <summary>
     /// Gets the text replacing the removed personal data
     /// </summary>
     public static string PiiRemovedText => "eBay buyer";
@@ -718,7 +758,7 @@ public class EbayDefaults
     /// <summary>
     /// Gets the encryption scheme of the webhook signing key
     /// </summary>
-    public static string SigningKeyCipher => "ED25519";
+    public static string SigningKeyCipher => "RSA";
 
     /// <summary>
     /// Gets the margin, in days, following which the key is renewed
@@ -757,6 +797,56 @@ public class EbayDefaults
     /// Gets the name of the attribute of a shipment sent to eBay
     /// </summary>
     public static string ShipmentSentAttribute => $"{GenericAttributePrefix}ShipmentSent";
+    #endregion
+
+    #region Texts
+
+    /// <summary>
+    /// Gets the separator between the name and the identifier of an option
+    /// </summary>
+    public static string OptionItemSeparator => " - ";
+
+    /// <summary>
+    /// Gets the text after the identifier of an option
+    /// </summary>
+    public static string OptionItemSuffix => string.Empty;
+
+    /// <summary>
+    /// Gets the format of a listing status count (status, count)
+    /// </summary>
+    public static string StatusCountFormat => "{0}: {1}";
+
+    /// <summary>
+    /// Gets the separator between listing status counts
+    /// </summary>
+    public static string StatusCountSeparator => ", ";
+
+    /// <summary>
+    /// Represents the messages of the connection and set-up log entries
+    /// </summary>
+    public static class Log
+    {
+        public static string ClientIdClientSecretRequired => "The account is not connected: set the Client ID and the Client Secret and connect it to eBay first.";
+        public static string ConnectionAuthorizationDenied => "The eBay authorization was declined.";
+        public static string ConnectionAuthorizationFailedPrefix => "The eBay authorization failed: ";
+        public static string ConnectionAuthorized => "The eBay authorization is complete; the refresh token is valid until";
+        public static string ConnectionDisconnected => "The account was disconnected from eBay.";
+        public static string PoliciesFailedPrefix => "Loading the business policies failed: ";
+        public static string PoliciesLoadedPrefix => "Business policies loaded for ";
+        public static string PoliciesLoadedFulfillmentMiddle => "fulfillment, ";
+        public static string PoliciesLoadedPaymentMiddle => "payment and ";
+        public static string PoliciesLoadedSuffix => " return policies.";
+        public static string OptInFailedPrefix => "Opting in to business policies failed: ";
+        public static string OptInAlreadyRegistered => "The account is already opted in to business policies.";
+        public static string OptInSuccess => "The account is opted in to business policies.";
+        public static string MerchantLocationKeyRequired => "Set the merchant location key first.";
+        public static string MerchantLocationRequired => "Set the country of the location and either its postal code or its city and state first.";
+        public static string InventoryLocationPrefix => "Inventory location '";
+        public static string InventoryLocationCreateFailedPrefix => "' could not be created: ";
+        public static string InventoryLocationAlreadyExists => "' already exists.";
+        public static string InventoryLocationCreatedSuffix => "' was created.";
+    }
+
     #endregion
 
     #region Hints

@@ -17,25 +17,9 @@ public class CategoryTreeNode
     [JsonProperty("leafCategory")] public bool? LeafCategory { get; set; }
 }
 
-public class TaxonomyCategory
-{
-    [JsonProperty("categoryId")] public string CategoryId { get; set; }
-    [JsonProperty("categoryName")] public string CategoryName { get; set; }
-}
-
 public class CategorySubtree
 {
     [JsonProperty("categorySubtreeNode")] public CategoryTreeNode CategorySubtreeNode { get; set; }
-}
-
-public class CategorySuggestionResponse
-{
-    [JsonProperty("categorySuggestions")] public List<CategorySuggestion> CategorySuggestions { get; set; }
-}
-
-public class CategorySuggestion
-{
-    [JsonProperty("category")] public TaxonomyCategory Category { get; set; }
 }
 
 public class ItemAspectsMetadata

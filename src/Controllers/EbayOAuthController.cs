@@ -30,10 +30,10 @@ public class EbayOAuthController : BasePluginController
         if (account == null)
         {
             _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("MelveVo.Plugin.Marketplace.Ebay.OAuth.Unknown"));
-            return Redirect(Url.Content("~/Admin/MarketplaceService/List"));
+            return Redirect(Url.Content("~/Admin/EbayAccount/List"));
         }
 
-        var editUrl = Url.Content($"~/Admin/MarketplaceService/Edit/{account.Id}");
+        var editUrl = Url.Content($"~/Admin/EbayAccount/Edit/{account.Id}");
         if (string.IsNullOrWhiteSpace(code))
         {
             await _ebayManager.CompleteConsentAsync(account, null);

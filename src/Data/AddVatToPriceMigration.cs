@@ -6,9 +6,9 @@ public class AddVatToPriceMigration : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table("EbayAccount").Column("FNAddVatToPrice").Exists())
+        if (!Schema.Table("EbayAccount").Column("AddVatToPrice").Exists())
         {
-            Alter.Table("EbayAccount").AddColumn("FNAddVatToPrice").AsBoolean()
+            Alter.Table("EbayAccount").AddColumn("AddVatToPrice").AsBoolean()
                 .NotNullable().WithDefaultValue(false);
         }
     }

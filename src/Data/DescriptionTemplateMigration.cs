@@ -6,9 +6,9 @@ public class DescriptionTemplateMigration : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table("EbayAccount").Column("FNDescriptionTemplate").Exists())
+        if (!Schema.Table("EbayAccount").Column("DescriptionTemplate").Exists())
         {
-            Alter.Table("EbayAccount").AddColumn("FNDescriptionTemplate")
+            Alter.Table("EbayAccount").AddColumn("DescriptionTemplate")
                 .AsString(int.MaxValue).Nullable();
         }
     }

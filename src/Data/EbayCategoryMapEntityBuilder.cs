@@ -10,7 +10,7 @@ public class EbayCategoryMapEntityBuilder : NopEntityBuilder<EbayCategoryMap>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(EbayCategoryMap.Id)).AsString(20).NotNullable()
-            .WithColumn(nameof(EbayCategoryMap.FriendlyCategoryPath)).AsString(400).Nullable();
+            .WithColumn(nameof(EbayCategoryMap.EbayCategoryId)).AsString(20).NotNullable()
+            .WithColumn(nameof(EbayCategoryMap.EbayCategoryName)).AsString(400).Nullable();
     }
 }

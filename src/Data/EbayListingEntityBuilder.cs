@@ -10,14 +10,14 @@ public class EbayListingEntityBuilder : NopEntityBuilder<EbayListing>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(EbayListing.ProductId)).AsString(50).NotNullable()
+            .WithColumn(nameof(EbayListing.ProductId)).AsInt32().NotNullable()
             .WithColumn(nameof(EbayListing.ListingId)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayListing.Price)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayListing.Quantity)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayListing.Status)).AsString(20).Nullable()
-            .WithColumn(nameof(EbayListing.ListingDuration)).AsString(20).Nullable()
-            .WithColumn(nameof(EbayListing.ListingType)).AsString(20).Nullable()
-            .WithColumn(nameof(EbayListing.StartTimeUtcDateTime)).AsString(64).Nullable()
-            .WithColumn(nameof(EbayListing.TimeLeft)).AsString(4000).Nullable();
+            .WithColumn(nameof(EbayListing.LastPrice)).AsDecimal(18, 4).Nullable()
+            .WithColumn(nameof(EbayListing.LastQuantity)).AsInt32().Nullable()
+            .WithColumn(nameof(EbayListing.StatusId)).AsInt32().NotNullable()
+            .WithColumn(nameof(EbayListing.ListingStatus)).AsString(20).Nullable()
+            .WithColumn(nameof(EbayListing.OfferStatus)).AsString(20).Nullable()
+            .WithColumn(nameof(EbayListing.Sku)).AsString(64).NotNullable()
+            .WithColumn(nameof(EbayListing.LastError)).AsString(4000).Nullable();
     }
 }

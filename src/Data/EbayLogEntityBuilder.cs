@@ -13,6 +13,6 @@ public class EbayLogEntityBuilder : NopEntityBuilder<EbayLog>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(EbayLog.LogInformation)).AsString(400).Nullable();
+            .WithColumn(nameof(EbayLog.Message)).AsString(4000).Nullable();
     }
 }

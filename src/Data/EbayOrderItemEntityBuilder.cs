@@ -10,10 +10,10 @@ public class EbayOrderItemEntityBuilder : NopEntityBuilder<EbayOrderItem>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(nameof(EbayOrderItem.OrderItemId)).AsString(50).NotNullable()
-            .WithColumn(nameof(EbayOrderItem.EbayOrderLineItemId)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayOrderItem.EbayOrderId)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayOrderItem.EbayItemId)).AsString(50).Nullable()
-            .WithColumn(nameof(EbayOrderItem.EbayTransactionId)).AsString(30).Nullable();
+            .WithColumn(nameof(EbayOrderItem.OrderItemId)).AsInt32().NotNullable()
+            .WithColumn(nameof(EbayOrderItem.LineItemId)).AsString(50).Nullable()
+            .WithColumn(nameof(EbayOrderItem.EbayOrderId)).AsInt32().NotNullable()
+            .WithColumn(nameof(EbayOrderItem.ListingId)).AsString(50).Nullable()
+            .WithColumn(nameof(EbayOrderItem.FulfillmentStatus)).AsString(30).Nullable();
     }
 }

@@ -9,10 +9,10 @@ public class ExcludedSpecificationAttributesMigration : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table(nameof(EbaySettings)).Column(nameof(EbaySettings.ExcludedSpecificationAttributeIds)).Exists())
+        if (!Schema.Table(nameof(EbayAccount)).Column(nameof(EbayAccount.ExcludedSpecificationAttributeIds)).Exists())
         {
-            Alter.Table(nameof(EbaySettings))
-                .AddColumn(nameof(EbaySettings.ExcludedSpecificationAttributeIds))
+            Alter.Table(nameof(EbayAccount))
+                .AddColumn(nameof(EbayAccount.ExcludedSpecificationAttributeIds))
                 .AsString(int.MaxValue)
                 .Nullable();
         }

@@ -4,7 +4,6 @@ using Nop.Data.Extensions;
 using Nop.Data.Mapping.Builders;
 using Nop.Data.Migrations;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
-using MelveVo.Plugin.Marketplace.Ebay.Models;
 
 namespace MelveVo.Plugin.Marketplace.Ebay.Data;
 
@@ -13,10 +12,10 @@ public class PriceMarkupAmountMigration : Migration
 {
     public override void Up()
     {
-        if (!Schema.Table(nameof(EbaySettings)).Column(nameof(EbaySettings.PriceMarkupAmount)).Exists())
+        if (!Schema.Table(nameof(EbayAccount)).Column(nameof(EbayAccount.PriceMarkupAmount)).Exists())
         {
-            Alter.Table(nameof(EbaySettings))
-                .AddColumn(nameof(EbaySettings.PriceMarkupAmount))
+            Alter.Table(nameof(EbayAccount))
+                .AddColumn(nameof(EbayAccount.PriceMarkupAmount))
                 .AsDecimal(18, 4).NotNullable().WithDefaultValue(0);
         }
     }

@@ -18,12 +18,12 @@ public class SchemaMigration : Migration
 {
     #region Constants
 
-    public const string AccountTableName = "ZENDATRA_EbayMarketplace_Account";
-    public const string CategoryMapTableName = "ZENDATRA_EbayMarketplace_CategoryMap";
-    public const string ListingTableName = "ZENDATRA_EbayMarketplace_Listing";
-    public const string OrderTableName = "ZENDATRA_EbayMarketplace_Order";
-    public const string OrderItemTableName = "ZENDATRA_EbayMarketplace_OrderItem";
-    public const string LogTableName = "ZENDATRA_EbayMarketplace_Log";
+    public const string AccountTableName = nameof(EbayAccount);
+    public const string CategoryMapTableName = nameof(EbayCategoryMap);
+    public const string ListingTableName = nameof(EbayListing);
+    public const string OrderTableName = nameof(EbayOrder);
+    public const string OrderItemTableName = nameof(EbayOrderItem);
+    public const string LogTableName = nameof(EbayLog);
 
     private const string CategoryMapAccountCategoryIndex = "IX_ZENDATRA_EbayMarketplace_CategoryMap_AccountId_CategoryId";
     private const string ListingAccountSkuIndex = "IX_ZENDATRA_EbayMarketplace_Listing_AccountId_Sku";

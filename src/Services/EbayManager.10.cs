@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                     if (ebayOrders.TryGetValue(record.EbayOrderId, out var ebayOrder))
                     {
                         await UpdateImportedOrderAsync(account, record, ebayOrder);
-                        await HandleCancellationRequestAsync(account, record, ebayOrder);
+                        await HandleBuyerCancellationAsync(ebayOrder, record, account);
                         continue;
                     }
 
@@ -162,10 +162,10 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             if (account.RefreshTokenExpiresOnUtc is null || account.RefreshTokenExpiresOnUtc.Value > DateTime.UtcNow.Add(EbayDefaults.RefreshTokenWarningPeriod))
                 return;
 
-            if (c.TryGetValue(account.Id, out var lastWarningDate) && lastWarningDate > DateTime.UtcNow.AddDays(-1))
+            if (_maintenanceLocks.TryGetValue(account.Id, out var lastWarningDate) && lastWarningDate > DateTime.UtcNow.AddDays(-1))
                 return;
 
-            c[account.Id] = DateTime.UtcNow;
+            _maintenanceLocks[account.Id] = DateTime.UtcNow;
 
             await _logService.LogAsync(account, EbayLogType.General, EbayLogLevel.Warning,
                 $"The refresh token of the '{account.Name}' account expires on {account.RefreshTokenExpiresOnUtc.Value:g} (UTC). Authorize the add-in again before it expires, otherwise import of orders and other changes stops.");
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             var result = new EbayRunResult();
 
             //manual and scheduled imports must not overlap
-            if (!await b.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _orderImportRunGuard.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -233,7 +233,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             }
             finally
             {
-                b.Release();
+                _orderImportRunGuard.Release();
             }
 
             return result;
@@ -323,8 +323,8 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 listing.LastIssues = null;
                 await _listingService.UpdateListingAsync(listing);
 
-                await _logService.LogAsync(account, EbayLogType.PriceQtyUpdate, EbayLogLevel.Warning,
-                    $"Listing '{listing.Sku}' has restocked (quantity: {quantity}) - listed on eBay again.", productId: listing.ProductId, productSku: listing.Sku);
+                await _logService.LogAsync(account, EbayLogType.PriceQuantity, EbayLogLevel.Warning,
+                    $"Listing '{listing.Sku}' has restocked (quantity: {quantity}) - listed on eBay again.", productId: listing.ProductId, sku: listing.Sku);
 
                 return;
             }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using MelveVo.Plugin.Marketplace.Ebay.Api;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
@@ -140,6 +141,127 @@ public partial class EbayManager
         return result;
     }
 
+    /// <summary>
+    /// Sends the price and the quantity of an account's published rows to eBay, in requests of
+    /// <see cref="EbayDefaults.PriceQuantityPageSize"/> rows; ended listings are handed to the ended-listing handling instead.
+    /// </summary>
+    /// <param name="account">The eBay account</param>
+    /// <param name="listings">The rows to send; null to pick the published rows whose price or quantity changed</param>
+    /// <param name="maxCount">The maximum number of rows to send</param>
+    /// <param name="force">Whether to send the rows even when their price and quantity have not changed</param>
+    /// <param name="result">The result of the run</param>
+    protected virtual async Task SyncAccountPriceQuantityAsync(EbayAccount account, IList<EbayListing> listings, int maxCount, bool force, EbayRunResult result)
+    {
+        var marketplace = EbayAccountService.GetMarketplace(account);
+        if (marketplace is null)
+        {
+            result.Errors.Add($"{account.Name}: the marketplace {account.MarketplaceId} is not supported.");
+            return;
+        }
+
+        listings ??= (await _listingService.SearchListingsAsync(account.Id, (int)EbayListingStatus.Active))
+            .Concat(await _listingService.SearchListingsAsync(account.Id, (int)EbayListingStatus.Inactive))
+            .ToList();
+
+        var changed = new List<(EbayListing Listing, decimal? Price, int Quantity)>();
+        foreach (var listing in listings.Where(listing => !listing.IsParent && !string.IsNullOrEmpty(listing.OfferId)))
+        {
+            if (changed.Count >= maxCount)
+                break;
+
+            var product = await _productService.GetProductByIdAsync(listing.ProductId);
+            if (product is null)
+                continue;
+
+            var combination = listing.CombinationId > 0
+                ? await _productAttributeService.GetProductAttributeCombinationByIdAsync(listing.CombinationId)
+                : null;
+            var quantity = await _listingBuilder.GetQuantityAsync(account, product, combination, listing.CombinationId > 0);
+            var (price, priceError) = await _listingBuilder.GetPriceAsync(account, marketplace, product, combination);
+
+            if (IsEnded(listing))
+            {
+                await HandleEndedListingAsync(account, listing, quantity);
+                if (force)
+                    result.Skipped++;
+                continue;
+            }
+
+            if (account.UploadPrices && price is null)
+            {
+                result.Failed++;
+                result.Errors.Add($"{listing.Sku}: {priceError}");
+                continue;
+            }
+
+            if (!force && (!account.UploadPrices || price == listing.LastPrice) && (!account.UploadQuantities || quantity == listing.LastQuantity))
+                continue;
+
+            changed.Add((listing, price, quantity));
+        }
+
+        foreach (var page in changed.Chunk(EbayDefaults.PriceQuantityPageSize))
+        {
+            var requests = page.Select(item => new PriceQuantity
+            {
+                Sku = item.Listing.Sku,
+                ShipToLocationAvailability = account.UploadQuantities ? new ShipToLocationAvailability { Quantity = item.Quantity } : null,
+                Offers =
+                [
+                    new OfferPriceQuantity
+                    {
+                        OfferId = item.Listing.OfferId,
+                        AvailableQuantity = account.UploadQuantities ? item.Quantity : null,
+                        Price = account.UploadPrices
+                            ? new Amount { Value = EbayListingBuilder.FormatPrice(item.Price.Value), Currency = marketplace.CurrencyCode }
+                            : null
+                    }
+                ]
+            }).ToList();
+
+            var response = await _ebayHttpClient.BulkUpdatePriceQuantityAsync(account, requests);
+            ThrowIfRateLimited(response);
+
+            var succeeded = 0;
+            foreach (var (listing, price, quantity) in page)
+            {
+                result.Processed++;
+                var itemResponse = response.Data?.Responses?.FirstOrDefault(item =>
+                    string.Equals(item.Sku, listing.Sku, StringComparison.InvariantCultureIgnoreCase)
+                    && (string.IsNullOrEmpty(item.OfferId) || item.OfferId == listing.OfferId));
+
+                if (itemResponse?.StatusCode is >= 200 and < 300)
+                {
+                    if (account.UploadPrices)
+                        listing.LastPrice = price;
+                    if (account.UploadQuantities)
+                        listing.LastQuantity = quantity;
+                    listing.LastError = null;
+                    await _listingService.UpdateListingAsync(listing);
+                    succeeded++;
+                    result.Succeeded++;
+                    continue;
+                }
+
+                var error = itemResponse?.Errors?.Any() == true ? EbayHttpClient.FormatErrors(itemResponse.Errors) : response.Error;
+                result.Failed++;
+                result.Errors.Add($"{listing.Sku}: {error}");
+                if (error?.Contains(EbayDefaults.EndedItemErrorText, StringComparison.InvariantCultureIgnoreCase) == true)
+                {
+                    listing.ListingStatus = EbayDefaults.EndedListingStatus;
+                    await HandleEndedListingAsync(account, listing, quantity);
+                    continue;
+                }
+
+                listing.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
+                await _listingService.UpdateListingAsync(listing);
+            }
+
+            await _logService.LogAsync(account, EbayLogType.PriceQuantity, succeeded == page.Length ? EbayLogLevel.Success : EbayLogLevel.Error,
+                $"Price and quantity sent for {succeeded} of {page.Length} listing(s).", response.FormatDetails());
+        }
+    }
+
     #endregion
 
     #region Policy validation
@@ -147,7 +269,7 @@ public partial class EbayManager
     /// <summary>
     /// Adds a warning when no policy of the given kind exists, none is selected, or the selected one is missing.
     /// </summary>
-    private static void AddPolicyWarning(EbayAccount account, EbayRunResult result, string selectedId, IList<EbayPolicyInfo> list, string kind)
+    private static void AddPolicyWarning(EbayAccount account, EbayConnectionResult result, string selectedId, IList<EbayPolicyInfo> list, string kind)
     {
         if (!list.Any())
         {
@@ -232,7 +354,7 @@ public partial class EbayManager
 
         var record = await _ebayOrderService.GetByOrderIdAsync(shipment.OrderId);
 
-        if (record == null || record.TrackingStatus is EbayTrackingStatus.NotApplicable or EbayTrackingStatus.Sent)
+        if (record == null || record.TrackingStatus is EbayTrackingStatus.NotRequired or EbayTrackingStatus.Sent)
             return;
 
         var account = await _accountService.GetAccountByIdAsync(record.AccountId);
@@ -283,11 +405,11 @@ public partial class EbayManager
 
                         try
                         {
-                            var send = await SendOrderTrackingAsync(account, record);
+                            var send = await TrackShipmentsAsync(record, account);
 
                             if (!string.IsNullOrEmpty(send.Error))
                                 result.Failed++;
-                            else if (send.Sent > 0)
+                            else if (send.Pushed > 0)
                                 result.Succeeded++;
                             else
                                 result.Skipped++;
@@ -299,7 +421,7 @@ public partial class EbayManager
                             await FailTrackingAsync(record, exception.Message);
 
                             await _logService.LogAsync(account, EbayLogType.Tracking, EbayLogLevel.Error, $"Tracking upload failed for eBay order '{record.EbayOrderId}': {exception.Message}", exception.ToString(),
-                                record.OrderId, 0, record.EbayOrderId);
+                                record.OrderId, 0, ebayOrderId: record.EbayOrderId);
                         }
                     }
                 }
@@ -338,7 +460,7 @@ public partial class EbayManager
         }
 
         var records = (await _ebayOrderService.GetByIdsAsync(recordIds))
-            .Where(record => record.OrderId > 0 && record.TrackingStatus != EbayTrackingStatus.NotApplicable)
+            .Where(record => record.OrderId > 0 && record.TrackingStatus != EbayTrackingStatus.NotRequired)
             .Take(EbayDefaults.MaxRowsPerAdminRequest)
             .ToList();
 
@@ -368,14 +490,14 @@ public partial class EbayManager
 
                 try
                 {
-                    var send = await SendOrderTrackingAsync(account, record);
+                    var send = await TrackShipmentsAsync(record, account);
 
                     if (!string.IsNullOrEmpty(send.Error))
                     {
                         result.Failed++;
                         result.Errors.Add($"{record.EbayOrderId}: {send.Error}");
                     }
-                    else if (send.Sent > 0)
+                    else if (send.Pushed > 0)
                         result.Succeeded++;
                     else
                         result.Skipped++;

@@ -1,14 +1,5 @@
 using MelveVo.Plugin.Marketplace.Ebay.Api;
-using MelveVo.Plugin.Marketplace.Ebay.Api._Account;
-using MelveVo.Plugin.Marketplace.Ebay.Api._Fulfillment;
-using MelveVo.Plugin.Marketplace.Ebay.Api._MarketingReport;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
-using MelveVo.Plugin.Marketplace.Ebay.Factories;
-using MelveVo.Plugin.Marketplace.Ebay.Infrastructure.Cache;
-using MelveVo.Plugin.Marketplace.Ebay.Models.Account;
-using MelveVo.Plugin.Marketplace.Ebay.Models.Fulfillment;
-using MelveVo.Plugin.Marketplace.Ebay.Models.Orders;
-using MelveVo.Plugin.Marketplace.Ebay.Models.Report;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;

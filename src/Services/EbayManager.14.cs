@@ -68,7 +68,7 @@ public partial class EbayManager
                     ebayOrder,
                     EbayOrderImportStatus.Failed,
                     0,
-                    EbayTrackingStatus.NotApplicable,
+                    EbayTrackingStatus.NotRequired,
                     $"No imported nopCommerce product matches eBay SKU '{lineItem.Sku}' or listing ID '{lineItem.LegacyItemId}'. Import/link the product from eBay first.");
             }
 
@@ -263,7 +263,7 @@ public partial class EbayManager
         await _orderService.UpdateOrderAsync(order);
 
         var trackingStatus = orderStatus.Item3 == ShippingStatus.Shipped
-            ? EbayTrackingStatus.NotApplicable
+            ? EbayTrackingStatus.NotRequired
             : EbayTrackingStatus.Pending;
 
         record = await SaveOrderRecordAsync(
@@ -385,13 +385,13 @@ public partial class EbayManager
 
         await _logService.LogAsync(
             account,
-            EbayLogType.Import,
+            EbayLogType.OrderImport,
             EbayLogLevel.Information,
             $"Imported eBay order {orderReference} as nopCommerce order {order.CustomOrderNumber}. Status: '{FormatEbayStatus(ebayOrder.OrderPaymentStatus, ebayOrder.OrderFulfillmentStatus, ebayOrder.CancelStatus?.CancelState)}'; lines: {productLines.Count}.",
             null,
             order.Id,
             0,
-            orderReference);
+            ebayOrderId: orderReference);
 
         return record;
     }

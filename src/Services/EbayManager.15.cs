@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Web;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
-using MelveVo.Plugin.Marketplace.Ebay.Domain.Response;
-using MelveVo.Plugin.Marketplace.Ebay.Services.APIFacades;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Caching;

@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
 
             if (!orderResponse.IsSuccess)
             {
-                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Error, $"Failed to get order for cancellation detection: {record.EbayOrderId}. {orderResponse.Error}", orderResponse.FormatDetails(), record.OrderId, 0, record.EbayOrderId);
+                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Error, $"Failed to get order for cancellation detection: {record.EbayOrderId}. {orderResponse.Error}", orderResponse.FormatDetails(), record.OrderId, 0, ebayOrderId: record.EbayOrderId);
                 return;
             }
 
@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             {
                 await _ebayOrderService.UpdateAsync(record);
                 await AddOrderNoteAsync(record.OrderId, $"eBay cancellation request received. Reason: {buyerCancel.CancelReason}. Automatic approval is disabled for this account. Review it manually in eBay.");
-                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Warning, $"Cancellation request received for order: {record.EbayOrderId}. Reason: {buyerCancel.CancelReason}. Auto approval is disabled", orderResponse.FormatDetails(), record.OrderId, 0, record.EbayOrderId);
+                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Warning, $"Cancellation request received for order: {record.EbayOrderId}. Reason: {buyerCancel.CancelReason}. Auto approval is disabled", orderResponse.FormatDetails(), record.OrderId, 0, ebayOrderId: record.EbayOrderId);
                 return;
             }
 
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 record.LastError = CommonHelper.EnsureMaximumLength($"Failed to approve eBay cancellation request: {approvalError}", 4000);
                 await _ebayOrderService.UpdateAsync(record);
                 await AddOrderNoteAsync(record.OrderId, $"eBay cancellation request was detected but automatic approval failed. Reason: {buyerCancel.CancelReason}. Error: {approvalError}. Please review it manually in eBay.");
-                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Error, $"Failed to approve eBay cancellation request {buyerCancel.CancelRequestId} for order: {record.EbayOrderId}. {approvalError}", approveResponse?.FormatDetails(), record.OrderId, 0, record.EbayOrderId);
+                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Error, $"Failed to approve eBay cancellation request {buyerCancel.CancelRequestId} for order: {record.EbayOrderId}. {approvalError}", approveResponse?.FormatDetails(), record.OrderId, 0, ebayOrderId: record.EbayOrderId);
                 return;
             }
 
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             record.TrackingStatus = EbayTrackingStatus.NotRequired;
             await _ebayOrderService.UpdateAsync(record);
             await AddOrderNoteAsync(record.OrderId, $"eBay cancellation request received. Reason: {buyerCancel.CancelReason}. It was approved automatically.");
-            await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Information, $"eBay cancellation request {buyerCancel.CancelRequestId} approved for order: {record.EbayOrderId}. Reason: {buyerCancel.CancelReason}", approveResponse.FormatDetails(), record.OrderId, 0, record.EbayOrderId);
+            await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Information, $"eBay cancellation request {buyerCancel.CancelRequestId} approved for order: {record.EbayOrderId}. Reason: {buyerCancel.CancelReason}", approveResponse.FormatDetails(), record.OrderId, 0, ebayOrderId: record.EbayOrderId);
         }
     }
 }

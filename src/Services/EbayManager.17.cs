@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services;
 
 public partial class EbayManager
 {
-    private async Task<(int pendingCount, int linkedCount, int missingCount, string error)> RunInventoryLinkCoreAsync(int accountId)
+    public virtual async Task<(int pendingCount, int linkedCount, int missingCount, string error)> RunInventoryLinkCoreAsync(int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account is null || !EbayAccountService.HasCredentials(account))
@@ -24,7 +24,7 @@ public partial class EbayManager
         var licenseError = await CheckLicenseAsync();
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
-        if (!await InventoryLinkCompleteLock.WaitAsync(EbayDefaults.ManualRunWait))
+        if (!await _inventoryRunGuard.WaitAsync(EbayDefaults.ManualRunWait))
             return (0, 0, 0, "eBay inventory scan is busy — try again in a moment.");
 
         var pendingCount = 0;
@@ -156,10 +156,10 @@ public partial class EbayManager
         }
         finally
         {
-            InventoryLinkCompleteLock.Release();
+            _inventoryRunGuard.Release();
         }
 
-        await _logService.LogAsync(account, EbayLogType.Listing, missingSkus.Any() ? EbayLogLevel.Warning : EbayLogLevel.Info,
+        await _logService.LogAsync(account, EbayLogType.Listing, missingSkus.Any() ? EbayLogLevel.Warning : EbayLogLevel.Information,
             $"eBay inventory scan: {pendingCount} new link candidate(s), {linkedCount} already linked, {missingSkus.Count} unlinked SKU(s).",
             missingSkus.Any() ? $"Unlinked SKUs:{Environment.NewLine}{string.Join(Environment.NewLine, missingSkus)}" : null);
 

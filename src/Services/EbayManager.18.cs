@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
 
                 if (previousStatus != listing.Status || listing.Status == EbayListingStatus.Inactive)
                 {
-                    var logLevel = listing.Status == EbayListingStatus.Active ? EbayLogLevel.Info : EbayLogLevel.Warning;
+                    var logLevel = listing.Status == EbayListingStatus.Active ? EbayLogLevel.Information : EbayLogLevel.Warning;
                     await this._logService.LogAsync(account, EbayLogType.Listing, logLevel, $"{c.a("SKU ", 61333)}{listing.Sku}{c.a(": ", 63016)}{listing.Status}{(string.IsNullOrEmpty(listing.ListingId) ? string.Empty : string.Concat(c.a("; ListingId: ", 58481), listing.ListingId))}{c.a("; Offer: ", 62155)}{listing.OfferStatus}{c.a("; Listing: ", 60259)}{listing.ListingStatus}{c.a(".", 61016)}{(string.IsNullOrEmpty(listing.LastError) ? string.Empty : string.Concat(c.a(" Note: ", 63623), listing.LastError))}", offerResult.FormatDetails(), 0, listing.ProductId, listing.Sku);
                 }
 

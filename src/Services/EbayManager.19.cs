@@ -79,10 +79,10 @@ public partial class EbayManager
                 await _genericAttributeService.SaveAttributeAsync(shipment, EbayDefaults.ShipmentSentAttribute, "");
 
                 await _logService.LogAsync(account,
-                    EbayLogType.ShippingTracking,
+                    EbayLogType.Tracking,
                     EbayLogLevel.Warning,
                     $"Shipment {shipment.Id} for order {order.CustomOrderNumber} has no trackable eBay line items.",
-                    relatedEntityId: order.Id, ebayOrderId: record.EbayOrderId);
+                    orderId: order.Id, ebayOrderId: record.EbayOrderId);
                 continue;
             }
 
@@ -92,10 +92,10 @@ public partial class EbayManager
             if (string.IsNullOrEmpty(trackingNumber))
             {
                 await _logService.LogAsync(account,
-                    EbayLogType.ShippingTracking,
+                    EbayLogType.Tracking,
                     EbayLogLevel.Warning,
                     $"Shipment {shipment.Id} for order {order.CustomOrderNumber} has no tracking number, sending fulfillment without tracking.",
-                    relatedEntityId: order.Id, ebayOrderId: record.EbayOrderId);
+                    orderId: order.Id, ebayOrderId: record.EbayOrderId);
             }
 
             var details = new ShippingFulfillmentDetails
@@ -130,7 +130,7 @@ public partial class EbayManager
                     error = $"Shipment {shipment.Id} failed, {response.Error}";
 
                     await _logService.LogAsync(account,
-                        EbayLogType.ShippingTracking,
+                        EbayLogType.Tracking,
                         EbayLogLevel.Error,
                         $"Shipment {shipment.Id} for order {order.CustomOrderNumber} is in conflict, {response.Error}",
                         response.FormatDetails() + Environment.NewLine + Environment.NewLine + existing.FormatDetails(),
@@ -146,7 +146,7 @@ public partial class EbayManager
                 error = $"Shipment {shipment.Id} failed, {response.Error}";
 
                 await _logService.LogAsync(account,
-                    EbayLogType.ShippingTracking,
+                    EbayLogType.Tracking,
                     EbayLogLevel.Error,
                     $"Shipment {shipment.Id} for order {order.CustomOrderNumber} failed, {response.Error}",
                     response.FormatDetails(), order.Id, ebayOrderId: record.EbayOrderId);
@@ -167,8 +167,8 @@ public partial class EbayManager
 
             await AddOrderNoteAsync(order.Id, $"Shipment {shipment.Id}, eBay tracking {(string.IsNullOrEmpty(trackingNumber) ? "no tracking number" : $"{carrier} {trackingNumber}")}.");
             await _logService.LogAsync(account,
-                EbayLogType.ShippingTracking,
-                EbayLogLevel.Info,
+                EbayLogType.Tracking,
+                EbayLogLevel.Information,
                 $"Shipment {shipment.Id} for order {order.CustomOrderNumber} pushed to eBay, tracking {carrier} {trackingNumber}, quantity {trackedItems.Sum(item => item.Quantity)}, fulfillment {fulfillmentId}.",
                 response.FormatDetails(), order.Id, ebayOrderId: record.EbayOrderId);
         }

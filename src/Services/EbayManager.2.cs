@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Marketplace.Ebay.Api;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
-using MelveVo.Plugin.Marketplace.Ebay.Extensions;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -201,7 +200,7 @@ public partial class EbayManager
                 record.TrackingStatus = EbayTrackingStatus.NotRequired;
                 await _ebayOrderService.UpdateAsync(record);
                 await AddOrderNoteAsync(order.Id, "eBay cancellation request " + response.Data.CancelId + " submitted.");
-                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Info,
+                await _logService.LogAsync(account, EbayLogType.Cancellation, EbayLogLevel.Information,
                     $"Cancellation requested for eBay order {record.EbayOrderId}: {response.Data.CancelId}",
                     response.FormatDetails(), orderId: order.Id, ebayOrderId: record.EbayOrderId);
                 continue;
@@ -294,7 +293,7 @@ public partial class EbayManager
 
     protected async Task<IList<EbayAccount>> GetActiveAccountsAsync(int? accountId = null, Func<EbayAccount, bool> predicate = null)
     {
-        return (await _accountService.GetAllAccountsAsync(true))
+        return (await _accountService.GetAllAccountsAsync(false))
             .Where(account => !accountId.HasValue || accountId.Value <= 0 || account.Id == accountId.Value)
             .Where(account => predicate is null || predicate(account))
             .ToList();
@@ -378,7 +377,7 @@ public partial class EbayManager
         return await _settingService.LoadSettingAsync<EbayMarketplaceSettings>(0);
     }
 
-    public virtual async Task<(string Url, bool Secure)> GetCallbackUrlAsync(int storeId)
+    public virtual async Task<(string Url, bool IsHttps)> GetCallbackUrlAsync(int storeId)
     {
         var url = ((await GetStoreUrlAsync(storeId)).TrimEnd('/') + EbayDefaults.CallbackPath);
         var parsed = new Uri(url, UriKind.Absolute);
@@ -395,7 +394,7 @@ public partial class EbayManager
     {
         ArgumentNullException.ThrowIfNull(account);
         var marketplace = EbayAccountService.GetMarketplace(account);
-        account.OAuthState = account.Id.ToString(CultureInfo.InvariantCulture) + "_"
+        account.OAuthState = account.Id.ToString(CultureInfo.InvariantCulture) + "."
             + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         account.OAuthStateCreatedUtc = DateTime.UtcNow;
         await _accountService.UpdateAccountAsync(account);
@@ -409,7 +408,7 @@ public partial class EbayManager
             ["prompt"] = "login",
             ["locale"] = marketplace?.Locale ?? "en-US"
         };
-        await _logService.LogAsync(account, EbayLogType.OAuth, EbayLogLevel.Info, $"Client ID: {account.ClientId}; RuName: {account.RuName}");
+        await _logService.LogAsync(account, EbayLogType.OAuth, EbayLogLevel.Information, $"Client ID: {account.ClientId}; RuName: {account.RuName}");
         return EbayDefaults.GetAuthorizeUrl(account.UseSandbox) + "?" + string.Join("&",
             query.Select(item => item.Key + "=" + Uri.EscapeDataString(item.Value ?? string.Empty)));
     }

@@ -75,14 +75,14 @@ public partial class EbayManager
             string.Equals(program.ProgramType, EbayDefaults.BusinessPolicyProgram, StringComparison.InvariantCultureIgnoreCase)) != true)
             result.Warnings.Add("The account has not opted in to the Business Policies program - set #eBay level to SELLING_MANAGER_PRO first.");
 
-        var (policies, policyError) = await GetPoliciesAsync(account, forceRefresh: true);
+        var (policies, policyError) = await GetPoliciesAsync(account, reload: true);
         if (!string.IsNullOrEmpty(policyError))
             result.Warnings.Add($"Policies could not be retrieved: {policyError}");
         else
         {
-            CollectMissingPolicies(account.FulfillmentPolicyId, policies.FulfillmentPolicies, "fulfillment", result);
-            CollectMissingPolicies(account.PaymentPolicyId, policies.PaymentPolicies, "payment", result);
-            CollectMissingPolicies(account.ReturnPolicyId, policies.ReturnPolicies, "return", result);
+            AddPolicyWarning(account, result, account.FulfillmentPolicyId, policies.FulfillmentPolicies, "fulfillment");
+            AddPolicyWarning(account, result, account.PaymentPolicyId, policies.PaymentPolicies, "payment");
+            AddPolicyWarning(account, result, account.ReturnPolicyId, policies.ReturnPolicies, "return");
         }
 
         if (string.IsNullOrWhiteSpace(account.MerchantLocationKey))

@@ -49,7 +49,7 @@ public partial class EbayManager
             if (publish)
             {
                 context.EndedOfferResets++;
-                var endedChangeError = await ResetEndedOfferAsync(account, listing, context.EndedOfferResets > 1);
+                var endedChangeError = await RemoveListingAsync(listing, account, context.EndedOfferResets > 1);
                 if (!string.IsNullOrEmpty(endedChangeError))
                 {
                     await FailListingAsync(account, listing, endedChangeError, null, null, false);

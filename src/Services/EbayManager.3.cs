@@ -281,7 +281,7 @@ public partial class EbayManager
     }
 
     /// <summary>
-    /// Creates the ECC key pair eBay needs to sign requests and stores the private key
+    /// Creates the RSA key pair eBay needs to sign requests and stores the private key
     /// </summary>
     /// <param name="account">Account</param>
     public virtual async Task<string> CreateSigningKeyAsync(EbayAccount account)

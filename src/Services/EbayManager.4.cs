@@ -128,7 +128,7 @@ public partial class EbayManager
         var aspects = new List<string>();
         var response = await _ebayHttpClient.GetItemAspectsForCategoryAsync(account, treeId, categoryId.Trim());
         if (response.IsSuccess)
-            aspects = (response.Data?.Aspects ?? new List<Aspect>()).Where(aspect => aspect.Required).Select(aspect => aspect.LocalizedAspectName.Trim()).ToList();
+            aspects = (response.Data?.Aspects ?? new List<Aspect>()).Where(aspect => aspect.AspectConstraint?.AspectRequired == true).Select(aspect => aspect.LocalizedAspectName.Trim()).ToList();
         else
         {
             //the aspects may temporarily be unavailable, so the empty result is cached for a shorter time

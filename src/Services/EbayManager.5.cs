@@ -22,11 +22,6 @@ public partial class EbayManager
 {
     #region Fields
 
-    protected readonly EbayListingBuilder _listingBuilder;
-    protected readonly EbayListingService _listingService;
-    protected readonly EbayLogService _logService;
-    protected readonly IProductAttributeService _productAttributeService;
-    protected readonly IProductService _productService;
     private static readonly SemaphoreSlim _maintenanceSemaphore = new(1, 1);
     private static readonly ConcurrentDictionary<int, DateTime> _maintenanceLocks = new();
 

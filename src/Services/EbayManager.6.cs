@@ -60,6 +60,68 @@ public partial class EbayManager
         }
     }
 
+    /// <summary>
+    /// Uploads the given rows of an account: a product with attribute combinations is published as an item group,
+    /// the other rows one by one
+    /// </summary>
+    /// <param name="account">The eBay account</param>
+    /// <param name="listings">The rows to upload</param>
+    /// <param name="force">Whether to send the rows even when their data has not changed</param>
+    /// <param name="result">The result of the run</param>
+    protected virtual async Task UploadListingRowsAsync(EbayAccount account, IList<EbayListing> listings, bool force, EbayRunResult result)
+    {
+        var marketplace = EbayAccountService.GetMarketplace(account);
+        if (marketplace is null)
+        {
+            result.Errors.Add($"{account.Name}: the marketplace {account.MarketplaceId} is not supported.");
+            return;
+        }
+
+        var store = await _storeService.GetStoreByIdAsync(account.StoreId);
+        var selectedIds = listings.Select(listing => listing.Id).ToHashSet();
+        foreach (var productListings in listings
+            .Where(listing => !listing.Sku.StartsWith(EbayDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture))
+            .GroupBy(listing => listing.ProductId))
+        {
+            var product = await _productService.GetProductByIdAsync(productListings.Key);
+            try
+            {
+                if (productListings.Any(listing => listing.IsParent || listing.CombinationId > 0))
+                {
+                    await PublishGroupAsync(account, marketplace, store, product, productListings.Key, force, selectedIds, result);
+                    continue;
+                }
+
+                foreach (var listing in productListings)
+                {
+                    result.Processed++;
+                    var uploaded = await UploadSimpleListingAsync(new EbayListingContext
+                    {
+                        Account = account,
+                        Marketplace = marketplace,
+                        Store = store,
+                        Listing = listing,
+                        Product = product
+                    }, force);
+
+                    if (uploaded == true)
+                        result.Succeeded++;
+                    else if (uploaded == false)
+                        result.Failed++;
+                    else
+                        result.Skipped++;
+                }
+            }
+            catch (Exception exception) when (exception is not EbayRateLimitException)
+            {
+                result.Failed++;
+                result.Errors.Add($"{product?.Name ?? productListings.Key.ToString()}: {exception.Message}");
+                await _logService.LogAsync(account, EbayLogType.Listing, EbayLogLevel.Error,
+                    $"Uploading the listings of product {productListings.Key} failed: {exception.Message}", exception.ToString(), 0, productListings.Key);
+            }
+        }
+    }
+
     #endregion
 
     #region Protected methods
@@ -144,7 +206,7 @@ public partial class EbayManager
     public virtual async Task<EbayRunResult> UploadListingsAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new EbayRunResult();
-        if (!await a.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _uploadRunGuard.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -183,7 +245,7 @@ public partial class EbayManager
                         DateTime.UtcNow.Add(-EbayDefaults.StatusRefreshInterval),
                         EbayDefaults.StatusRefreshPerRun);
                     foreach (var listingToRefresh in refreshListings)
-                        await RefreshListingAsync(account, listingToRefresh);
+                        await CheckListingStatusAsync(listingToRefresh, account);
                     await UpdateParentStatusesAsync(account, refreshListings.Where(listing => listing.CombinationId > 0).Select(listing => listing.ProductId));
                 }
                 catch (EbayRateLimitException exception)
@@ -200,7 +262,7 @@ public partial class EbayManager
         }
         finally
         {
-            a.Release();
+            _uploadRunGuard.Release();
         }
 
         return result;
@@ -250,7 +312,7 @@ public partial class EbayManager
             return result;
         }
 
-        if (!await a.WaitAsync(EbayDefaults.ManualRunWait))
+        if (!await _uploadRunGuard.WaitAsync(EbayDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -272,7 +334,7 @@ public partial class EbayManager
         }
         finally
         {
-            a.Release();
+            _uploadRunGuard.Release();
         }
 
         return result;

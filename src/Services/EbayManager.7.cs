@@ -75,7 +75,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                     foreach (var listing in accountListings)
                     {
                         result.Processed++;
-                        if (string.IsNullOrEmpty(await RefreshListingAsync(account, listing)))
+                        if (string.IsNullOrEmpty(await CheckListingStatusAsync(listing, account)))
                             result.Succeeded++;
                         else
                             result.Failed++;

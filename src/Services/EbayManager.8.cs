@@ -236,6 +236,28 @@ public partial class EbayManager
         }
     }
 
+    /// <summary>
+    /// Gets the product and the attribute combination of a listing row, when they can still be ordered
+    /// </summary>
+    /// <param name="listing">The listing row; may be null</param>
+    protected virtual async Task<(Product product, ProductAttributeCombination combination, string productName)> ValidateListingProductAsync(EbayListing listing)
+    {
+        if (listing is null || listing.Sku.StartsWith(EbayDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture))
+            return (null, null, null);
+
+        var product = await _productService.GetProductByIdAsync(listing.ProductId);
+        if (!IsValidProduct(product))
+            return (null, null, null);
+
+        var combination = listing.CombinationId > 0
+            ? await _productAttributeService.GetProductAttributeCombinationByIdAsync(listing.CombinationId)
+            : null;
+        if (listing.CombinationId > 0 && combination?.ProductId != product.Id)
+            return (null, null, null);
+
+        return (product, combination, null);
+    }
+
     protected static Product CreateUnpublishedProduct(string sku, string name, decimal price)
     {
         var now = DateTime.UtcNow;
@@ -263,7 +285,7 @@ public partial class EbayManager
         EbayOrderImportStatus importStatus,
         int orderId,
         EbayTrackingStatus trackingStatus,
-        string error)
+        string error = null)
     {
         var now = DateTime.UtcNow;
         var isNewRecord = record == null;

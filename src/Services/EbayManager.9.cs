@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                             nopOrder.OrderStatus = OrderStatus.Complete;
                             changed = true;
                             await AddOrderNoteAsync(nopOrder.Id, "Order set as Shipped and Completed because it has been fulfilled by ebay");
-                            record.TrackingStatus = items.Any(item => item.QuantityShipped > 0) ? Domain.EbayTrackingStatus.Uploaded : Domain.EbayTrackingStatus.NotRequired;
+                            record.TrackingStatus = items.Any(item => item.QuantityShipped > 0) ? Domain.EbayTrackingStatus.Sent : Domain.EbayTrackingStatus.NotRequired;
                             break;
                     }
                 }
@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 if (record != null && record.ImportStatus == Domain.EbayOrderImportStatus.Imported && record.OrderId > 0)
                 {
                     await UpdateImportedOrderAsync(account, record, ebayOrder);
-                    await HandleCancellationRequestAsync(account, record, ebayOrder);
+                    await HandleBuyerCancellationAsync(ebayOrder, record, account);
                     result.Succeeded++;
                     return false;
                 }
@@ -173,14 +173,14 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                     result.Skipped++;
                     return false;
                 }
-                record = await CreateOrderAsync(account, marketplace, ebayOrder, record);
+                record = await ProcessEbayOrderAsync(account, record, marketplace, ebayOrder);
                 if (record.ImportStatus == Domain.EbayOrderImportStatus.Skipped)
                 {
                     await _logService.LogAsync(account, Domain.EbayLogType.OrderImport, Domain.EbayLogLevel.Warning, $"Skipped Order {record.EbayOrderId} - {record.LastError}", ebayOrderId: record.EbayOrderId);
                     result.Skipped++;
                     return false;
                 }
-                await HandleCancellationRequestAsync(account, record, ebayOrder);
+                await HandleBuyerCancellationAsync(ebayOrder, record, account);
                 result.Succeeded++;
                 return false;
             }

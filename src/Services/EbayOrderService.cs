@@ -166,8 +166,8 @@ public class EbayOrderService
     {
         return await _ebayOrderRepository.Table
             .Where(o => o.AccountId == accountId && o.OrderId > 0
-                && (o.TrackingStatusId == EbayTrackingStatus.Failed.ToInt()
-                    || (o.TrackingStatusId == EbayTrackingStatus.Retrying.ToInt()
+                && (o.TrackingStatusId == EbayTrackingStatus.Pending.ToInt()
+                    || (o.TrackingStatusId == EbayTrackingStatus.Failed.ToInt()
                         && (o.NextTrackingAttemptOnUtc == null || o.NextTrackingAttemptOnUtc <= utcNow))))
             .OrderBy(o => o.Id)
             .Take(maxCount)
@@ -181,11 +181,10 @@ public class EbayOrderService
     {
         return await _ebayOrderRepository.Table
             .Where(o => o.AccountId == accountId && o.OrderId > 0
-                && o.ImportStatusId == EbayOrderStatus.Error.ToInt()
+                && o.ImportStatusId == EbayOrderImportStatus.Imported.ToInt()
                 && o.UpdatedOnUtc < updatedBeforeUtc
-                && (o.TrackingStatusId == EbayTrackingStatus.NotSent.ToInt()
-                    || o.TrackingStatusId == EbayTrackingStatus.Failed.ToInt()
-                    || o.TrackingStatusId == EbayTrackingStatus.Retrying.ToInt()))
+                && (o.TrackingStatusId == EbayTrackingStatus.Pending.ToInt()
+                    || o.TrackingStatusId == EbayTrackingStatus.Failed.ToInt()))
             .OrderBy(o => o.UpdatedOnUtc)
             .Take(maxCount)
             .ToListAsync();

@@ -66,7 +66,7 @@ public class EbayCategoryPanelViewComponent : NopViewComponent
         if (!widgetZone.Equals(AdminWidgetZones.CategoryDetailsBlock) || additionalData is not CategoryModel category || category.Id == 0)
             return Content(string.Empty);
 
-        if (!await _permissionService.AuthorizeAsync("PERMISSION_SYSTEM_NAME"))
+        if (!await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_PLUGINS))
             return Content(string.Empty);
 
         var nopCategory = await _categoryService.GetCategoryByIdAsync(category.Id);
@@ -119,7 +119,7 @@ public class EbayCategoryPanelViewComponent : NopViewComponent
         //hide block by default
         ViewBag.PanelVisible = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), EbayDefaults.HideCategoryBlock);
 
-        return View("~/Plugins/MelveVo.Marketplace.Ebay/Areas/Admin/Views/Category/EbayCategoryPanel.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Ebay/Areas/Admin/Views/Category/EbayCategoryPanel.cshtml", model);
     }
 
     #endregion

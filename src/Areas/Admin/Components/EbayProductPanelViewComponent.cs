@@ -71,7 +71,7 @@ public class EbayProductPanelViewComponent : NopViewComponent
             || productModel.Id == 0)
             return Content(string.Empty);
 
-        if (!await _permissionService.AuthorizeAsync(EbayPermissionProvider.EbayPermissionsFull))
+        if (!await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_PLUGINS))
             return Content(string.Empty);
 
         var product = await _productService.GetProductByIdAsync(productModel.Id);
@@ -127,7 +127,7 @@ public class EbayProductPanelViewComponent : NopViewComponent
 
         ViewBag.HideProductBlock = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), EbayDefaults.HideProductBlock);
 
-        return View("~/Areas/Admin/Views/Ebay/ProductPanel.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Ebay/Areas/Admin/Views/Ebay/ProductPanel.cshtml", model);
     }
 
     #endregion

@@ -153,7 +153,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Controllers
             model.CallbackUrlIsHttps = callback.IsHttps;
 
             model.AccountDeletionEndpoint = await _ebayManager.GetAccountDeletionEndpointAsync(account?.StoreId ?? model.StoreId);
-            model.AccountDeletionToken = await _ebayManager.GetAccountDeletionTokenAsync();
+            model.AccountDeletionToken = await _ebayManager.GetAccountDeletionVerificationTokenAsync();
 
             if (account != null)
             {
@@ -377,7 +377,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
         public async Task<IActionResult> AccountList(AccountSearchModel searchModel)
         {
-            var accounts = (await _accountService.GetAllAccountsAsync()).ToPagedList(searchModel);
+            var accounts = (await _accountService.GetAllAccountsAsync(true)).ToPagedList(searchModel);
             var stores = (await _storeService.GetAllStoresAsync()).ToDictionary(store => store.Id, store => store.Name);
             var counts = await _listingService.GetStatusCountsAsync();
 

@@ -64,7 +64,7 @@ public class EbayCategoryMapController : BaseAdminController
         var model = new CategoryMapSearchModel();
         model.SetGridPageSize();
         model.AccountId = await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
-        return View($"~/Plugins/{Nop.EbayPluginDefaults.SystemName}/Areas/Admin/Views/EbayCategoryMap/List.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Ebay/Areas/Admin/Views/EbayCategoryMap/List.cshtml", model);
     }
 
     [HttpPost]
@@ -125,19 +125,19 @@ public class EbayCategoryMapController : BaseAdminController
         var account = await _accountService.GetAccountByIdAsync(accountId);
         var category = await _categoryService.GetCategoryByIdAsync(categoryId);
         if (account is null || category is null)
-            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.Error400") });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.Error400") });
 
         if (!string.IsNullOrWhiteSpace(ebayCategoryId) && !ebayCategoryId.Trim().All(char.IsDigit))
-            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.InvalidCategory") });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.InvalidCategory") });
 
         await _listingService.SaveCategoryMapAsync(account.Id, category.Id, ebayCategoryId, ebayCategoryName);
 
-        var message = await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.SaveMapSuccess");
+        var message = await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.SaveMapSuccess");
         if (!string.IsNullOrWhiteSpace(ebayCategoryId))
         {
             var aspects = await _ebayManager.GetRequiredAspectsAsync(account, ebayCategoryId);
             if (aspects.Any())
-                message += $"{Environment.NewLine}{string.Format(await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.RequiredAspects"), string.Join(", ", aspects))}";
+                message += $"{Environment.NewLine}{string.Format(await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.RequiredAspects"), string.Join(", ", aspects))}";
         }
 
         return Json(new { success = true, message = message });
@@ -149,13 +149,13 @@ public class EbayCategoryMapController : BaseAdminController
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account is null)
-            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.Error400") });
+            return Json(new { success = false, message = await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.Error400") });
 
         var (categories, error) = await _ebayManager.SuggestCategoriesAsync(account, keywords);
         if (!string.IsNullOrEmpty(error))
             return Json(new { success = false, message = error });
         if (!categories.Any())
-            return Json(new { success = true, message = await _localizationService.GetResourceAsync($"Plugins.{Nop.EbayPluginDefaults.SystemName}.Admin.NoCategories"), categories = categories });
+            return Json(new { success = true, message = await _localizationService.GetResourceAsync($"Plugins.{EbayDefaults.SystemName}.Admin.NoCategories"), categories = categories });
 
         return Json(new
         {

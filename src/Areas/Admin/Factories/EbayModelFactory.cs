@@ -77,7 +77,7 @@ public class EbayModelFactory
     /// </summary>
     /// <param name="account">EBAY account</param>
     /// <returns>Pair of display text and state name</returns>
-    public virtual async Task<(string text, string state)> GetConnectionStateAsync(EbayAccount account)
+    public virtual async Task<(string StateName, string StateCss)> GetConnectionStateAsync(EbayAccount account)
     {
         if (!EbayAccountService.HasCredentials(account))
             return (await _localizationService.GetResourceAsync("Admin.Nop.Plugin.MelveVo.EBAY.Status.NotConnected"), "error");

@@ -109,3 +109,34 @@ public record LogListModel : BasePagedListModel<LogModel>
 {
 }
 #endregion
+
+#region LogModel
+
+public record LogModel : BaseNopEntityModel
+{
+    public DateTime CreatedOn { get; set; }
+
+    public int? AccountId { get; set; }
+
+    public string AccountName { get; set; }
+
+    public string LogType { get; set; }
+
+    public string LogLevel { get; set; }
+
+    public int LogLevelId { get; set; }
+
+    public string Message { get; set; }
+
+    public string Details { get; set; }
+
+    public int OrderId { get; set; }
+
+    public int ProductId { get; set; }
+
+    public string Sku { get; set; }
+
+    public string EbayOrderId { get; set; }
+}
+
+#endregion
