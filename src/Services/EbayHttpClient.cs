@@ -229,7 +229,7 @@ public class EbayHttpClient
     {
         var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{account.ClientId?.Trim()}:{account.ClientSecret?.Trim()}"));
 
-        return await SendAsync<TokenResponse>(() =>
+        var response = await SendAsync<TokenResponse>(() =>
         {
             var request = new HttpRequestMessage(HttpMethod.Post, EbayDefaults.GetTokenUrl(account.UseSandbox))
             {
@@ -239,6 +239,12 @@ public class EbayHttpClient
 
             return request;
         }, loggedForm);
+
+        //the captured body is logged, so the tokens in it are masked
+        foreach (var token in new[] { response.Data?.AccessToken, response.Data?.RefreshToken }.Where(token => !string.IsNullOrEmpty(token)))
+            response.Body = response.Body.Replace(token, MaskToken(token), StringComparison.Ordinal);
+
+        return response;
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public class EbayListingBuilder
     protected readonly IProductService _productService;
     protected readonly Nop.Services.Configuration.ISettingService _settingService;
     protected readonly ISpecificationAttributeService _specificationAttributeService;
-    private static readonly Regex Tokens = new(@"https?://[^\s<>"")']+", RegexOptions.Compiled);
+    private static readonly Regex Tokens = new(@"%(?<name>[A-Za-z]+(\.[A-Za-z]+)?)%", RegexOptions.Compiled);
 
     #endregion
 
@@ -212,17 +212,20 @@ public class EbayListingBuilder
 
         var values = new Dictionary<string, Func<Task<string>>>(StringComparer.InvariantCultureIgnoreCase)
         {
-            ["Name"] = () => Task.FromResult(Encode(name)),
-            ["Description"] = () => Task.FromResult(sendFullDescription ? fullDescription.Trim() : Encode(itemDescription)),
-            ["ShortDescription"] = () => Task.FromResult(shortDescription?.Trim() ?? string.Empty),
+            ["Product.Id"] = () => Task.FromResult(product.Id.ToString(CultureInfo.InvariantCulture)),
+            ["Product.Name"] = () => Task.FromResult(Encode(name)),
+            ["Product.FullDescription"] = () => Task.FromResult(sendFullDescription ? fullDescription.Trim() : Encode(itemDescription)),
+            ["Product.ShortDescription"] = () => Task.FromResult(shortDescription?.Trim() ?? string.Empty),
+            ["Product.Price"] = async () => Encode(FormatPrice((await GetPriceAsync(account, context.Marketplace, product, context.Combination)).Value ?? product.Price)),
+            ["Product.Weight"] = () => Task.FromResult(product.Weight.ToString("0.###", CultureInfo.InvariantCulture)),
             ["Specifications"] = () => Task.FromResult(FormatSpecifications(aspects)),
-            ["PictureUrl"] = () => Task.FromResult(FormatPictures(images, name)),
-            ["SKU"] = () => Task.FromResult(Encode(product.Sku)),
-            ["GTIN"] = () => Task.FromResult(Encode(product.Gtin)),
-            ["MPN"] = () => Task.FromResult(Encode(product.ManufacturerPartNumber)),
-            ["Brand"] = async () => Encode(await GetBrandAsync(product)),
-            ["StoreName"] = () => Task.FromResult(Encode(store?.Name)),
-            ["StoreUrl"] = () => Task.FromResult(Encode(store?.Url)),
+            ["Product.Images"] = () => Task.FromResult(FormatPictures(images, name)),
+            ["Product.Sku"] = () => Task.FromResult(Encode(product.Sku)),
+            ["Product.Gtin"] = () => Task.FromResult(Encode(product.Gtin)),
+            ["Product.Mpn"] = () => Task.FromResult(Encode(product.ManufacturerPartNumber)),
+            ["Product.Brand"] = async () => Encode(await GetBrandAsync(product)),
+            ["Store.Name"] = () => Task.FromResult(Encode(store?.Name)),
+            ["Store.Url"] = () => Task.FromResult(Encode(store?.Url)),
             ["StoreLogo"] = async () =>
             {
                 var logo = await getLogoAsync();

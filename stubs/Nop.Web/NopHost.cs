@@ -109,7 +109,7 @@ public static class NopHost
                 context.Response.OnStarting(() =>
                 {
                     if (Uri.TryCreate(context.Response.Headers.Location.ToString(), UriKind.Absolute, out var location) && EbayHosts.Contains(location.Host))
-                        context.Response.Headers.Location = Rewrite(location, ebayApi).ToString();
+                        context.Response.Headers.Location = Rewrite(location, ebayApi).AbsoluteUri;
                     return Task.CompletedTask;
                 });
                 await next();

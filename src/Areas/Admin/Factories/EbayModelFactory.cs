@@ -55,7 +55,7 @@ public class EbayModelFactory
     /// <returns>Identifier of the preselected account</returns>
     public virtual async Task<int> PrepareAccountsAsync(IList<SelectListItem> items, int accountId)
     {
-        var accounts = await _accountService.GetAllAccountsAsync(false);
+        var accounts = await _accountService.GetAllAccountsAsync(true);
         if (!accounts.Any(account => account.Id == accountId))
             accountId = accounts.FirstOrDefault(account => account.Active)?.Id ?? accounts.FirstOrDefault()?.Id ?? 0;
 
@@ -110,7 +110,7 @@ public class EbayModelFactory
             Id = listing.Id,
             AccountId = listing.AccountId,
             ProductId = listing.ProductId,
-            ProductName = product?.Name ?? $"Product (ID {listing.ProductId}",
+            ProductName = product?.Name ?? $"Product (ID {listing.ProductId})",
             CombinationId = listing.CombinationId,
             IsParent = listing.IsParent,
             Type = await _localizationService.GetResourceAsync($"Admin.Nop.Plugin.MelveVo.EBAY.Product.ListingType.{type}"),
