@@ -206,4 +206,49 @@ public class ListingTests : IClassFixture<Standins>
             return true;
         });
     }
+
+    [Fact]
+    public async Task ListingPage_ListsRows_AndAnswersEachAction()
+    {
+        var account = await PrepareAsync();
+        var grid = await _standins.PostJsonAsync("/Admin/EbayListing/ListingList",
+            [new("AccountId", account.Id.ToString()), new("StatusId", "-1"), new("SearchText", "WM-100"), new("Start", "0"), new("Length", "10")]);
+        var row = Assert.Single(grid.GetProperty("data").EnumerateArray());
+        var selected = new KeyValuePair<string, string>("selectedIds", row.GetProperty("id").GetInt32().ToString());
+
+        foreach (var action in new[] { "UploadNow", "RefreshNow", "Withdraw", "SyncNow" })
+            Assert.Contains("licence", (await _standins.PostJsonAsync($"/Admin/EbayListing/{action}", [selected])).GetProperty("message").GetString());
+        Assert.Contains("licence", (await _standins.PostJsonAsync("/Admin/EbayListing/LinkInventory", [new("accountId", account.Id.ToString())]))
+            .GetProperty("message").GetString());
+
+        var deleted = await _standins.PostJsonAsync("/Admin/EbayListing/Delete", [selected]);
+        Assert.True(deleted.GetProperty("success").GetBoolean());
+        Assert.Empty(await ListingsAsync(account, 1));
+    }
+
+    [Fact]
+    public async Task PriceAndQuantity_ApplyMarkupVatReserveAndMaximum()
+    {
+        await _standins.RunAsync(async services =>
+        {
+            var builder = services.GetRequiredService<EbayListingBuilder>();
+            var products = services.GetRequiredService<IRepository<Product>>();
+            var keyboard = await products.GetByIdAsync(3);
+            var account = Standins.NewAccount("de");
+            account.PriceMarkupAmount = 1m;
+            account.PriceMarkupPercent = 10m;
+            account.VatPercentage = 19m;
+            account.AddVatToPrice = true;
+            account.QuantityReserve = 2;
+            account.MaxQuantity = 4;
+
+            //89 USD is 81.88 EUR; (81.88 + 1) * 1.1 * 1.19 = 108.49
+            Assert.Equal(108.49m, (await builder.GetPriceAsync(account, EbayDefaults.GetMarketplace("EBAY_DE"), keyboard, null)).Value);
+            Assert.Equal(4, await builder.GetQuantityAsync(account, keyboard, null, false));
+            account.MaxQuantity = 0;
+            Assert.Equal(keyboard.StockQuantity - 2, await builder.GetQuantityAsync(account, keyboard, null, false));
+            keyboard.Published = false;
+            Assert.Equal(0, await builder.GetQuantityAsync(account, keyboard, null, false));
+        });
+    }
 }

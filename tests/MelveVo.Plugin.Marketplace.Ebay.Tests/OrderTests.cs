@@ -206,4 +206,61 @@ public class OrderTests : IClassFixture<Standins>
             Assert.DoesNotContain(logs.Table, log => log.Message == "old entry");
         });
     }
+
+    [Fact]
+    public async Task OrdersPage_ListsRecords_RetriesFailedImports_AndTheOrderPanelShowsTheRecord()
+    {
+        var account = await _standins.ConnectAccountAsync("us", account => account.UnknownProductBehaviour = UnknownProductBehaviour.SkipOrder);
+        var importedOrder = await PurchaseAsync("us", "WM-100");
+        var failedOrder = await PurchaseAsync("us", "ZZ-SKIPPED");
+        await ImportAsync(account);
+        var imported = await RecordAsync(importedOrder);
+        var failed = await RecordAsync(failedOrder);
+        Assert.Equal((EbayOrderImportStatus.Failed, 0), (failed.ImportStatus, failed.OrderId));
+
+        var grid = await _standins.PostJsonAsync("/Admin/EbayOrder/OrderList", [new("AccountId", account.Id.ToString()),
+            new("ImportStatusId", "-1"), new("TrackingStatusId", "-1"), new("Start", "0"), new("Length", "10")]);
+        Assert.Equal(2, grid.GetProperty("recordsTotal").GetInt32());
+
+        var retried = await _standins.PostJsonAsync("/Admin/EbayOrder/RetryImport",
+            [new("selectedIds", failed.Id.ToString()), new("selectedIds", imported.Id.ToString())]);
+        Assert.StartsWith("1 ", retried.GetProperty("message").GetString());
+        Assert.Null(await RecordAsync(failedOrder));
+        Assert.Contains("licence", (await _standins.PostJsonAsync("/Admin/EbayOrder/SendTrackingNow", [new("selectedIds", imported.Id.ToString())]))
+            .GetProperty("message").GetString());
+
+        var page = await _standins.Http.GetStringAsync($"/Admin/Order/Edit/{imported.OrderId}");
+        Assert.Contains(importedOrder, page);
+        Assert.Contains("WM-100", page);
+    }
+
+    [Fact]
+    public async Task Tracking_PicksQueuedAndDueRecords_AndResolvesTheCarrier()
+    {
+        await _standins.RunAsync(async services =>
+        {
+            var ebayOrders = services.GetRequiredService<EbayOrderService>();
+            var records = new Dictionary<EbayTrackingStatus, Domain.EbayOrder>();
+            foreach (var (status, next) in new[] { (EbayTrackingStatus.Pending, (DateTime?)null), (EbayTrackingStatus.Failed, DateTime.UtcNow.AddHours(1)),
+                (EbayTrackingStatus.Sent, null), (EbayTrackingStatus.NotRequired, null), (EbayTrackingStatus.Abandoned, null) })
+            {
+                var record = new Domain.EbayOrder { AccountId = 500, OrderId = 1, EbayOrderId = $"T-{status}", TrackingStatus = status, NextTrackingAttemptOnUtc = next };
+                await ebayOrders.InsertAsync(record);
+                records[status] = record;
+            }
+
+            Assert.Equal([records[EbayTrackingStatus.Pending].Id],
+                (await ebayOrders.GetOrdersForTrackingAsync(500, DateTime.UtcNow, 10)).Select(record => record.Id));
+            Assert.Equal(2, (await ebayOrders.GetOrdersForTrackingAsync(500, DateTime.UtcNow.AddHours(2), 10)).Count);
+        });
+
+        var account = Standins.NewAccount();
+        account.CarrierMapping = "DHL Express = DHL\nground=UPS";
+        account.DefaultCarrierCode = "USPS";
+        Assert.Equal("DHL", EbayManager.ResolveCarrier(account, new Nop.Core.Domain.Orders.Order { ShippingMethod = "dhl express (2 days)" }));
+        Assert.Equal("UPS", EbayManager.ResolveCarrier(account, new Nop.Core.Domain.Orders.Order { ShippingRateComputationMethodSystemName = "Shipping.Ground" }));
+        Assert.Equal("USPS", EbayManager.ResolveCarrier(account, new Nop.Core.Domain.Orders.Order { ShippingMethod = "Pickup" }));
+        account.DefaultCarrierCode = null;
+        Assert.Equal(EbayDefaults.DefaultCarrierCode, EbayManager.ResolveCarrier(account, new Nop.Core.Domain.Orders.Order()));
+    }
 }
