@@ -1,7 +1,9 @@
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
 using Nop.Services.Configuration;
+using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
@@ -74,6 +76,24 @@ public class InstallTests : IClassFixture<Standins>
 
             await pluginService.InstallPluginAsync(descriptor);
             Assert.Contains("RefreshToken", await ColumnsAsync(services, "EbayAccount"));
+        });
+    }
+
+    [Fact]
+    public async Task HostContainer_ConstructsEveryControllerComponentTaskAndConsumer()
+    {
+        var types = typeof(EbayPlugin).Assembly.GetTypes().Where(type => type is { IsClass: true, IsAbstract: false }
+            && (typeof(Controller).IsAssignableFrom(type) || typeof(ViewComponent).IsAssignableFrom(type)
+                || typeof(IScheduleTask).IsAssignableFrom(type)
+                || type.GetInterfaces().Any(contract => contract.IsGenericType && contract.GetGenericTypeDefinition() == typeof(IConsumer<>))))
+            .ToList();
+        Assert.Equal(16, types.Count);
+
+        await _standins.RunAsync(services =>
+        {
+            foreach (var type in types)
+                Assert.NotNull(ActivatorUtilities.CreateInstance(services, type));
+            return Task.CompletedTask;
         });
     }
 }

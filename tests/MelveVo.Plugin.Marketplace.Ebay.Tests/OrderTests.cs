@@ -263,4 +263,31 @@ public class OrderTests : IClassFixture<Standins>
         account.DefaultCarrierCode = null;
         Assert.Equal(EbayDefaults.DefaultCarrierCode, EbayManager.ResolveCarrier(account, new Nop.Core.Domain.Orders.Order()));
     }
+
+    [Fact]
+    public async Task Reconciliation_RereadsOlderImportedOrders_AndBringsTheirEbayState()
+    {
+        var account = await _standins.ConnectAccountAsync("us");
+        var ebayOrderId = await PurchaseAsync("us", "WM-100");
+        await ImportAsync(account);
+
+        await _standins.RunAsync(async services =>
+        {
+            var records = services.GetRequiredService<IRepository<Domain.EbayOrder>>();
+            var record = await RecordAsync(ebayOrderId);
+            record.UpdatedOnUtc = DateTime.UtcNow.AddDays(-8);
+            await records.UpdateAsync(record);
+
+            var lineItemId = (await EbayOrderAsync(ebayOrderId)).GetProperty("lineItems")[0].GetProperty("lineItemId").GetString();
+            var shipped = await services.GetRequiredService<EbayHttpClient>().CreateShippingFulfillmentAsync(account, ebayOrderId,
+                new Api.ShippingFulfillmentDetails { LineItems = [new() { LineItemId = lineItemId, Quantity = 1 }], ShippedDate = EbayHttpClient.FormatDate(DateTime.UtcNow) });
+            Assert.True(shipped.IsSuccess, shipped.Error);
+
+            await ActivatorUtilities.CreateInstance<TestEbayManager>(services).ReconcileAsync(account);
+
+            var order = await services.GetRequiredService<IRepository<Order>>().GetByIdAsync(record.OrderId);
+            Assert.Equal((OrderStatus.Complete, Nop.Core.Domain.Shipping.ShippingStatus.Shipped), (order.OrderStatus, order.ShippingStatus));
+            Assert.Equal(EbayDefaults.FulfillmentStatusFulfilled, (await RecordAsync(ebayOrderId)).FulfillmentStatus);
+        });
+    }
 }
