@@ -264,7 +264,7 @@ public class EbayDefaults
     /// <summary>
     /// Gets the program of policies
     /// </summary>
-    public static string BusinessPolicyProgram => "SELLER_PROGRAM_SIGNUP";
+    public static string BusinessPolicyProgram => "SELLING_POLICY_MANAGEMENT";
 
     /// <summary>
     /// Gets the cache period of the category taxonomy, in minutes

@@ -23,6 +23,8 @@ internal static class Account
         api.On("POST", "/sell/account/v1/program/opt_in", Access.User, r =>
         {
             var type = r.Obj().S("programType").Blank() ?? throw r.Fail(400, 20400, "programType is required.");
+            if (type is not ("OUT_OF_STOCK_CONTROL" or "PARTNER_MOTORS_DEALER" or "SELLING_POLICY_MANAGEMENT"))
+                throw r.Fail(400, 20400, $"The program type {type} is not valid.", ("programType", type));
             if (r.Seller.OptedInPrograms.Contains(type)) throw r.Fail(409, 20409, $"The seller is already opted in to {type}.", ("programType", type));
             r.Seller.OptedInPrograms.Add(type);
             return Api.Json(new JsonObject());
