@@ -74,9 +74,7 @@ public class EbayListingController : BaseAdminController
         model.SetGridPageSize();
         model.AccountId = await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
 
-        model.AvailableStatuses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "-1"));
-        foreach (var status in Enum.GetValues<EbayListingStatus>())
-            model.AvailableStatuses.Add(new SelectListItem(await _localizationService.GetLocalizedEnumAsync(status), ((int)status).ToString()));
+        await _modelFactory.PrepareEnumItemsAsync<EbayListingStatus>(model.AvailableStatuses);
 
         model.AvailableCategories.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "0"));
         var categories = await _categoryService.GetAllCategoriesAsync(0, true);

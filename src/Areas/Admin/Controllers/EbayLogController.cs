@@ -77,18 +77,12 @@ public class EbayLogController : BaseAdminController
         var model = new LogSearchModel { LogTypeId = -1, LogLevelId = -1, ProductId = productId, OrderId = orderId };
         model.SetGridPageSize();
 
-        var all = await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All");
-        model.AvailableAccounts.Add(new SelectListItem(all, "0"));
+        model.AvailableAccounts.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "0"));
         await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
         model.AccountId = accountId;
 
-        model.AvailableLogTypes.Add(new SelectListItem(all, "-1"));
-        foreach (var logType in Enum.GetValues<EbayLogType>())
-            model.AvailableLogTypes.Add(new SelectListItem(await _localizationService.GetLocalizedEnumAsync(logType), ((int)logType).ToString()));
-
-        model.AvailableLogLevels.Add(new SelectListItem(all, "-1"));
-        foreach (var logLevel in Enum.GetValues<EbayLogLevel>())
-            model.AvailableLogLevels.Add(new SelectListItem(await _localizationService.GetLocalizedEnumAsync(logLevel), ((int)logLevel).ToString()));
+        await _modelFactory.PrepareEnumItemsAsync<EbayLogType>(model.AvailableLogTypes);
+        await _modelFactory.PrepareEnumItemsAsync<EbayLogLevel>(model.AvailableLogLevels);
 
         return View("~/Plugins/MelveVo.Plugin.Marketplace.Ebay/Areas/Admin/Views/Log/List.cshtml", model);
     }

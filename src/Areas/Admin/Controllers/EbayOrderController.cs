@@ -56,19 +56,6 @@ public class EbayOrderController : BaseAdminController
 
     #endregion
 
-    #region Utilities
-
-    protected async Task<IList<SelectListItem>> PrepareStatusesAsync<TEnum>() where TEnum : struct, Enum
-    {
-        var items = new List<SelectListItem> { new(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "-1") };
-        foreach (var status in Enum.GetValues<TEnum>())
-            items.Add(new SelectListItem(await _localizationService.GetLocalizedEnumAsync(status), Convert.ToInt32(status).ToString()));
-
-        return items;
-    }
-
-    #endregion
-
     #region Methods
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -79,8 +66,8 @@ public class EbayOrderController : BaseAdminController
         model.AvailableAccounts.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "0"));
         await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
         model.AccountId = accountId;
-        model.AvailableImportStatuses = await PrepareStatusesAsync<EbayOrderImportStatus>();
-        model.AvailableTrackingStatuses = await PrepareStatusesAsync<EbayTrackingStatus>();
+        await _modelFactory.PrepareEnumItemsAsync<EbayOrderImportStatus>(model.AvailableImportStatuses);
+        await _modelFactory.PrepareEnumItemsAsync<EbayTrackingStatus>(model.AvailableTrackingStatuses);
 
         return View("~/Plugins/MelveVo.Plugin.Marketplace.Ebay/Areas/Admin/Views/Order/List.cshtml", model);
     }

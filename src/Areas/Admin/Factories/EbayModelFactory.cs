@@ -73,6 +73,17 @@ public class EbayModelFactory
     }
 
     /// <summary>
+    /// Prepares the values of an enum for a drop-down list, after an "All" item valued -1
+    /// </summary>
+    /// <param name="items">Items of the drop-down list</param>
+    public virtual async Task PrepareEnumItemsAsync<TEnum>(IList<SelectListItem> items) where TEnum : struct, Enum
+    {
+        items.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.All"), "-1"));
+        foreach (var value in Enum.GetValues<TEnum>())
+            items.Add(new SelectListItem(await _localizationService.GetLocalizedEnumAsync(value), Convert.ToInt32(value).ToString()));
+    }
+
+    /// <summary>
     /// Gets the connection state of an account as a display text and state name
     /// </summary>
     /// <param name="account">EBAY account</param>
