@@ -9,8 +9,6 @@ public class TokenResponse
     [JsonProperty("refresh_token")] public string RefreshToken { get; set; }
     [JsonProperty("refresh_token_expires_in")] public long? RefreshTokenExpiresIn { get; set; }
     [JsonProperty("token_type")] public string TokenType { get; set; }
-    [JsonProperty("error")] public string Error { get; set; }
-    [JsonProperty("error_description")] public string ErrorDescription { get; set; }
 }
 
 public class PublicKey

@@ -326,10 +326,7 @@ public class EbayHttpClient
                     request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 }
                 if (contentLanguage)
-                {
-                    request.Content ??= new StringContent(string.Empty);
                     request.Content.Headers.ContentLanguage.Add(account.ContentLanguage ?? EbayAccountService.GetMarketplace(account)?.Locale ?? "en-US");
-                }
                 if (signed)
                 {
                     signatureDetails.Clear();

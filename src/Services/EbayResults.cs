@@ -21,7 +21,6 @@ public class EbayRunResult
     public bool RateLimited { get; set; }
 
     public IList<string> Errors { get; } = new List<string>();
-    public IList<string> Warnings { get; } = new List<string>();
 }
 
 /// <summary>
