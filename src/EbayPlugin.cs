@@ -117,6 +117,7 @@ public class EbayPlugin : BasePlugin, IWidgetPlugin
     {
         await _settingService.SaveSettingAsync(new EbayMarketplaceSettings
         {
+            LogModeId = 1,
             MaxAttempts = 5,
             ListingsPerRun = 100,
             PriceQuantityPerRun = 500,

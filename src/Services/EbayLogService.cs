@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
 using Nop.Core;
 using Nop.Data;
+using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Marketplace.Ebay.Services;
 
@@ -10,20 +11,25 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services;
 public class EbayLogService
 {
     protected readonly IRepository<EbayLog> _logRepository;
+    protected readonly ISettingService _settingService;
 
-    public EbayLogService(IRepository<EbayLog> logRepository)
+    public EbayLogService(IRepository<EbayLog> logRepository, ISettingService settingService)
     {
         _logRepository = logRepository;
+        _settingService = settingService;
     }
 
     #region Methods
 
     /// <summary>
-    /// Writes a log entry
+    /// Writes a log entry; with the log mode "Errors and warnings" (0) only warnings and errors are written
     /// </summary>
     public virtual async Task LogAsync(EbayAccount account, EbayLogType logType, EbayLogLevel level, string message,
         string details = null, int orderId = 0, int productId = 0, string sku = null, string ebayOrderId = null)
     {
+        if (level < EbayLogLevel.Warning && (await _settingService.LoadSettingAsync<EbayMarketplaceSettings>()).LogModeId == 0)
+            return;
+
         await _logRepository.InsertAsync(new EbayLog
         {
             AccountId = account?.Id,

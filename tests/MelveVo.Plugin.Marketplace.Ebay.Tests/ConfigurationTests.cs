@@ -42,6 +42,29 @@ public class ConfigurationTests : IClassFixture<Standins>
     }
 
     [Fact]
+    public async Task LogMode_ErrorsAndWarnings_KeepsOnlyWarningsAndErrors_AllEntries_KeepsEvery()
+    {
+        async Task<string[]> LogInModeAsync(string logModeId, string text)
+        {
+            var form = new Dictionary<string, string>
+            {
+                ["LogModeId"] = logModeId, ["LogRetentionDays"] = "30", ["PiiRetentionDays"] = "90", ["MaxAttempts"] = "5", ["ListingsPerRun"] = "100", ["PriceQuantityPerRun"] = "500"
+            };
+            Assert.Equal(302, (int)(await _standins.PostAsync("/Admin/EbayConfiguration/Configure", form)).StatusCode);
+            return await _standins.RunAsync(async services =>
+            {
+                var logService = services.GetRequiredService<EbayLogService>();
+                foreach (var level in Enum.GetValues<EbayLogLevel>())
+                    await logService.LogAsync(null, EbayLogType.Connection, level, $"{text} {level}");
+                return (await logService.SearchAsync(searchText: text)).Select(log => log.LogLevel.ToString()).ToArray();
+            });
+        }
+
+        Assert.Equal(["Error", "Warning"], await LogInModeAsync("0", "mode-0"));
+        Assert.Equal(["Error", "Warning", "Success", "Information"], await LogInModeAsync("1", "mode-1"));
+    }
+
+    [Fact]
     public async Task LogPage_FiltersEntries_AndShowsTheirDetails()
     {
         var ids = await _standins.RunAsync(async services =>
