@@ -130,7 +130,7 @@ public class EbayDefaults
     /// <param name="sandbox">Indicates whether the Sandbox environment is used</param>
     public static string GetApizHost(bool sandbox)
     {
-        return sandbox ? "https://api.sandbox.ebay.com" : "https://api.ebay.com";
+        return sandbox ? "https://apiz.sandbox.ebay.com" : "https://apiz.ebay.com";
     }
 
     /// <summary>
@@ -158,8 +158,9 @@ public class EbayDefaults
         "https://api.ebay.com/oauth/api_scope",
         "https://api.ebay.com/oauth/api_scope/sell.inventory",
         "https://api.ebay.com/oauth/api_scope/sell.fulfillment",
-        "https://api.ebay.com/oauth/api_scope/sell.account.readonly",
-        "https://api.ebay.com/oauth/api_scope/sell.item.draft");
+        "https://api.ebay.com/oauth/api_scope/sell.account",
+        "https://api.ebay.com/oauth/api_scope/sell.item.draft",
+        "https://api.ebay.com/oauth/api_scope/commerce.identity.readonly");
 
     /// <summary>
     /// Gets the scope of Application tokens
@@ -232,9 +233,9 @@ public class EbayDefaults
     public static string PostOrderCancellationPath => $"/post-order/v2/cancellation";
 
     /// <summary>
-    /// Gets the path of the notification signing key endpoint
+    /// Gets the path of the signing key endpoint of the Key Management API (APIZ host)
     /// </summary>
-    public static string SigningKeyPath => "/commerce/notification/v1/signing_key";
+    public static string SigningKeyPath => "/developer/key_management/v1/signing_key";
 
     /// <summary>
     /// Gets the path of the marketplace public key endpoint

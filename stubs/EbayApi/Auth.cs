@@ -79,7 +79,7 @@ internal static class Auth
             }
         });
 
-        api.On("POST", "/commerce/notification/v1/signing_key", Access.App, r =>
+        api.On("POST", "/developer/key_management/v1/signing_key", Access.App, r =>
         {
             var cipher = r.Obj().S("signingKeyCipher");
             if (!"RSA".Equals(cipher, StringComparison.OrdinalIgnoreCase))

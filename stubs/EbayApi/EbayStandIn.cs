@@ -24,9 +24,6 @@ public static class EbayStandIn
         app.Use((ctx, next) =>
         {
             ctx.Response.Headers["x-ebay-request-id"] = Guid.NewGuid().ToString("N");
-            // the plugin joins "/sell/inventory/v1/" with its paths: accept a doubled slash
-            if (ctx.Request.Path.Value?.Contains("//") == true)
-                ctx.Request.Path = new PathString(System.Text.RegularExpressions.Regex.Replace(ctx.Request.Path.Value, "/{2,}", "/"));
             return next();
         });
         app.UseRouting();
@@ -36,7 +33,7 @@ public static class EbayStandIn
         Inventory.Map(api);
         Orders.Map(api);
         app.MapGet("/__standin/state", () => { lock (st) return Api.Json(st.Dump()); });
-        app.MapFallback((HttpContext c) => Api.Json(Api.Errors(false, Api.Error(2002, "ACCESS", "Resource not found", $"No stand-in resource for {c.Request.Method} {c.Request.Path}.")), 404));
+        app.MapFallback((HttpContext c) => Api.NotFound(c));
         return app;
     }
 }
@@ -100,6 +97,31 @@ internal sealed class Api(WebApplication app, State st)
 
     public static JsonObject Errors(bool postOrder, params JsonObject[] errors) => new() { [postOrder ? "error" : "errors"] = new JsonArray(errors) };
 
+    public static IResult NotFound(HttpContext c) => Json(Errors(false, Error(2002, "ACCESS", "Resource not found", $"No resource for {c.Request.Method} {c.Request.Path} on {Host(c)}.")), 404);
+
+    /// <summary>The eBay host the call was sent to (kept by the host's redirect in X-Forwarded-Host), else the stand-in's own.</summary>
+    static string Host(HttpContext c) => c.Request.Headers["X-Forwarded-Host"].ToString().Blank() ?? c.Request.Host.Host;
+
+    /// <summary>Whether the eBay host serves the path, as eBay's do: Identity and Key Management on apiz, the consent page on
+    /// auth, the other APIs on api. Calls made to the stand-in's own address are served.</summary>
+    static bool Serves(HttpContext c)
+    {
+        var (host, path) = (Host(c), c.Request.Path.Value!);
+        if (!host.EndsWith(".ebay.com", StringComparison.OrdinalIgnoreCase)) return true;
+        var prefix = path.StartsWith("/commerce/identity/") || path.StartsWith("/developer/key_management/") ? "apiz." : path == "/oauth2/authorize" ? "auth." : "api.";
+        return host.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>The scopes of which a user token needs one for the call (null when the API asks for no more than the base scope).</summary>
+    static string[] NeededScopes(HttpContext c)
+    {
+        const string Scope = "https://api.ebay.com/oauth/api_scope/";
+        var path = c.Request.Path.Value!;
+        if (path.StartsWith("/commerce/identity/")) return [Scope + "commerce.identity.readonly"];
+        if (path.Split('/') is not [_, "sell", var api, ..] || api is not ("account" or "inventory" or "fulfillment")) return null;
+        return HttpMethods.IsGet(c.Request.Method) ? [Scope + "sell." + api, Scope + "sell." + api + ".readonly"] : [Scope + "sell." + api];
+    }
+
     /// <summary>Maps a route whose handler runs under the state lock after the caller is authorized.</summary>
     public void On(string verb, string pattern, Access access, Func<Req, IResult> handler) =>
         app.MapMethods(pattern, [verb], async (HttpContext c) =>
@@ -107,6 +129,7 @@ internal sealed class Api(WebApplication app, State st)
             using var ms = new MemoryStream();
             await c.Request.Body.CopyToAsync(ms);
             var r = new Req { Http = c, Raw = ms.ToArray(), St = st, PostOrder = access == Access.PostOrder };
+            if (!Serves(c)) return NotFound(c);
             lock (st)
                 try
                 {
@@ -130,6 +153,8 @@ internal sealed class Api(WebApplication app, State st)
         if (access is Access.User or Access.PostOrder && !user || access == Access.App && user)
             throw r.Fail(403, 1100, $"Insufficient permissions: this call needs {(user ? "an application" : "a user")} access token.");
         if (user) r.Seller = st.Sellers[t.UserId];
+        if (user && NeededScopes(r.Http) is { } scopes && !scopes.Intersect(t.Scope.Split(' ')).Any())
+            throw new Fail(403, Errors(r.PostOrder, Error(1100, "ACCESS", "Access denied", "Insufficient permissions to fulfill the request.")));
         if (access != Access.PostOrder) return;
         if (r.H("X-EBAY-C-MARKETPLACE-ID") == null) throw r.Fail(400, 1702, "The X-EBAY-C-MARKETPLACE-ID header is required.");
         Auth.VerifySignature(r);

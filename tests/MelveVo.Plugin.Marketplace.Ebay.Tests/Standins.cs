@@ -99,7 +99,7 @@ public sealed class Standins : IAsyncLifetime
         configure?.Invoke(account);
         await RunAsync(services => services.GetRequiredService<EbayAccountService>().InsertAccountAsync(account));
 
-        var consent = await Ebay.GetAsync($"/oauth2/authorize?client_id={account.ClientId}&redirect_uri={account.RuName}&response_type=code&state=test");
+        var consent = await Ebay.GetAsync($"/oauth2/authorize?client_id={account.ClientId}&redirect_uri={account.RuName}&response_type=code&state=test&scope={Uri.EscapeDataString(EbayDefaults.Scopes)}");
         var code = HttpUtility.ParseQueryString(consent.Headers.Location!.Query)["code"];
 
         return await RunAsync(async services =>
