@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce (Nop.Web): builds the host, loads the plugin the way nopCommerce does, installs and serves it.
-using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.Loader;
 using FluentValidation;
@@ -116,7 +115,6 @@ public static class NopHost
             });
         }
         startups.ForEach(startup => startup.Configure(app));
-        app.MapGet("/images/thumbs/{file}", (string file) => Results.File(Png(file), MimeTypes.ImagePng));
         foreach (var routeProvider in Create<IRouteProvider>().OrderByDescending(r => r.Priority))
             routeProvider.RegisterRoutes(app);
         app.MapControllerRoute("areaRoute", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
@@ -195,46 +193,5 @@ public static class NopHost
             }
             await next();
         }
-    }
-
-    /// <summary>A 64x64 one-colour PNG whose colour follows the file name.</summary>
-    private static byte[] Png(string name)
-    {
-        const int size = 64;
-        var hash = (uint)name.Aggregate(17, (h, c) => h * 31 + c);
-        var raw = new byte[size * (size * 3 + 1)];
-        for (var i = 0; i < raw.Length; i++)
-            raw[i] = i % (size * 3 + 1) == 0 ? (byte)0 : (byte)(hash >> ((i % (size * 3 + 1) - 1) % 3 * 8));
-        using var compressed = new MemoryStream();
-        using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, true))
-            zlib.Write(raw);
-        var header = new byte[13];
-        header[3] = header[7] = size;
-        header[8] = 8;
-        header[9] = 2;
-        using var png = new MemoryStream();
-        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", compressed.ToArray()), ("IEND", Array.Empty<byte>()) })
-        {
-            var chunk = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            png.Write(BigEndian((uint)data.Length));
-            png.Write(chunk);
-            png.Write(BigEndian(Crc32(chunk)));
-        }
-        return png.ToArray();
-    }
-
-    private static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
-
-    private static uint Crc32(byte[] data)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++)
-                crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-        }
-        return ~crc;
     }
 }

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
@@ -23,7 +22,6 @@ public interface IWorkContext
 {
     Task<Customer> GetCurrentCustomerAsync();
     Task<Language> GetWorkingLanguageAsync();
-    Task<Currency> GetWorkingCurrencyAsync();
 }
 
 public interface IStoreContext
@@ -111,10 +109,9 @@ public static class AsyncIQueryableExtensions
     internal static Task<IList<T>> ToListResult<T>(this IEnumerable<T> source) => Task.FromResult<IList<T>>(source.ToList());
 }
 
-/// <summary>The signed-in admin (the catalogue's administrator), the working language and currency.</summary>
+/// <summary>The signed-in admin (the catalogue's administrator) and the working language.</summary>
 public class WorkContext(IRepository<Customer> customers, IRepository<CustomerRole> roles,
-    IRepository<CustomerCustomerRoleMapping> mappings, IRepository<Language> languages, IRepository<Currency> currencies,
-    IStoreContext storeContext, CurrencySettings currencySettings) : IWorkContext
+    IRepository<CustomerCustomerRoleMapping> mappings, IRepository<Language> languages, IStoreContext storeContext) : IWorkContext
 {
     public Task<Customer> GetCurrentCustomerAsync()
     {
@@ -129,12 +126,6 @@ public class WorkContext(IRepository<Customer> customers, IRepository<CustomerRo
         var store = await storeContext.GetCurrentStoreAsync();
         var published = languages.Table.Where(l => l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList();
         return published.FirstOrDefault(l => l.Id == store?.DefaultLanguageId) ?? published.FirstOrDefault();
-    }
-
-    public Task<Currency> GetWorkingCurrencyAsync()
-    {
-        var all = currencies.Table.OrderBy(c => c.DisplayOrder).ThenBy(c => c.Id).ToList();
-        return Task.FromResult(all.FirstOrDefault(c => c.Id == currencySettings.PrimaryStoreCurrencyId) ?? all.FirstOrDefault());
     }
 }
 

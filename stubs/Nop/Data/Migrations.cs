@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using FluentMigrator;
 using FluentMigrator.Runner;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Nop.Data.Migrations;
@@ -34,7 +35,25 @@ internal static class MigrationManager
 {
     public static void ApplyUpMigrations(string connectionString, Assembly assembly) => Run(connectionString, assembly, runner => runner.MigrateUp());
 
-    public static void ApplyDownMigrations(string connectionString, Assembly assembly) => Run(connectionString, assembly, runner => runner.MigrateDown(0));
+    /// <summary>Runs the migrations' Down; returns the names of the tables they dropped.</summary>
+    public static IList<string> ApplyDownMigrations(string connectionString, Assembly assembly)
+    {
+        var tables = TableNames(connectionString);
+        Run(connectionString, assembly, runner => runner.MigrateDown(0));
+        return tables.Except(TableNames(connectionString)).ToList();
+    }
+
+    private static List<string> TableNames(string connectionString)
+    {
+        using var connection = new SqliteConnection(connectionString);
+        connection.Open();
+        using var command = new SqliteCommand("SELECT name FROM sqlite_master WHERE type = 'table'", connection);
+        using var reader = command.ExecuteReader();
+        var names = new List<string>();
+        while (reader.Read())
+            names.Add(reader.GetString(0));
+        return names;
+    }
 
     private static void Run(string connectionString, Assembly assembly, Action<IMigrationRunner> action)
     {

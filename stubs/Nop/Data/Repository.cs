@@ -44,6 +44,19 @@ public class InMemoryStore
         }
     }
 
+    /// <summary>Forgets the rows of the entities whose tables were dropped, as the database would.</summary>
+    internal void Drop(IEnumerable<string> tableNames)
+    {
+        foreach (var (type, table) in _tables.Where(t => tableNames.Contains(Mapping.NameCompatibilityManager.GetTableName(t.Key), StringComparer.OrdinalIgnoreCase)))
+        {
+            lock (table.Lock)
+            {
+                table.Rows.Clear();
+                table.LastId = 0;
+            }
+        }
+    }
+
     internal sealed class EntityTable
     {
         public readonly object Lock = new();

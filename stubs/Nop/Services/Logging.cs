@@ -10,9 +10,6 @@ public interface ILogger
 {
     Task InformationAsync(string message, Exception exception = null);
     Task ErrorAsync(string message, Exception exception = null);
-    void Information(string message, Exception exception = null);
-    void Warning(string message, Exception exception = null);
-    void Error(string message, Exception exception = null);
 }
 
 public class DefaultLogger(IRepository<Log> logs, ILoggerFactory loggerFactory) : ILogger
@@ -27,7 +24,4 @@ public class DefaultLogger(IRepository<Log> logs, ILoggerFactory loggerFactory) 
 
     public Task InformationAsync(string message, Exception exception = null) => InsertAsync(LogLevel.Information, message, exception);
     public Task ErrorAsync(string message, Exception exception = null) => InsertAsync(LogLevel.Error, message, exception);
-    public void Information(string message, Exception exception = null) => InformationAsync(message, exception).Wait();
-    public void Warning(string message, Exception exception = null) => InsertAsync(LogLevel.Warning, message, exception).Wait();
-    public void Error(string message, Exception exception = null) => ErrorAsync(message, exception).Wait();
 }

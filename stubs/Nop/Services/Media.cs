@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce (Nop.Services.Media): picture URLs under the store URL (the host serves an image there).
+// Stand-in for nopCommerce (Nop.Services.Media): picture URLs under the store URL.
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Media;

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Infrastructure;
+using Nop.Data;
 using Nop.Data.Migrations;
 using Nop.Services.Logging;
 
@@ -58,7 +59,7 @@ public interface IPluginService
     Task<IList<PluginDescriptor>> GetPluginDescriptorsAsync<TPlugin>(bool installedOnly = true) where TPlugin : class, IPlugin;
     /// <summary>Runs the plugin's migrations (up, in version order), then its InstallAsync, then marks it installed.</summary>
     Task InstallPluginAsync(PluginDescriptor descriptor);
-    /// <summary>Runs the plugin's UninstallAsync, then its migrations' Down in reverse order, then marks it not installed.</summary>
+    /// <summary>Runs the plugin's UninstallAsync, then its migrations' Down in reverse order (the store forgets the rows of the dropped tables), then marks it not installed.</summary>
     Task UninstallPluginAsync(PluginDescriptor descriptor);
 }
 
@@ -101,7 +102,7 @@ public class PluginService(PluginsInfo info, IServiceProvider serviceProvider, I
         if (!descriptor.Installed)
             return;
         await Resolve(descriptor).UninstallAsync();
-        MigrationManager.ApplyDownMigrations(info.ConnectionString, descriptor.ReferencedAssembly);
+        serviceProvider.GetRequiredService<InMemoryStore>().Drop(MigrationManager.ApplyDownMigrations(info.ConnectionString, descriptor.ReferencedAssembly));
         descriptor.Installed = false;
         await logger.InformationAsync($"Plugin {descriptor.SystemName} {descriptor.Version} uninstalled");
     }

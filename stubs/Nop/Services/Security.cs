@@ -1,10 +1,8 @@
-// Stand-in for nopCommerce (Nop.Services.Security): permissions (the admin holds every defined one) and encryption.
+// Stand-in for nopCommerce (Nop.Services.Security): permissions (the admin holds every standard one) and encryption.
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Configuration;
-using Nop.Core.Domain.Security;
-using Nop.Data;
 
 namespace Nop.Services.Security;
 
@@ -23,11 +21,8 @@ public static class StandardPermission
 
 public interface IPermissionService
 {
-    /// <summary>True when the permission is defined (a standard one or an installed record): the signed-in admin holds them all.</summary>
+    /// <summary>True when the permission is a standard one: the signed-in admin holds them all.</summary>
     Task<bool> AuthorizeAsync(string permissionSystemName);
-    Task<PermissionRecord> GetPermissionRecordBySystemNameAsync(string systemName);
-    Task InsertPermissionRecordAsync(PermissionRecord permission);
-    Task DeletePermissionRecordAsync(PermissionRecord permission);
 }
 
 public interface IEncryptionService
@@ -37,17 +32,9 @@ public interface IEncryptionService
     string CreatePasswordHash(string password, string saltkey, string passwordFormat = "SHA512");
 }
 
-public class PermissionService(IRepository<PermissionRecord> records) : IPermissionService
+public class PermissionService : IPermissionService
 {
-    public Task<bool> AuthorizeAsync(string permissionSystemName) => Task.FromResult(!string.IsNullOrEmpty(permissionSystemName)
-        && (StandardPermission.All.Contains(permissionSystemName) || records.Table.Any(r => r.SystemName == permissionSystemName)));
-
-    public Task<PermissionRecord> GetPermissionRecordBySystemNameAsync(string systemName) =>
-        Task.FromResult(records.Table.FirstOrDefault(r => r.SystemName == systemName));
-
-    public Task InsertPermissionRecordAsync(PermissionRecord permission) => records.InsertAsync(permission);
-
-    public Task DeletePermissionRecordAsync(PermissionRecord permission) => records.DeleteAsync(permission);
+    public Task<bool> AuthorizeAsync(string permissionSystemName) => Task.FromResult(StandardPermission.All.Contains(permissionSystemName));
 }
 
 public class EncryptionService : IEncryptionService

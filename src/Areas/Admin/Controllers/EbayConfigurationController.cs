@@ -160,11 +160,11 @@ public class EbayConfigurationController : BaseAdminController
         settings.SerialNumber = model.SerialNumber?.Trim();
         settings.StoreUrl = model.StoreUrl?.Trim();
         settings.LogModeId = model.LogModeId;
-        settings.LogRetentionDays = Math.Max(0, model.LogRetentionDays);
-        settings.PiiRetentionDays = Math.Max(0, model.PiiRetentionDays);
-        settings.MaxAttempts = Math.Max(1, model.MaxAttempts);
-        settings.ListingsPerRun = Math.Max(1, model.ListingsPerRun);
-        settings.PriceQuantityPerRun = Math.Max(1, model.PriceQuantityPerRun);
+        settings.LogRetentionDays = model.LogRetentionDays;
+        settings.PiiRetentionDays = model.PiiRetentionDays;
+        settings.MaxAttempts = model.MaxAttempts;
+        settings.ListingsPerRun = model.ListingsPerRun;
+        settings.PriceQuantityPerRun = model.PriceQuantityPerRun;
         await _settingService.SaveSettingAsync(settings);
 
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.Settings.Saved"));
@@ -179,15 +179,6 @@ public class EbayConfigurationController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> SavePreference(string name, bool value)
     {
-        var names = new[]
-        {
-            EbayDefaults.HideGeneralBlock, EbayDefaults.HideTasksBlock, EbayDefaults.HideLicenseBlock, EbayDefaults.HideListingSearchBlock,
-            EbayDefaults.HideOrderSearchBlock, EbayDefaults.HideLogSearchBlock, EbayDefaults.HideProductBlock, EbayDefaults.HideCategoryBlock,
-            EbayDefaults.HideOrderBlock
-        };
-        if (!names.Contains(name))
-            return Json(new { success = false });
-
         await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), name, value);
 
         return Json(new { success = true });
