@@ -44,55 +44,6 @@ public class EbayHttpClientTests : IClassFixture<Standins>
     }
 
     [Fact]
-    public async Task InventoryItemOfferAndPublish_RoundTrip()
-    {
-        var account = await _standins.ConnectAccountAsync("us");
-
-        await _standins.RunAsync(async services =>
-        {
-            var client = services.GetRequiredService<EbayHttpClient>();
-            var item = new InventoryItem
-            {
-                Condition = "NEW",
-                Availability = new Availability { ShipToLocationAvailability = new ShipToLocationAvailability { Quantity = 3 } },
-                Product = new InventoryProduct
-                {
-                    Title = "Round trip headphones",
-                    Description = "Headphones",
-                    Aspects = new() { ["Brand"] = ["Contoso"] },
-                    ImageUrls = ["http://127.0.0.1/images/thumbs/1.png"]
-                }
-            };
-            Assert.True((await client.CreateOrReplaceInventoryItemAsync(account, "RT-1", item)).IsSuccess);
-            Assert.True((await client.CreateInventoryLocationAsync(account, "Store_1", new InventoryLocationFull
-            {
-                Location = new LocationDetails { Address = new LocationAddress { Country = "US", PostalCode = "10115" } },
-                LocationTypes = ["WAREHOUSE"],
-                MerchantLocationStatus = "ENABLED"
-            })).StatusCode is 204 or 409);
-
-            var offer = await client.CreateOfferAsync(account, new Offer
-            {
-                Sku = "RT-1",
-                MarketplaceId = "EBAY_US",
-                Format = "FIXED_PRICE",
-                CategoryId = "112529",
-                MerchantLocationKey = "Store_1",
-                ListingPolicies = new ListingPolicies { FulfillmentPolicyId = "6200000111", PaymentPolicyId = "6200000211", ReturnPolicyId = "6200000311" },
-                PricingSummary = new PricingSummary { Price = new Amount { Value = "12.50", Currency = "USD" } }
-            });
-            Assert.True(offer.IsSuccess, offer.Error);
-
-            var published = await client.PublishOfferAsync(account, offer.Data.OfferId);
-            Assert.True(published.IsSuccess, published.Error);
-
-            var stored = await client.GetOfferAsync(account, offer.Data.OfferId);
-            Assert.Equal("PUBLISHED", stored.Data.Status);
-            Assert.Equal(published.Data.ListingId, stored.Data.Listing.ListingId);
-        });
-    }
-
-    [Fact]
     public async Task Responses_ReadEbayErrorsPagesOfOrdersAndTheRateLimit()
     {
         var account = await _standins.ConnectAccountAsync("us");

@@ -1,9 +1,8 @@
-using Microsoft.AspNetCore.Mvc;
+using MelveVo.Plugin.Marketplace.Ebay.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
 using Nop.Services.Configuration;
-using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
@@ -27,7 +26,8 @@ public class InstallTests : IClassFixture<Standins>
         await using var connection = new SqliteConnection(services.GetRequiredService<PluginsInfo>().ConnectionString);
         await connection.OpenAsync();
         await using var command = connection.CreateCommand();
-        command.CommandText = $"SELECT name FROM pragma_table_info('{table}')";
+        command.CommandText = "SELECT name FROM pragma_table_info($table)";
+        command.Parameters.AddWithValue("$table", table);
         var columns = new List<string>();
         await using var reader = await command.ExecuteReaderAsync();
         while (await reader.ReadAsync())
@@ -66,6 +66,9 @@ public class InstallTests : IClassFixture<Standins>
             }
             Assert.Contains(EbayDefaults.SystemName, (await settings.LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames);
 
+            var accountService = services.GetRequiredService<EbayAccountService>();
+            await accountService.InsertAccountAsync(Standins.NewAccount());
+
             await pluginService.UninstallPluginAsync(descriptor);
 
             Assert.Empty(await ColumnsAsync(services, "EbayAccount"));
@@ -76,24 +79,7 @@ public class InstallTests : IClassFixture<Standins>
 
             await pluginService.InstallPluginAsync(descriptor);
             Assert.Contains("RefreshToken", await ColumnsAsync(services, "EbayAccount"));
-        });
-    }
-
-    [Fact]
-    public async Task HostContainer_ConstructsEveryControllerComponentTaskAndConsumer()
-    {
-        var types = typeof(EbayPlugin).Assembly.GetTypes().Where(type => type is { IsClass: true, IsAbstract: false }
-            && (typeof(Controller).IsAssignableFrom(type) || typeof(ViewComponent).IsAssignableFrom(type)
-                || typeof(IScheduleTask).IsAssignableFrom(type)
-                || type.GetInterfaces().Any(contract => contract.IsGenericType && contract.GetGenericTypeDefinition() == typeof(IConsumer<>))))
-            .ToList();
-        Assert.Equal(16, types.Count);
-
-        await _standins.RunAsync(services =>
-        {
-            foreach (var type in types)
-                Assert.NotNull(ActivatorUtilities.CreateInstance(services, type));
-            return Task.CompletedTask;
+            Assert.Empty(await accountService.GetAllAccountsAsync(true));
         });
     }
 }

@@ -62,34 +62,6 @@ public class ListingTests : IClassFixture<Standins>
         state.GetProperty("offers").EnumerateArray().Where(offer => offer.GetProperty("sku").GetString() == sku);
 
     [Fact]
-    public async Task Runs_FromTheirStart_EndWithTheLicenceMessage()
-    {
-        var account = await PrepareAsync();
-        var listingIds = (await ListingsAsync(account, 1)).Select(listing => listing.Id).ToList();
-        var offers = (await _standins.StateAsync()).GetProperty("offers").GetArrayLength();
-
-        await _standins.RunAsync(async services =>
-        {
-            var manager = services.GetRequiredService<EbayManager>();
-            foreach (var result in new[]
-            {
-                await manager.UploadListingsAsync(waitForRun: true), await manager.UploadListingsNowAsync(listingIds),
-                await manager.RefreshListingsNowAsync(listingIds), await manager.RemoveListingsAsync(listingIds),
-                await manager.SyncPriceQuantityAsync(waitForRun: true), await manager.SyncPriceQuantityNowAsync(listingIds)
-            })
-            {
-                Assert.Contains("licence", Assert.Single(result.Errors));
-                Assert.Equal(0, result.Processed);
-            }
-
-            var (_, _, _, linkError) = await manager.RunInventoryLinkCoreAsync(account.Id);
-            Assert.Contains("licence", linkError);
-        });
-
-        Assert.Equal(offers, (await _standins.StateAsync()).GetProperty("offers").GetArrayLength());
-    }
-
-    [Fact]
     public async Task Upload_PublishesSimpleAndGroupListings_AndKeepsEbaysReasonOfARefusal()
     {
         var account = await PrepareAsync();
@@ -215,11 +187,13 @@ public class ListingTests : IClassFixture<Standins>
             [new("AccountId", account.Id.ToString()), new("StatusId", "-1"), new("SearchText", "WM-100"), new("Start", "0"), new("Length", "10")]);
         var row = Assert.Single(grid.GetProperty("data").EnumerateArray());
         var selected = new KeyValuePair<string, string>("selectedIds", row.GetProperty("id").GetInt32().ToString());
+        var offers = (await _standins.StateAsync()).GetProperty("offers").GetArrayLength();
 
         foreach (var action in new[] { "UploadNow", "RefreshNow", "Withdraw", "SyncNow" })
             Assert.Contains("licence", (await _standins.PostJsonAsync($"/Admin/EbayListing/{action}", [selected])).GetProperty("message").GetString());
         Assert.Contains("licence", (await _standins.PostJsonAsync("/Admin/EbayListing/LinkInventory", [new("accountId", account.Id.ToString())]))
             .GetProperty("message").GetString());
+        Assert.Equal(offers, (await _standins.StateAsync()).GetProperty("offers").GetArrayLength());
 
         var deleted = await _standins.PostJsonAsync("/Admin/EbayListing/Delete", [selected]);
         Assert.True(deleted.GetProperty("success").GetBoolean());

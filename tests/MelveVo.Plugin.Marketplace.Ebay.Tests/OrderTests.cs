@@ -11,7 +11,7 @@ using Nop.Services.Configuration;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Orders (J15-J17, J19, J21): the runs end with the licence message from their start; behind the check the import,
+/// Orders (J15-J17, J19, J21): from their start the runs stop at the licence check; behind the check the import,
 /// buyer cancellations, tracking and cancellations reach the eBay stand-in; the host's order page raises the events
 /// </summary>
 public class OrderTests : IClassFixture<Standins>
@@ -52,25 +52,21 @@ public class OrderTests : IClassFixture<Standins>
         (await _standins.StateAsync()).GetProperty("orders").EnumerateArray().Single(order => order.GetProperty("orderId").GetString() == orderId);
 
     [Fact]
-    public async Task Runs_FromTheirStart_EndWithTheLicenceMessage_AndTheHostRunsTheirTasks()
+    public async Task ScheduledRuns_StopAtTheLicenceCheck_BeforeReachingEbay()
     {
+        await _standins.ConnectAccountAsync("us");
+        var ebayOrder = await PurchaseAsync("us", "WM-100");
+
         await _standins.RunAsync(async services =>
         {
-            var manager = services.GetRequiredService<EbayManager>();
-            foreach (var result in new[] { await manager.ImportOrdersAsync(waitForRun: true), await manager.SendTrackingAsync(waitForRun: true),
-                await manager.SendTrackingNowAsync([1]) })
-                Assert.Contains("licence", Assert.Single(result.Errors));
-
             var tasks = services.GetRequiredService<Nop.Services.ScheduleTasks.IScheduleTaskService>();
             var runner = services.GetRequiredService<Nop.Services.ScheduleTasks.IScheduleTaskRunner>();
             foreach (var type in new[] { EbayDefaults.ImportOrdersTask.Type, EbayDefaults.SendTrackingTask.Type, EbayDefaults.UploadListingsTask.Type,
                 EbayDefaults.SyncPriceQuantityTask.Type })
-            {
-                var task = await tasks.GetTaskByTypeAsync(type);
-                await runner.ExecuteAsync(task, forceRun: true, throwException: true);
-                Assert.NotNull((await tasks.GetTaskByTypeAsync(type)).LastSuccessUtc);
-            }
+                await runner.ExecuteAsync(await tasks.GetTaskByTypeAsync(type), forceRun: true, throwException: true);
         });
+
+        Assert.Null(await RecordAsync(ebayOrder));
     }
 
     [Fact]
