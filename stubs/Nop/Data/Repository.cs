@@ -47,7 +47,7 @@ public class InMemoryStore
     /// <summary>Forgets the rows of the entities whose tables were dropped, as the database would.</summary>
     internal void Drop(IEnumerable<string> tableNames)
     {
-        foreach (var (type, table) in _tables.Where(t => tableNames.Contains(Mapping.NameCompatibilityManager.GetTableName(t.Key), StringComparer.OrdinalIgnoreCase)))
+        foreach (var table in _tables.Where(t => tableNames.Contains(Mapping.NameCompatibilityManager.GetTableName(t.Key), StringComparer.OrdinalIgnoreCase)).Select(t => t.Value))
         {
             lock (table.Lock)
             {
