@@ -78,8 +78,8 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 RSASignaturePadding.Pkcs1));
 
             request.Headers.TryAddWithoutValidation(EbayDefaults.ApiSignatureKeyHeader, jwe);
-            request.Headers.TryAddWithoutValidation(EbayDefaults.ApiSignatureInputHeader, "signature-input=" + signatureInputValue);
-            request.Headers.TryAddWithoutValidation(EbayDefaults.ApiSignatureHeader, "signature=:" + signatureValue + ":");
+            request.Headers.TryAddWithoutValidation(EbayDefaults.ApiSignatureInputHeader, "sig1=" + signatureInputValue);
+            request.Headers.TryAddWithoutValidation(EbayDefaults.ApiSignatureHeader, "sig1=:" + signatureValue + ":");
 
             details.Add("x-ebay-signature-key: " + EbayHttpClient.MaskToken(jwe));
             details.Add("x-ebay-signature-input: " + signatureInputValue);

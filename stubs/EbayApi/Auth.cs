@@ -165,6 +165,9 @@ internal static class Auth
         var parameters = input[(input.IndexOf('=') + 1)..].Trim();
         var m = Regex.Match(parameters, @"^\(([^)]*)\).*;created=(\d+)");
         if (!m.Success) throw Bad("Signature-Input cannot be read.");
+        // the Signature's value is found by the label its Signature-Input gives
+        var label = input.Split('=')[0].Trim();
+        if (!signature.TrimStart().StartsWith(label + "=", StringComparison.Ordinal)) throw Bad($"Signature has no value labelled '{label}' as in Signature-Input.");
         if (Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - long.Parse(m.Groups[2].Value)) > 300) throw Bad("'created' is more than 5 minutes from now.");
         var components = Regex.Matches(m.Groups[1].Value, "\"([^\"]+)\"").Select(x => x.Groups[1].Value).ToList();
         var needed = new List<string> { "x-ebay-signature-key", "@method", "@path", "@authority" };
