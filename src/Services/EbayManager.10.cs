@@ -25,8 +25,8 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
 
             //orders are searched from the last completed search, or from the import start date when the account hasn't synced before.
             //The search is overlapped, because the creation dates of the search and the order don't line up and changed orders must be updated as well.
-            var since = (account.LastOrdersSyncUtc ?? account.ImportOrdersFromUtc ?? account.CreatedOnUtc)
-                .Subtract(EbayDefaults.OrdersOverlap);
+            var searchFromUtc = account.LastOrdersSyncUtc ?? account.ImportOrdersFromUtc ?? account.CreatedOnUtc;
+            var since = searchFromUtc.Subtract(EbayDefaults.OrdersOverlap);
 
             //eBay only keeps order history for a limited time, so the overlap must not extend the search below that
             var minimumSince = runStartUtc.Subtract(EbayDefaults.MaxOrdersAge);
@@ -40,8 +40,10 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 .Select(other => other.MarketplaceId)
                 .ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 
-            var complete = true;
-            var offset = 0;
+            //a search that stopped at the page limit is continued where it stopped, while it still starts from the same moment
+            var (offset, complete) = _orderSearchResume.TryRemove(account.Id, out var resume) && resume.FromUtc == searchFromUtc
+                ? (resume.Offset, resume.Complete)
+                : (0, true);
             var page = 0;
 
             while (true)
@@ -49,7 +51,8 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 if (page >= EbayDefaults.MaxOrderPagesPerRun)
                 {
                     //More pages remain than can be reached in one run. The high-water mark must not advance, so the rest of the pages
-                    //are fetched by a later run instead of the search starting again from the first page.
+                    //are fetched by a later run from this offset instead of the search starting again from the first page.
+                    _orderSearchResume[account.Id] = (searchFromUtc, offset, complete);
                     complete = false;
                     break;
                 }

@@ -26,6 +26,7 @@ public partial class EbayManager
     private static readonly SemaphoreSlim _uploadRunGuard = new(1, 1);
     private static readonly ConcurrentDictionary<int, DateTime> _listingBackoffUntil = new();
     private static readonly SemaphoreSlim _importRunGuard = new(1, 1);
+    private static readonly ConcurrentDictionary<int, (DateTime FromUtc, int Offset, bool Complete)> _orderSearchResume = new();
 
     #endregion
 

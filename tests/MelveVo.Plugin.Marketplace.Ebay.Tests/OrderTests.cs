@@ -287,3 +287,39 @@ public class OrderTests : IClassFixture<Standins>
         });
     }
 }
+
+/// <summary>
+/// An order search longer than a run's page limit (J15), on stand-ins of its own: the next run goes on where the last one stopped
+/// </summary>
+public class OrderSearchTests : IClassFixture<Standins>
+{
+    private readonly Standins _standins;
+
+    public OrderSearchTests(Standins standins)
+    {
+        _standins = standins;
+    }
+
+    [Fact]
+    public async Task ImportRuns_ContinueTheSearchWhereThePageLimitStoppedIt()
+    {
+        var account = await _standins.ConnectAccountAsync("us");
+        Task<JsonElement> buyAsync(bool paid) => _standins.ControlAsync("/__standin/purchase", new
+        {
+            sellerUserId = "standin-seller-us", sku = "WM-100", price = "19.99", currency = "USD", paid,
+            buyer = new { username = "many_orders", fullName = "Manny Orders", email = "manny@example.com", addressLine1 = "3 Long Rd", city = "Springfield",
+                postalCode = "10115", countryCode = "US" }
+        });
+        for (var unpaid = 0; unpaid < EbayDefaults.MaxOrderPagesPerRun * EbayDefaults.OrdersPageSize; unpaid++)
+            await buyAsync(false);
+        var paidOrder = (await buyAsync(true)).GetProperty("orderId").GetString();
+
+        Task<Domain.EbayOrder> importAsync() => _standins.ManagerAsync(async (manager, services) =>
+        {
+            await manager.ImportOrdersAsync(account, new EbayRunResult());
+            return await services.GetRequiredService<EbayOrderService>().GetByEbayOrderIdAsync(paidOrder);
+        });
+        Assert.Null(await importAsync());
+        Assert.NotNull(await importAsync());
+    }
+}
