@@ -78,9 +78,13 @@ public class EbayNotificationController : BasePluginController
         if (Request.ContentLength > EbayDefaults.MaxNotificationBodyLength)
             return StatusCode(StatusCodes.Status413PayloadTooLarge);
 
-        //the declared body length is an advisory value, so the bytes that were actually read are enforced too
+        //the declared body length is an advisory value, so the bytes that were actually read are enforced too,
+        //and reading stops as soon as they pass the limit
         using var buffer = new MemoryStream();
-        await Request.Body.CopyToAsync(buffer);
+        var chunk = new byte[8192];
+        int read;
+        while (buffer.Length <= EbayDefaults.MaxNotificationBodyLength && (read = await Request.Body.ReadAsync(chunk)) > 0)
+            buffer.Write(chunk, 0, read);
         if (buffer.Length > EbayDefaults.MaxNotificationBodyLength)
             return StatusCode(StatusCodes.Status413PayloadTooLarge);
 
