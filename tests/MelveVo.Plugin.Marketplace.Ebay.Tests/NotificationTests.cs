@@ -8,6 +8,7 @@ using MelveVo.Plugin.Marketplace.Ebay.Domain;
 using MelveVo.Plugin.Marketplace.Ebay.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 
@@ -75,9 +76,15 @@ public class NotificationTests : IClassFixture<Standins>
             buyer = new { username = "leaving_buyer", fullName = "Lea Ving", email = "lea@example.com", addressLine1 = "2 Side St", city = "Shelbyville",
                 postalCode = "10115", countryCode = "US", phone = "555-0199" }
         })).GetProperty("orderId").GetString();
-        await _standins.ManagerAsync(async (manager, _) =>
+        await _standins.ManagerAsync(async (manager, services) =>
         {
             await manager.ImportOrdersAsync(account, new EbayRunResult());
+            //an admin has given the buyer's customer a name
+            var order = await services.GetRequiredService<IRepository<Order>>().GetByIdAsync((await services.GetRequiredService<EbayOrderService>().GetByEbayOrderIdAsync(ebayOrderId)).OrderId);
+            var customers = services.GetRequiredService<IRepository<Customer>>();
+            var customer = await customers.GetByIdAsync(order.CustomerId);
+            (customer.FirstName, customer.LastName) = ("Lea", "Ving");
+            await customers.UpdateAsync(customer);
             return true;
         });
         //a failed call logs eBay's answer, which names the buyer
@@ -97,6 +104,8 @@ public class NotificationTests : IClassFixture<Standins>
             Assert.Null(record.BuyerUsername);
             Assert.NotNull(record.PiiDeletedOnUtc);
             var order = await services.GetRequiredService<IRepository<Order>>().GetByIdAsync(record.OrderId);
+            var customer = await services.GetRequiredService<IRepository<Customer>>().GetByIdAsync(order.CustomerId);
+            Assert.Equal((null, null, true), (customer.FirstName, customer.LastName, customer.Deleted));
             var addresses = services.GetRequiredService<IRepository<Address>>();
             foreach (var address in new[] { await addresses.GetByIdAsync(order.ShippingAddressId), await addresses.GetByIdAsync(order.BillingAddressId) })
             {
