@@ -132,6 +132,11 @@ public partial class EbayManager
                 {
                     await LogRateLimitAsync(account, EbayLogType.PriceQuantity, exception, result);
                 }
+                catch (Exception exception)
+                {
+                    result.Errors.Add($"{account.Name}: {exception.Message}");
+                    await _logService.LogAsync(account, EbayLogType.PriceQuantity, EbayLogLevel.Error, $"Price & quantity run failed for account '{account.Name}': {exception.Message}", exception.ToString());
+                }
             }
         }
         finally
