@@ -76,7 +76,7 @@ public partial class EbayManager
 
             if (!trackedItems.Any())
             {
-                await _genericAttributeService.SaveAttributeAsync(shipment, EbayDefaults.ShipmentSentAttribute, "");
+                await _genericAttributeService.SaveAttributeAsync(shipment, EbayDefaults.ShipmentSentAttribute, DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
 
                 await _logService.LogAsync(account,
                     EbayLogType.Tracking,

@@ -135,7 +135,7 @@ public class EbayModelFactory
             Status = await _localizationService.GetLocalizedEnumAsync(listing.Status),
             OfferStatus = listing.OfferStatus,
             ListingStatus = listing.ListingStatus,
-            LastPrice = listing.LastPrice.HasValue ? $"{listing.LastPrice.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}{marketplace?.CurrencyCode}".Trim() : null,
+            LastPrice = listing.LastPrice.HasValue ? $"{listing.LastPrice.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)} {marketplace?.CurrencyCode}".Trim() : null,
             LastQuantity = listing.LastQuantity,
             LastError = listing.LastError,
             LastIssues = listing.LastIssues,
