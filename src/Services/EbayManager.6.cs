@@ -330,6 +330,12 @@ public partial class EbayManager
                 {
                     await LogRateLimitAsync(account, EbayLogType.Listing, exception, result);
                 }
+                catch (Exception exception)
+                {
+                    result.Errors.Add($"{account.Name}: {exception.Message}");
+                    await _logService.LogAsync(account, EbayLogType.Listing, EbayLogLevel.Error,
+                        $"Lauf für Konto {account.Name} fehlgeschlagen: {exception.Message}", exception.ToString());
+                }
             }
         }
         finally
