@@ -46,8 +46,8 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
                 
                 request.Content.Headers.TryAddWithoutValidation(EbayDefaults.ApiContentDigestHeader, contentDigest);
 
-                components.Add("\"" + EbayDefaults.ApiContentDigestHeader + "\"");
-                baseLines.Add("\"" + EbayDefaults.ApiContentDigestHeader + "\": " + contentDigest);
+                components.Add("\"" + EbayDefaults.ApiContentDigestHeader.ToLowerInvariant() + "\"");
+                baseLines.Add("\"" + EbayDefaults.ApiContentDigestHeader.ToLowerInvariant() + "\": " + contentDigest);
                 details.Add("Body SHA-256 digest: " + contentDigest);
             }
 

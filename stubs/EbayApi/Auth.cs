@@ -176,7 +176,8 @@ internal static class Auth
             needed.Add("content-digest");
             if (r.H("Content-Digest") != "sha-256=:" + Convert.ToBase64String(SHA256.HashData(r.Raw)) + ":") throw Bad("Content-Digest is missing or does not match the body.");
         }
-        if (needed.FirstOrDefault(n => !components.Contains(n, StringComparer.OrdinalIgnoreCase)) is { } missing) throw Bad($"\"{missing}\" is not signed.");
+        // component names are lower-case, as RFC 9421 and eBay's examples give them
+        if (needed.FirstOrDefault(n => !components.Contains(n)) is { } missing) throw Bad($"\"{missing}\" is not signed.");
         byte[] sig;
         try { sig = Convert.FromBase64String(signature[(signature.IndexOf('=') + 1)..].Trim().Trim(':')); }
         catch (FormatException) { throw Bad("Signature is not base64."); }
