@@ -73,6 +73,7 @@ public class NotificationTests : IClassFixture<Standins>
         var ebayOrderId = (await _standins.ControlAsync("/__standin/purchase", new
         {
             sellerUserId = "standin-seller-us", sku = "WM-100", title = "Wireless Mouse", price = "19.99", currency = "USD", quantity = 1, paid = true,
+            buyerCheckoutNotes = "Please ring twice",
             buyer = new { username = "leaving_buyer", fullName = "Lea Ving", email = "lea@example.com", addressLine1 = "2 Side St", city = "Shelbyville",
                 postalCode = "10115", countryCode = "US", phone = "555-0199" }
         })).GetProperty("orderId").GetString();
@@ -106,6 +107,7 @@ public class NotificationTests : IClassFixture<Standins>
             var order = await services.GetRequiredService<IRepository<Order>>().GetByIdAsync(record.OrderId);
             var customer = await services.GetRequiredService<IRepository<Customer>>().GetByIdAsync(order.CustomerId);
             Assert.Equal((null, null, true), (customer.FirstName, customer.LastName, customer.Deleted));
+            Assert.DoesNotContain(services.GetRequiredService<IRepository<OrderNote>>().Table, note => note.OrderId == order.Id && note.Note.Contains("ring twice"));
             var addresses = services.GetRequiredService<IRepository<Address>>();
             foreach (var address in new[] { await addresses.GetByIdAsync(order.ShippingAddressId), await addresses.GetByIdAsync(order.BillingAddressId) })
             {
