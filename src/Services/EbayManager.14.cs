@@ -66,7 +66,7 @@ public partial class EbayManager
                     account,
                     record,
                     ebayOrder,
-                    EbayOrderImportStatus.Failed,
+                    EbayOrderImportStatus.Skipped,
                     0,
                     EbayTrackingStatus.NotRequired,
                     $"No imported nopCommerce product matches eBay SKU '{lineItem.Sku}' or listing ID '{lineItem.LegacyItemId}'. Import/link the product from eBay first.");

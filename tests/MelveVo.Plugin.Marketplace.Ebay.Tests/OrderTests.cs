@@ -109,6 +109,12 @@ public class OrderTests : IClassFixture<Standins>
         var cancelledNopOrder = await _standins.RunAsync(async services =>
             await services.GetRequiredService<IRepository<Order>>().GetByIdAsync((await RecordAsync(cancelledOrder)).OrderId));
         Assert.Equal(OrderStatus.Cancelled, cancelledNopOrder.OrderStatus);
+
+        //with 'Skip order' an order of an unknown product is skipped, not counted as imported
+        account.UnknownProductBehaviour = UnknownProductBehaviour.SkipOrder;
+        var skippedOrder = await PurchaseAsync("us", "ZZ-NEVER-LISTED");
+        await ImportAsync(account);
+        Assert.Equal(EbayOrderImportStatus.Skipped, (await RecordAsync(skippedOrder)).ImportStatus);
     }
 
     [Fact]
