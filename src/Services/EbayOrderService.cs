@@ -169,7 +169,7 @@ public class EbayOrderService
                 && (o.TrackingStatusId == EbayTrackingStatus.Pending.ToInt()
                     || (o.TrackingStatusId == EbayTrackingStatus.Failed.ToInt()
                         && (o.NextTrackingAttemptOnUtc == null || o.NextTrackingAttemptOnUtc <= utcNow))))
-            .OrderBy(o => o.Id)
+            .OrderBy(o => o.UpdatedOnUtc)
             .Take(maxCount)
             .ToListAsync();
     }

@@ -109,12 +109,6 @@ public class OrderTests : IClassFixture<Standins>
         var cancelledNopOrder = await _standins.RunAsync(async services =>
             await services.GetRequiredService<IRepository<Order>>().GetByIdAsync((await RecordAsync(cancelledOrder)).OrderId));
         Assert.Equal(OrderStatus.Cancelled, cancelledNopOrder.OrderStatus);
-
-        //with 'Skip order' an order of an unknown product is skipped, not counted as imported
-        account.UnknownProductBehaviour = UnknownProductBehaviour.SkipOrder;
-        var skippedOrder = await PurchaseAsync("us", "ZZ-NEVER-LISTED");
-        await ImportAsync(account);
-        Assert.Equal(EbayOrderImportStatus.Skipped, (await RecordAsync(skippedOrder)).ImportStatus);
     }
 
     [Fact]
@@ -210,24 +204,24 @@ public class OrderTests : IClassFixture<Standins>
     }
 
     [Fact]
-    public async Task OrdersPage_ListsRecords_RetriesFailedImports_AndTheOrderPanelShowsTheRecord()
+    public async Task OrdersPage_ListsRecords_RetriesSkippedImports_AndTheOrderPanelShowsTheRecord()
     {
         var account = await _standins.ConnectAccountAsync("us", account => account.UnknownProductBehaviour = UnknownProductBehaviour.SkipOrder);
         var importedOrder = await PurchaseAsync("us", "WM-100");
-        var failedOrder = await PurchaseAsync("us", "ZZ-SKIPPED");
+        var skippedOrder = await PurchaseAsync("us", "ZZ-SKIPPED");
         await ImportAsync(account);
         var imported = await RecordAsync(importedOrder);
-        var failed = await RecordAsync(failedOrder);
-        Assert.Equal((EbayOrderImportStatus.Failed, 0), (failed.ImportStatus, failed.OrderId));
+        var skipped = await RecordAsync(skippedOrder);
+        Assert.Equal((EbayOrderImportStatus.Skipped, 0), (skipped.ImportStatus, skipped.OrderId));
 
         var grid = await _standins.PostJsonAsync("/Admin/EbayOrder/OrderList", [new("AccountId", account.Id.ToString()),
             new("ImportStatusId", "-1"), new("TrackingStatusId", "-1"), new("Start", "0"), new("Length", "10")]);
         Assert.Equal(2, grid.GetProperty("recordsTotal").GetInt32());
 
         var retried = await _standins.PostJsonAsync("/Admin/EbayOrder/RetryImport",
-            [new("selectedIds", failed.Id.ToString()), new("selectedIds", imported.Id.ToString())]);
+            [new("selectedIds", skipped.Id.ToString()), new("selectedIds", imported.Id.ToString())]);
         Assert.StartsWith("1 ", retried.GetProperty("message").GetString());
-        Assert.Null(await RecordAsync(failedOrder));
+        Assert.Null(await RecordAsync(skippedOrder));
         Assert.Contains("licence", (await _standins.PostJsonAsync("/Admin/EbayOrder/SendTrackingNow", [new("selectedIds", imported.Id.ToString())]))
             .GetProperty("message").GetString());
 
