@@ -248,6 +248,11 @@ public class OrderTests : IClassFixture<Standins>
             Assert.Equal([records[EbayTrackingStatus.Pending].Id],
                 (await ebayOrders.GetOrdersForTrackingAsync(500, DateTime.UtcNow, 10)).Select(record => record.Id));
             Assert.Equal(2, (await ebayOrders.GetOrdersForTrackingAsync(500, DateTime.UtcNow.AddHours(2), 10)).Count);
+
+            //the record that waited longest comes first, so a record a run has just taken up makes way for the others
+            await ebayOrders.UpdateAsync(records[EbayTrackingStatus.Pending]);
+            Assert.Equal([records[EbayTrackingStatus.Failed].Id],
+                (await ebayOrders.GetOrdersForTrackingAsync(500, DateTime.UtcNow.AddHours(2), 1)).Select(record => record.Id));
         });
 
         var account = Standins.NewAccount();
