@@ -688,6 +688,11 @@ public class EbayDefaults
     public static string PiiRemovedText => "eBay buyer";
 
     /// <summary>
+    /// Gets the prefix of every order note the plugin adds
+    /// </summary>
+    public static string OrderNotePrefix => "[eBay] ";
+
+    /// <summary>
     /// Gets the prefix of the buyer's message
     /// </summary>
     public static string BuyerNotePrefix => "Buyer";

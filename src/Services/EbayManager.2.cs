@@ -269,7 +269,7 @@ public partial class EbayManager
         await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = orderId,
-            Note = "[eBay] " + note,
+            Note = EbayDefaults.OrderNotePrefix + note,
             DisplayToCustomer = false,
             CreatedOnUtc = DateTime.UtcNow
         });

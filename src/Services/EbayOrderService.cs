@@ -268,7 +268,7 @@ public class EbayOrderService
 
         foreach (var note in notes)
         {
-            if (note.Note?.StartsWith("[eBay] " + EbayDefaults.BuyerNotePrefix, StringComparison.InvariantCulture) ?? false)
+            if (note.Note?.StartsWith(EbayDefaults.OrderNotePrefix + EbayDefaults.BuyerNotePrefix, StringComparison.InvariantCulture) ?? false)
             {
                 await _orderNoteRepository.DeleteAsync(note);
                 continue;
