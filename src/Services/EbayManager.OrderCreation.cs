@@ -43,7 +43,7 @@ public partial class EbayManager
         EbayMarketplaceInfo marketplace,
         FulfillmentOrder ebayOrder)
     {
-        var orderReference = ebayOrder.OrderId.Trim();
+        var ebayOrderId = ebayOrder.OrderId.Trim();
         var isFulfilledByEbay = IsFulfilledByEbay(ebayOrder);
         var shippingInstruction = GetShippingInstruction(ebayOrder);
         var ebayShippingStep = shippingInstruction?.ShippingStep;
@@ -53,7 +53,7 @@ public partial class EbayManager
         if (!lineItems.Any())
             throw new NopException($"eBay order '{ebayOrder.OrderId}' has no valid line items.");
         var productLines = new List<(LineItem LineItem, Product Product, ProductAttributeCombination? Combination)>();
-        var productNotConfiguredItems = new List<string>();
+        var orderNotes = new List<string>();
 
         foreach (var lineItem in lineItems)
         {
@@ -73,11 +73,11 @@ public partial class EbayManager
             }
 
             if (!string.IsNullOrEmpty(productNotConfiguredMessage))
-                productNotConfiguredItems.Add($"{lineItem.Title} - {productNotConfiguredMessage}");
+                orderNotes.Add($"{lineItem.Title} - {productNotConfiguredMessage}");
             productLines.Add((lineItem, product, combination));
         }
 
-        var requestedEmail = string.IsNullOrWhiteSpace(account.VirtualCustomerEmail)
+        var virtualCustomerEmail = string.IsNullOrWhiteSpace(account.VirtualCustomerEmail)
             ? EbayDefaults.DefaultVirtualCustomerEmail
             : account.VirtualCustomerEmail.Trim();
 
@@ -88,18 +88,18 @@ public partial class EbayManager
                 .ToArray()) + "@" + EbayDefaults.BuyerEmailDomain;
 
         var orderEmail = account.UseOneCustomerForAllOrders || string.IsNullOrEmpty(buyerEmail)
-            ? requestedEmail
+            ? virtualCustomerEmail
             : buyerEmail;
 
-        if (!string.Equals(orderEmail, requestedEmail, StringComparison.InvariantCultureIgnoreCase)
+        if (!string.Equals(orderEmail, virtualCustomerEmail, StringComparison.InvariantCultureIgnoreCase)
             && await _customerService.GetCustomerByEmailAsync(orderEmail) is { } existingBuyer
             && !await IsEbayCustomerAsync(existingBuyer))
-            orderEmail = requestedEmail;
+            orderEmail = virtualCustomerEmail;
 
         var customer = await GetOrCreateCustomerAsync(orderEmail, account.StoreId);
         var store = await _storeService.GetStoreByIdAsync(account.StoreId);
-        var marketplaceCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-        if (marketplaceCurrency == null || marketplaceCurrency.Rate == 0)
+        var primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+        if (primaryStoreCurrency == null || primaryStoreCurrency.Rate == 0)
             throw new NopException("Configure a primary exchange rate currency before importing eBay orders.");
 
         var currencyCode = ebayOrder.PricingSummary?.Total?.Currency?.Trim();
@@ -108,13 +108,13 @@ public partial class EbayManager
 
         var orderCurrency = await _currencyService.GetCurrencyByCodeAsync(currencyCode);
         var currencyRate = orderCurrency != null && orderCurrency.Rate > 0
-            ? orderCurrency.Rate / marketplaceCurrency.Rate
+            ? orderCurrency.Rate / primaryStoreCurrency.Rate
             : 1m;
 
         decimal ConvertCurrency(decimal amount) => amount / currencyRate;
 
-        var itemSubtotalInclTax = 0m;
-        var itemSubtotalExclTax = 0m;
+        var itemDiscountedSubtotal = 0m;
+        var itemDiscount = 0m;
         var itemTax = 0m;
         var itemShipping = 0m;
 
@@ -125,22 +125,22 @@ public partial class EbayManager
                 ? lineItemCost
                 : ParseAmount(item.DiscountedLineItemCost);
 
-            itemSubtotalInclTax += discountedLineItemCost;
-            itemSubtotalExclTax += Math.Max(0m, lineItemCost - discountedLineItemCost);
+            itemDiscountedSubtotal += discountedLineItemCost;
+            itemDiscount += Math.Max(0m, lineItemCost - discountedLineItemCost);
             itemTax += GetLineItemTax(item);
             itemShipping += ParseAmount(item.DeliveryCost?.ShippingCost);
 
             foreach (var promotion in item.AppliedPromotions ?? new List<AppliedPromotion>())
-                productNotConfiguredItems.Add(
+                orderNotes.Add(
                     $"eBay promotion: {promotion.Description} ({promotion.DiscountAmount?.Value} {promotion.DiscountAmount?.Currency})");
         }
 
         var pricingSummary = ebayOrder.PricingSummary;
         var subtotal = pricingSummary?.PriceSubtotal == null
-            ? itemSubtotalInclTax + itemSubtotalExclTax
+            ? itemDiscountedSubtotal + itemDiscount
             : ParseAmount(pricingSummary.PriceSubtotal);
         var discount = pricingSummary?.PriceDiscount == null
-            ? itemSubtotalExclTax
+            ? itemDiscount
             : Math.Abs(ParseAmount(pricingSummary.PriceDiscount));
         var shipping = pricingSummary?.DeliveryCost == null
             ? itemShipping
@@ -161,11 +161,11 @@ public partial class EbayManager
         var subtotalExclTax = taxIncluded ? subtotal : subtotal - itemTax;
 
         if (ebayOrder.EbayCollectAndRemitTax == true)
-            productNotConfiguredItems.Add($"eBay collected and remitted {tax:0.00} {currencyCode} tax for this order.");
+            orderNotes.Add($"eBay collected and remitted {tax:0.00} {currencyCode} tax for this order.");
 
         if (tax > 0m)
         {
-            productNotConfiguredItems.Add(taxIncluded
+            orderNotes.Add(taxIncluded
                 ? $"eBay tax {tax:0.00} {currencyCode} was imported separately."
                 : $"eBay tax {tax:0.00} {currencyCode} was not included in the pricing summary total.");
         }
@@ -194,7 +194,7 @@ public partial class EbayManager
                        (await _languageService.GetAllLanguagesAsync()).FirstOrDefault() ??
                        throw new NopException("No language is configured for the selected eBay store.");
 
-        var orderStatus = !isFulfilledByEbay && ebayOrder.OrderFulfillmentStatus != EbayDefaults.FulfillmentStatusFulfilled
+        var statuses = !isFulfilledByEbay && ebayOrder.OrderFulfillmentStatus != EbayDefaults.FulfillmentStatusFulfilled
             ? ebayOrder.OrderFulfillmentStatus == EbayDefaults.FulfillmentStatusInProgress
                 ? (OrderStatus.Processing, PaymentStatus.Paid, ShippingStatus.PartiallyShipped)
                 : (OrderStatus.Processing, PaymentStatus.Paid, ShippingStatus.NotYetShipped)
@@ -232,7 +232,7 @@ public partial class EbayManager
             OrderTotal = ConvertCurrency(total),
             RefundedAmount = 0m,
             OrderDiscount = 0m,
-            OrderStatus = orderStatus.Item1,
+            OrderStatus = statuses.Item1,
             AllowStoringCreditCardNumber = false,
             CardType = "",
             CardName = "",
@@ -242,13 +242,13 @@ public partial class EbayManager
             CardExpirationMonth = "",
             CardExpirationYear = "",
             PaymentMethodSystemName = EbayDefaults.PaymentMethodSystemName,
-            PaymentStatus = orderStatus.Item2,
+            PaymentStatus = statuses.Item2,
             PaidDateUtc = paidDateUtc,
             CheckoutAttributeDescription = "",
             CheckoutAttributesXml = "",
             BillingAddressId = billingAddress.Id,
             ShippingAddressId = shippingAddress.Id,
-            ShippingStatus = orderStatus.Item3,
+            ShippingStatus = statuses.Item3,
             ShippingMethod = shippingMethod,
             PickupInStore = false,
             ShippingRateComputationMethodSystemName = EbayDefaults.ShippingRateComputationMethodSystemName,
@@ -262,7 +262,7 @@ public partial class EbayManager
         order.CustomOrderNumber = _customNumberFormatter.GenerateOrderCustomNumber(order);
         await _orderService.UpdateOrderAsync(order);
 
-        var trackingStatus = orderStatus.Item3 == ShippingStatus.Shipped
+        var trackingStatus = statuses.Item3 == ShippingStatus.Shipped
             ? EbayTrackingStatus.NotRequired
             : EbayTrackingStatus.Pending;
 
@@ -275,7 +275,7 @@ public partial class EbayManager
             trackingStatus);
 
         await AddOrderNoteAsync(order.Id,
-            $"Imported eBay order {orderReference} from marketplace '{marketplace.DisplayName}' ({marketplace.Id}). Buyer: {ebayOrder.Buyer?.Username}. eBay reference: {ebayOrder.SalesRecordReference}"
+            $"Imported eBay order {ebayOrderId} from marketplace '{marketplace.DisplayName}' ({marketplace.Id}). Buyer: {ebayOrder.Buyer?.Username}. eBay reference: {ebayOrder.SalesRecordReference}"
             + (isFulfilledByEbay ? $" {EbayDefaults.OrderNoteGeneratedByEbayFulfillment}" : "")
             + (orderCurrency == null ? $" eBay order currency '{currencyCode}' was not found; imported totals in the primary store currency." : ""));
 
@@ -289,7 +289,7 @@ public partial class EbayManager
             || string.Equals(ebayOrder.OrderPaymentStatus, EbayDefaults.PaymentStatusPartiallyRefunded, StringComparison.InvariantCultureIgnoreCase))
             await AddOrderNoteAsync(order.Id, $"eBay payment status is '{ebayOrder.OrderPaymentStatus}'. Review refund details in eBay and in nopCommerce if a refund is still required.");
 
-        foreach (var note in productNotConfiguredItems)
+        foreach (var note in orderNotes)
             await AddOrderNoteAsync(order.Id, note);
 
         foreach (var (item, product, combination) in productLines)
@@ -357,7 +357,7 @@ public partial class EbayManager
                 OrderItemId = orderItem.Id,
                 ListingId = CommonHelper.EnsureMaximumLength(item.LegacyItemId, 50),
                 VariationId = CommonHelper.EnsureMaximumLength(item.LegacyVariationId, 50),
-                Sku = CommonHelper.EnsureMaximumLength(item.Sku, 50),
+                Sku = CommonHelper.EnsureMaximumLength(item.Sku, EbayDefaults.MaxSkuLength),
                 Quantity = quantity,
                 QuantityShipped = 0,
                 FulfillmentStatus = CommonHelper.EnsureMaximumLength(item.LineItemFulfillmentStatus, 30)
@@ -368,7 +368,7 @@ public partial class EbayManager
                     product,
                     -quantity,
                     attributes ?? string.Empty,
-                    $"Imported eBay order {orderReference}");
+                    $"Imported eBay order {ebayOrderId}");
         }
 
         try
@@ -387,11 +387,11 @@ public partial class EbayManager
             account,
             EbayLogType.OrderImport,
             EbayLogLevel.Information,
-            $"Imported eBay order {orderReference} as nopCommerce order {order.CustomOrderNumber}. Status: '{FormatEbayStatus(ebayOrder.OrderPaymentStatus, ebayOrder.OrderFulfillmentStatus, ebayOrder.CancelStatus?.CancelState)}'; lines: {productLines.Count}.",
+            $"Imported eBay order {ebayOrderId} as nopCommerce order {order.CustomOrderNumber}. Status: '{FormatEbayStatus(ebayOrder.OrderPaymentStatus, ebayOrder.OrderFulfillmentStatus, ebayOrder.CancelStatus?.CancelState)}'; lines: {productLines.Count}.",
             null,
             order.Id,
             0,
-            ebayOrderId: orderReference);
+            ebayOrderId: ebayOrderId);
 
         return record;
     }

@@ -187,16 +187,16 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             catch (Exception exception) when (exception is not EbayRateLimitException)
             {
                 result.Failed++;
-                var item = await _ebayOrderService.GetByEbayOrderIdAsync(ebayOrder.OrderId);
-                if ((item?.OrderId ?? 0) > 0)
+                var existingRecord = await _ebayOrderService.GetByEbayOrderIdAsync(ebayOrder.OrderId);
+                if ((existingRecord?.OrderId ?? 0) > 0)
                 {
-                    item.LastError = CommonHelper.EnsureMaximumLength("Failed to Update - " + exception.Message, 4000);
-                    await _ebayOrderService.UpdateAsync(item);
-                    await _logService.LogAsync(account, Domain.EbayLogType.OrderImport, Domain.EbayLogLevel.Error, $"Failed to import Order {ebayOrder.OrderId} - {exception.Message}", exception.ToString(), item.OrderId, ebayOrderId: ebayOrder.OrderId);
+                    existingRecord.LastError = CommonHelper.EnsureMaximumLength("Failed to Update - " + exception.Message, 4000);
+                    await _ebayOrderService.UpdateAsync(existingRecord);
+                    await _logService.LogAsync(account, Domain.EbayLogType.OrderImport, Domain.EbayLogLevel.Error, $"Failed to import Order {ebayOrder.OrderId} - {exception.Message}", exception.ToString(), existingRecord.OrderId, ebayOrderId: ebayOrder.OrderId);
                     return false;
                 }
 
-                await SaveOrderRecordAsync(account, item, ebayOrder, Domain.EbayOrderImportStatus.Failed, 0, Domain.EbayTrackingStatus.NotRequired, exception.Message);
+                await SaveOrderRecordAsync(account, existingRecord, ebayOrder, Domain.EbayOrderImportStatus.Failed, 0, Domain.EbayTrackingStatus.NotRequired, exception.Message);
                 await _logService.LogAsync(account, Domain.EbayLogType.OrderImport, Domain.EbayLogLevel.Error, $"Failed to import Order {ebayOrder.OrderId} - {exception.Message}", exception.ToString(), ebayOrderId: ebayOrder.OrderId);
                 return true;
             }

@@ -176,8 +176,8 @@ public partial class EbayManager
                 continue;
 
             if (attributes.All(attribute => aspects.Any(aspect =>
-                    string.Equals(aspect.Name?.Trim(), attribute.Item1, StringComparison.InvariantCultureIgnoreCase) &&
-                    string.Equals(aspect.Value?.Trim(), attribute.Item2, StringComparison.InvariantCultureIgnoreCase))))
+                    string.Equals(aspect.Name?.Trim(), attribute.Name, StringComparison.InvariantCultureIgnoreCase) &&
+                    string.Equals(aspect.Value?.Trim(), attribute.Value, StringComparison.InvariantCultureIgnoreCase))))
             {
                 return combination;
             }
@@ -186,7 +186,7 @@ public partial class EbayManager
         return null;
     }
 
-    protected virtual async Task<(Product product, ProductAttributeCombination combination, string productName)> FindOrderItemProductAsync(EbayAccount account, LineItem lineItem)
+    protected virtual async Task<(Product product, ProductAttributeCombination combination, string productNotConfiguredMessage)> FindOrderItemProductAsync(EbayAccount account, LineItem lineItem)
     {
         var sku = lineItem.Sku?.Trim() ?? string.Empty;
         var listingId = lineItem.LegacyItemId?.Trim() ?? string.Empty;
@@ -240,7 +240,7 @@ public partial class EbayManager
     /// Gets the product and the attribute combination of a listing row, when they can still be ordered
     /// </summary>
     /// <param name="listing">The listing row; may be null</param>
-    protected virtual async Task<(Product product, ProductAttributeCombination combination, string productName)> ValidateListingProductAsync(EbayListing listing)
+    protected virtual async Task<(Product product, ProductAttributeCombination combination, string productNotConfiguredMessage)> ValidateListingProductAsync(EbayListing listing)
     {
         if (listing is null || listing.Sku.StartsWith(EbayDefaults.SkippedSkuPrefix, StringComparison.InvariantCulture))
             return (null, null, null);

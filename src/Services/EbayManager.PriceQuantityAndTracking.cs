@@ -25,7 +25,7 @@ public partial class EbayManager
     private static readonly ConcurrentDictionary<int, DateTime> _accountBackoffUntil = new();
     private static readonly SemaphoreSlim _uploadRunGuard = new(1, 1);
     private static readonly ConcurrentDictionary<int, DateTime> _listingBackoffUntil = new();
-    private static readonly SemaphoreSlim _importRunGuard = new(1, 1);
+    private static readonly SemaphoreSlim _trackingRunGuard = new(1, 1);
     private static readonly ConcurrentDictionary<int, (DateTime FromUtc, int Offset, bool Complete)> _orderSearchResume = new();
 
     #endregion
@@ -381,7 +381,7 @@ public partial class EbayManager
     {
         var result = new EbayRunResult();
 
-        if (!await _importRunGuard.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _trackingRunGuard.WaitAsync(waitForRun ? EbayDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -411,11 +411,11 @@ public partial class EbayManager
 
                         try
                         {
-                            var send = await TrackShipmentsAsync(record, account);
+                            var trackingResult = await TrackShipmentsAsync(record, account);
 
-                            if (!string.IsNullOrEmpty(send.Error))
+                            if (!string.IsNullOrEmpty(trackingResult.Error))
                                 result.Failed++;
-                            else if (send.Pushed > 0)
+                            else if (trackingResult.Pushed > 0)
                                 result.Succeeded++;
                             else
                                 result.Skipped++;
@@ -444,7 +444,7 @@ public partial class EbayManager
         }
         finally
         {
-            _importRunGuard.Release();
+            _trackingRunGuard.Release();
         }
 
         return result;
@@ -472,7 +472,7 @@ public partial class EbayManager
 
         result.Skipped = recordIds.Count - records.Count;
 
-        if (!await _importRunGuard.WaitAsync(EbayDefaults.ManualRunWait))
+        if (!await _trackingRunGuard.WaitAsync(EbayDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -496,14 +496,14 @@ public partial class EbayManager
 
                 try
                 {
-                    var send = await TrackShipmentsAsync(record, account);
+                    var trackingResult = await TrackShipmentsAsync(record, account);
 
-                    if (!string.IsNullOrEmpty(send.Error))
+                    if (!string.IsNullOrEmpty(trackingResult.Error))
                     {
                         result.Failed++;
-                        result.Errors.Add($"{record.EbayOrderId}: {send.Error}");
+                        result.Errors.Add($"{record.EbayOrderId}: {trackingResult.Error}");
                     }
-                    else if (send.Pushed > 0)
+                    else if (trackingResult.Pushed > 0)
                         result.Succeeded++;
                     else
                         result.Skipped++;
@@ -523,7 +523,7 @@ public partial class EbayManager
         }
         finally
         {
-            _importRunGuard.Release();
+            _trackingRunGuard.Release();
         }
 
         return result;

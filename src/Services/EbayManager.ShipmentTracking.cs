@@ -66,12 +66,12 @@ public partial class EbayManager
 
             foreach (var shipmentItem in shipmentItems)
             {
-                if (!itemMap.TryGetValue(shipmentItem.OrderItemId, out var orderItem) || string.IsNullOrEmpty(orderItem.LineItemId))
+                if (!itemMap.TryGetValue(shipmentItem.OrderItemId, out var ebayItem) || string.IsNullOrEmpty(ebayItem.LineItemId))
                     continue;
 
-                var quantity = Math.Min(shipmentItem.Quantity, orderItem.Quantity - orderItem.QuantityShipped);
+                var quantity = Math.Min(shipmentItem.Quantity, ebayItem.Quantity - ebayItem.QuantityShipped);
                 if (quantity > 0)
-                    trackedItems.Add((orderItem, quantity));
+                    trackedItems.Add((ebayItem, quantity));
             }
 
             if (!trackedItems.Any())

@@ -33,8 +33,8 @@ public partial class EbayManager
 
     public async Task<(string ReturnUrl, bool IsSecure)> ComputeReturnUrlAsync(int storeId)
     {
-        var storeUrl = await GetStoreUrlAsync(storeId) + EbayDefaults.OAuthCallbackPath;
-        var isSecure = storeUrl.StartsWith(Uri.UriSchemeHttps, StringComparison.InvariantCultureIgnoreCase);
-        return (storeUrl, isSecure);
+        var returnUrl = await GetStoreUrlAsync(storeId) + EbayDefaults.OAuthCallbackPath;
+        var isSecure = returnUrl.StartsWith(Uri.UriSchemeHttps, StringComparison.InvariantCultureIgnoreCase);
+        return (returnUrl, isSecure);
     }
 }
