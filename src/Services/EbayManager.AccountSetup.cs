@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
@@ -206,7 +207,7 @@ public partial class EbayManager
 
         var response = await _ebayHttpClient.OptInToProgramAsync(account, EbayDefaults.BusinessPolicyProgram);
 
-        if (!response.IsSuccess && response.StatusCode != 409)
+        if (!response.IsSuccess && response.StatusCode != (int)HttpStatusCode.Conflict)
         {
             await _logService.LogAsync(account, EbayLogType.Catalog, EbayLogLevel.Error,
                 EbayDefaults.Log.OptInFailedPrefix + response.Error, response.FormatDetails());
@@ -215,7 +216,7 @@ public partial class EbayManager
         }
 
         await _logService.LogAsync(account, EbayLogType.Catalog, EbayLogLevel.Success,
-            response.StatusCode == 409 ? EbayDefaults.Log.OptInAlreadyRegistered : EbayDefaults.Log.OptInSuccess,
+            response.StatusCode == (int)HttpStatusCode.Conflict ? EbayDefaults.Log.OptInAlreadyRegistered : EbayDefaults.Log.OptInSuccess,
             response.FormatDetails());
 
         return null;
@@ -262,7 +263,7 @@ public partial class EbayManager
 
         var response = await _ebayHttpClient.CreateInventoryLocationAsync(account, account.MerchantLocationKey.Trim(), location);
 
-        if (!response.IsSuccess && response.StatusCode != 409)
+        if (!response.IsSuccess && response.StatusCode != (int)HttpStatusCode.Conflict)
         {
             await _logService.LogAsync(account, EbayLogType.Catalog, EbayLogLevel.Error,
                 $"{EbayDefaults.Log.InventoryLocationPrefix}{account.MerchantLocationKey}{EbayDefaults.Log.InventoryLocationCreateFailedPrefix}{response.Error}",
@@ -272,7 +273,7 @@ public partial class EbayManager
         }
 
         await _logService.LogAsync(account, EbayLogType.Catalog, EbayLogLevel.Success,
-            response.StatusCode == 409
+            response.StatusCode == (int)HttpStatusCode.Conflict
                 ? $"{EbayDefaults.Log.InventoryLocationPrefix}{account.MerchantLocationKey}{EbayDefaults.Log.InventoryLocationAlreadyExists}"
                 : $"{EbayDefaults.Log.InventoryLocationPrefix}{account.MerchantLocationKey}{EbayDefaults.Log.InventoryLocationCreatedSuffix}",
             response.FormatDetails());

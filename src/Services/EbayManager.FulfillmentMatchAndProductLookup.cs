@@ -57,10 +57,10 @@ public partial class EbayManager
     }
 
     /// <summary>
-    /// Searches for a product based on the specified SKU and primary manufacturer's part number
+    /// Searches for a product by the account's product key: GTIN, manufacturer's part number, product ID or SKU
     /// </summary>
     /// <param name="account">Account that defines which product key is used</param>
-    /// <param name="value">A product SKU or primary manufacturer's part number to search for</param>
+    /// <param name="value">The product key value to search for</param>
     /// <returns>A task that represents the asynchronous operation</returns>
     /// <remarks>
     /// A product can have one or more combinations (attributes) with its own set of GTIN and manufacturer's part number

@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services;
 
 public partial class EbayManager
 {
-    public virtual async Task<(int pendingCount, int linkedCount, int missingCount, string error)> RunInventoryLinkCoreAsync(int accountId)
+    public virtual async Task<(int newlyLinkedCount, int linkedCount, int missingCount, string error)> RunInventoryLinkCoreAsync(int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account is null || !EbayAccountService.HasCredentials(account))
@@ -27,7 +27,7 @@ public partial class EbayManager
         if (!await _inventoryRunGuard.WaitAsync(EbayDefaults.ManualRunWait))
             return (0, 0, 0, "eBay inventory scan is busy — try again in a moment.");
 
-        var pendingCount = 0;
+        var newlyLinkedCount = 0;
         var linkedCount = 0;
         var missingSkus = new List<string>();
         string error = null;
@@ -94,7 +94,7 @@ public partial class EbayManager
                     };
                     await _listingService.InsertListingAsync(childListing);
                     candidates.Add((childListing, item));
-                    pendingCount++;
+                    newlyLinkedCount++;
 
                     var groupKey = (item.InventoryItemGroupKeys ?? item.GroupIds)?
                         .FirstOrDefault(key => !string.IsNullOrWhiteSpace(key))?.Trim();
@@ -160,9 +160,9 @@ public partial class EbayManager
         }
 
         await _logService.LogAsync(account, EbayLogType.Listing, missingSkus.Any() ? EbayLogLevel.Warning : EbayLogLevel.Information,
-            $"eBay inventory scan: {pendingCount} new link candidate(s), {linkedCount} already linked, {missingSkus.Count} unlinked SKU(s).",
+            $"eBay inventory scan: {newlyLinkedCount} new link candidate(s), {linkedCount} already linked, {missingSkus.Count} unlinked SKU(s).",
             missingSkus.Any() ? $"Unlinked SKUs:{Environment.NewLine}{string.Join(Environment.NewLine, missingSkus)}" : null);
 
-        return (pendingCount, linkedCount, missingSkus.Count, error);
+        return (newlyLinkedCount, linkedCount, missingSkus.Count, error);
     }
 }

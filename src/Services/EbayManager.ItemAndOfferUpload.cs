@@ -17,8 +17,8 @@ public partial class EbayManager
     /// <param name="context">The eBay listing synchronization parameters</param>
     /// <param name="force">Whether to force the synchronization</param>
     /// <param name="publish">Whether to publish the listing</param>
-    /// <returns>Whether the listing has been synchronized correctly (null if nothing had to be sent); and whether requests to eBay have been performed</returns>
-    private async Task<(bool? success, bool done)> UploadItemAndOfferAsync(EbayListingContext context, bool force, bool publish)
+    /// <returns>Whether the listing has been synchronized correctly (null if nothing had to be sent); and whether the inventory item has been changed on eBay</returns>
+    private async Task<(bool? success, bool changed)> UploadItemAndOfferAsync(EbayListingContext context, bool force, bool publish)
     {
         var account = context.Account;
         var listing = context.Listing;

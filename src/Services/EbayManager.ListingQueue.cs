@@ -23,7 +23,7 @@ public partial class EbayManager
     #region Fields
 
     private static readonly SemaphoreSlim _maintenanceSemaphore = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> _maintenanceLocks = new();
+    private static readonly ConcurrentDictionary<int, DateTime> _refreshTokenWarningDates = new();
 
     #endregion
 
@@ -89,9 +89,9 @@ public partial class EbayManager
         var listings = new List<EbayListing>();
         var errors = new List<string>();
 
-        var skipListing = await _listingService.GetListingBySkuAsync(account.Id, $"{EbayDefaults.SkippedSkuPrefix}{product?.Id}");
-        if (skipListing is not null)
-            await _listingService.DeleteListingAsync(skipListing);
+        var skipMarker = await _listingService.GetListingBySkuAsync(account.Id, $"{EbayDefaults.SkippedSkuPrefix}{product?.Id}");
+        if (skipMarker is not null)
+            await _listingService.DeleteListingAsync(skipMarker);
 
         var reason = await GetIneligibilityReasonAsync(account, product);
         if (string.IsNullOrEmpty(reason) &&

@@ -89,7 +89,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
         }
 
         /// <summary>
-        /// Permanently removes the eBay offer mapping for a listing.
+        /// Withdraws or deletes the eBay offer of a listing and clears its stored eBay listing data.
         /// </summary>
         /// <param name="listing">The listing to remove.</param>
         /// <param name="account">The eBay account that owns the listing.</param>

@@ -35,7 +35,7 @@ public partial class EbayManager
             return null;
         }
 
-        return (await UploadItemAndOfferAsync(context, force, true)).Item1;
+        return (await UploadItemAndOfferAsync(context, force, true)).success;
     }
 
     protected virtual async Task UpdateParentStatusesAsync(EbayAccount account, IEnumerable<int> productIds)

@@ -165,10 +165,10 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Services
             if (account.RefreshTokenExpiresOnUtc is null || account.RefreshTokenExpiresOnUtc.Value > DateTime.UtcNow.Add(EbayDefaults.RefreshTokenWarningPeriod))
                 return;
 
-            if (_maintenanceLocks.TryGetValue(account.Id, out var lastWarningDate) && lastWarningDate > DateTime.UtcNow.AddDays(-1))
+            if (_refreshTokenWarningDates.TryGetValue(account.Id, out var lastWarningDate) && lastWarningDate > DateTime.UtcNow.AddDays(-1))
                 return;
 
-            _maintenanceLocks[account.Id] = DateTime.UtcNow;
+            _refreshTokenWarningDates[account.Id] = DateTime.UtcNow;
 
             await _logService.LogAsync(account, EbayLogType.General, EbayLogLevel.Warning,
                 $"The refresh token of the '{account.Name}' account expires on {account.RefreshTokenExpiresOnUtc.Value:g} (UTC). Authorize the add-in again before it expires, otherwise import of orders and other changes stops.");

@@ -142,9 +142,9 @@ public class EbayListingController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> LinkInventory(int accountId)
     {
-        var (pendingCount, linkedCount, missingCount, error) = await _ebayManager.RunInventoryLinkCoreAsync(accountId);
+        var (newlyLinkedCount, linkedCount, missingCount, error) = await _ebayManager.RunInventoryLinkCoreAsync(accountId);
         var message = string.Format(await _localizationService.GetResourceAsync("Admin.MelveVo.Plugin.Marketplace.Ebay.Listing.Link.Result"),
-            pendingCount, linkedCount, missingCount);
+            newlyLinkedCount, linkedCount, missingCount);
 
         return Json(new { success = string.IsNullOrEmpty(error), message = string.IsNullOrEmpty(error) ? message : $"{message} {error}" });
     }
