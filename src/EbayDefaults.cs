@@ -348,7 +348,7 @@ public class EbayDefaults
     ];
 
     /// <summary>
-    /// Gets the marketplaces that require a signature in notifications
+    /// Gets the marketplaces whose sellers must sign their API requests
     /// </summary>
     public static string[] SignatureMarketplaces { get; } = new[]
     {
@@ -470,7 +470,7 @@ public class EbayDefaults
     /// <summary>
     /// Gets the status of an enabled inventory location
     /// </summary>
-    public static string Enabled => "ENABLED";
+    public static string LocationEnabledStatus => "ENABLED";
 
     /// <summary>
     /// Gets the format of the warehouse key (with the store identifier)
@@ -513,7 +513,7 @@ public class EbayDefaults
     public static int InventoryItemsPageSize => 200;
 
     /// <summary>
-    /// Gets the page limit per iteration when following navigation links
+    /// Gets the maximum number of inventory item pages scanned by one inventory link run
     /// </summary>
     public static int MaxLinkPagesPerClick => 25;
 
@@ -538,7 +538,7 @@ public class EbayDefaults
     public static int PriceQuantityPageSize => 25;
 
     /// <summary>
-    /// Gets the maximum number of product rows processed in a single pass by the synchronization tasks
+    /// Gets the maximum number of rows processed by one run started from the admin pages
     /// </summary>
     public static int MaxRowsPerAdminRequest => 50;
 
@@ -718,7 +718,7 @@ public class EbayDefaults
     public static string DefaultCarrierCode => "OTHER";
 
     /// <summary>
-    /// Gets the number of deferred registrations in a single request
+    /// Gets the maximum number of order records processed by one tracking or cancellation pass
     /// </summary>
     public static int TrackingBatchSize => 100;
 
@@ -728,22 +728,22 @@ public class EbayDefaults
     public static string DefaultCancellationReason => "OUT_OF_STOCK_OR_CANNOT_FULFILL";
 
     /// <summary>
-    /// Gets the status of an application field after a receipt has been sent
+    /// Gets the status of a cancellation queued to be sent to eBay
     /// </summary>
     public static string CancellationPending => "PENDING";
 
     /// <summary>
-    /// Gets the status of an application for sending a receipt
+    /// Gets the status of a buyer's cancellation request approved on eBay
     /// </summary>
     public static string CancellationApproved => "APPROVED";
 
     /// <summary>
-    /// Gets the status of an application after sending the receipt
+    /// Gets the status of a cancellation sent to eBay
     /// </summary>
     public static string CancellationSent => "SENT";
 
     /// <summary>
-    /// Gets the status of an application extinguished by eBay
+    /// Gets the status of a cancellation that could not be sent to or approved on eBay
     /// </summary>
     public static string CancellationFailed => "FAILED";
 
@@ -776,7 +776,7 @@ public class EbayDefaults
     #region Runs
 
     /// <summary>
-    /// Gets the pause, in seconds, between manual runs of the same synchronization
+    /// Gets how long a manual run waits for a running synchronization of the same kind
     /// </summary>
     public static TimeSpan ManualRunWait => TimeSpan.FromSeconds(60);
 

@@ -17,7 +17,7 @@ public static class EbayResources
 
         public const string Name = Prefix + "Name.Required";
         public const string MarketplaceId = Prefix + "MarketplaceId.Invalid";
-        public const string PermittedStores = Prefix + "StoreId.Required";
+        public const string StoreId = Prefix + "StoreId.Required";
         public const string ClientId = Prefix + "ClientId.Required";
         public const string ClientSecret = Prefix + "ClientSecret.Required";
         public const string ContentLanguage = Prefix + "ContentLanguage.Invalid";
@@ -33,8 +33,8 @@ public static class EbayResources
         public const string MaxQuantity = Prefix + "MaxQuantity.Invalid";
         public const string DefaultQuantity = Prefix + "DefaultQuantity.Invalid";
         public const string VirtualCustomerEmail = Prefix + "VirtualCustomerEmail.Invalid";
-        public const string CancelOnEbay = Prefix + "CancellationReason.Invalid";
-        public const string UploadTracking = Prefix + "DefaultCarrierCode.Required";
+        public const string CancellationReason = Prefix + "CancellationReason.Invalid";
+        public const string DefaultCarrierCode = Prefix + "DefaultCarrierCode.Required";
     }
 
     /// <summary>

@@ -257,7 +257,7 @@ public partial class EbayManager
                 }
             },
             LocationTypes = [EbayDefaults.LocationType],
-            MerchantLocationStatus = EbayDefaults.Enabled,
+            MerchantLocationStatus = EbayDefaults.LocationEnabledStatus,
             Name = CommonHelper.EnsureMaximumLength(store?.Name ?? account.Name, 1000)
         };
 

@@ -22,7 +22,7 @@ public class AccountValidator : BaseNopValidator<AccountModel>
             .Must(marketplaceId => EbayDefaults.GetMarketplace(marketplaceId) is not null)
             .WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.MarketplaceId));
 
-        RuleFor(model => model.StoreId).GreaterThan(0).WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.PermittedStores));
+        RuleFor(model => model.StoreId).GreaterThan(0).WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.StoreId));
 
         RuleFor(model => model.ClientId)
             .NotEmpty()
@@ -97,12 +97,12 @@ public class AccountValidator : BaseNopValidator<AccountModel>
         RuleFor(model => model.CancellationReason)
             .Must(reason => EbayDefaults.CancellationReasons.Contains(reason?.Trim()))
             .When(model => model.CancelOnEbay)
-            .WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.CancelOnEbay));
+            .WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.CancellationReason));
 
         RuleFor(model => model.DefaultCarrierCode)
             .NotEmpty()
             .When(model => model.UploadTracking)
-            .WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.UploadTracking));
+            .WithMessageAwait(localizationService.GetResourceAsync(EbayResources.Fields.DefaultCarrierCode));
     }
 
     #endregion
