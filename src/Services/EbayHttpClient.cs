@@ -9,6 +9,7 @@ using MelveVo.Plugin.Marketplace.Ebay.Api;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Nop.Core;
 
 namespace MelveVo.Plugin.Marketplace.Ebay.Services;
 
@@ -31,7 +32,7 @@ public class EbayHttpClient
     {
         httpClient.Timeout = TimeSpan.FromSeconds(EbayDefaults.RequestTimeoutSeconds);
         httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(EbayDefaults.UserAgent);
-        httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(MimeTypes.ApplicationJson));
         _httpClient = httpClient;
     }
 
@@ -271,7 +272,7 @@ public class EbayHttpClient
 
         if (!response.IsSuccess || string.IsNullOrEmpty(response.Data?.AccessToken))
         {
-            if (!application && response.StatusCode == 400)
+            if (!application && response.StatusCode == (int)HttpStatusCode.BadRequest)
                 response.Error = $"eBay refused the refresh token ({response.Error}). Connect the account to eBay again.";
             response.IsSuccess = false;
 
@@ -323,7 +324,7 @@ public class EbayHttpClient
                 if (json is not null)
                 {
                     request.Content = new StringContent(json, Encoding.UTF8);
-                    request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                    request.Content.Headers.ContentType = new MediaTypeHeaderValue(MimeTypes.ApplicationJson);
                 }
                 if (contentLanguage)
                     request.Content.Headers.ContentLanguage.Add(account.ContentLanguage ?? EbayAccountService.GetMarketplace(account)?.Locale ?? "en-US");
@@ -336,7 +337,7 @@ public class EbayHttpClient
                 return request;
             }, json, signatureDetails);
 
-            if (response.StatusCode == 401 && attempt == 1)
+            if (response.StatusCode == (int)HttpStatusCode.Unauthorized && attempt == 1)
             {
                 _tokens.TryRemove(application ? GetApplicationTokenKey(account) : GetUserTokenKey(account), out _);
                 continue;

@@ -66,9 +66,7 @@ public class EbayListingBuilder
         if (string.IsNullOrWhiteSpace(html))
             return string.Empty;
 
-        var text = Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " ")), @"\s+", " ");
-
-        return text.Trim();
+        return Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " ")), @"\s+", " ").Trim();
     }
 
     /// <summary>
@@ -393,11 +391,11 @@ public class EbayListingBuilder
             }
         }
 
-        var primaryCurrency = await _currencyService.GetCurrencyByCodeAsync(marketplace.CurrencyCode);
-        if (primaryCurrency is null)
+        var marketplaceCurrency = await _currencyService.GetCurrencyByCodeAsync(marketplace.CurrencyCode);
+        if (marketplaceCurrency is null)
             return (null, $"The marketplace currency {marketplace.CurrencyCode} is unknown to the current store");
 
-        price = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, primaryCurrency);
+        price = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, marketplaceCurrency);
         price = (price + account.PriceMarkupAmount) * (1 + account.PriceMarkupPercent / 100);
 
         if (account.AddVatToPrice && account.VatPercentage > 0 && !product.IsTaxExempt)

@@ -175,7 +175,7 @@ public class EbayOrderService
     }
 
     /// <summary>
-    /// Gets the records that should be reconciled with the Commerce API.
+    /// Gets the records that should be reconciled with the Fulfillment API.
     /// </summary>
     public virtual async Task<IList<Domain.EbayOrder>> GetOrdersForReconciliationAsync(int accountId, DateTime updatedBeforeUtc, int maxCount)
     {
@@ -195,10 +195,8 @@ public class EbayOrderService
     /// </summary>
     public virtual async Task<IList<Domain.EbayOrder>> GetOrdersForCancellationAsync(int accountId)
     {
-        var pending = EbayDefaults.CancellationPending;
-
         return await _ebayOrderRepository.Table
-            .Where(o => o.AccountId == accountId && o.OrderId > 0 && o.CancellationStatus == pending)
+            .Where(o => o.AccountId == accountId && o.OrderId > 0 && o.CancellationStatus == EbayDefaults.CancellationPending)
             .OrderBy(o => o.Id)
             .Take(EbayDefaults.TrackingBatchSize)
             .ToListAsync();
@@ -209,11 +207,9 @@ public class EbayOrderService
     /// </summary>
     public virtual async Task<IList<Domain.EbayOrder>> GetOrdersForPiiCleanupAsync(DateTime updatedBeforeUtc, int maxCount)
     {
-        var orders = _orderRepository.Table;
-
         var query = _ebayOrderRepository.Table
             .Where(o => o.OrderId > 0 && o.PiiDeletedOnUtc == null)
-            .Join(orders, o => o.OrderId, o => o.Id, (record, order) => new { record, order })
+            .Join(_orderRepository.Table, o => o.OrderId, o => o.Id, (record, order) => new { record, order })
             .Where(x => x.order.OrderStatusId == (int)OrderStatus.Complete
                 || x.order.OrderStatusId == (int)OrderStatus.Cancelled
                 || x.order.ShippingStatusId == (int)ShippingStatus.Shipped
@@ -247,10 +243,8 @@ public class EbayOrderService
     /// </summary>
     public virtual async Task<bool> HasOrdersOfOtherBuyersAsync(int customerId, string? username)
     {
-        var orders = _orderRepository.Table;
-
         var query = _ebayOrderRepository.Table
-            .Join(orders, o => o.OrderId, o => o.Id, (record, order) => new { record, order })
+            .Join(_orderRepository.Table, o => o.OrderId, o => o.Id, (record, order) => new { record, order })
             .Where(x => x.order.CustomerId == customerId
                 && (x.record.BuyerUsername == null || x.record.BuyerUsername != username));
 

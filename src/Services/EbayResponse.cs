@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Text;
 
 namespace MelveVo.Plugin.Marketplace.Ebay.Services;
@@ -25,13 +26,13 @@ public class EbayResponse<TResult>
     public bool RateLimited { get; set; }
     public int DurationMs { get; set; }
 
-    public bool IsNotFound => StatusCode == 404;
+    public bool IsNotFound => StatusCode == (int)HttpStatusCode.NotFound;
 
     public bool IsRequestError => string.Equals(ErrorCategory, "Request", StringComparison.InvariantCultureIgnoreCase);
 
     /// <summary>
     /// An HTTP-style log entry for this exchange: the request line and its headers (if captured), plus the response line — status code, duration, and any
-    /// request id / location headers. An empty depiction when nothing was captured (e.g. a configuration error).
+    /// request id / location headers, the response body and the error, if any.
     /// </summary>
     public string FormatDetails()
     {
