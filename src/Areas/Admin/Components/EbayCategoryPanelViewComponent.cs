@@ -63,13 +63,13 @@ public class EbayCategoryPanelViewComponent : NopViewComponent
     /// that renders the eBay category mapping panel</returns>
     public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object? additionalData)
     {
-        if (!widgetZone.Equals(AdminWidgetZones.CategoryDetailsBlock) || additionalData is not CategoryModel category || category.Id == 0)
+        if (!widgetZone.Equals(AdminWidgetZones.CategoryDetailsBlock) || additionalData is not CategoryModel categoryModel || categoryModel.Id == 0)
             return Content(string.Empty);
 
         if (!await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_PLUGINS))
             return Content(string.Empty);
 
-        var nopCategory = await _categoryService.GetCategoryByIdAsync(category.Id);
+        var nopCategory = await _categoryService.GetCategoryByIdAsync(categoryModel.Id);
 
         //get eBay marketplace accounts
         var accounts = (await _accountService.GetAllAccountsAsync(false)).Where(account => account.Active).ToList();

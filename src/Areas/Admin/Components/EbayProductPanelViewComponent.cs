@@ -94,7 +94,7 @@ public class EbayProductPanelViewComponent : NopViewComponent
             var marketplace = EbayAccountService.GetMarketplace(account);
             var listings = await _listingService.GetListingsByProductAsync(product.Id, account.Id);
             var overrideListing = listings.FirstOrDefault(listing => listing.CategoryOverride);
-            var (MappedCategoryId, MappedCategoryName) = await _listingService.GetEffectiveCategoryAsync(account, product.Id);
+            var (mappedCategoryId, mappedCategoryName) = await _listingService.GetEffectiveCategoryAsync(account, product.Id);
 
             var accountModel = new ProductPanelAccountModel
             {
@@ -103,8 +103,8 @@ public class EbayProductPanelViewComponent : NopViewComponent
                 MarketplaceName = marketplace?.DisplayName,
                 IsConnected = EbayAccountService.HasCredentials(account),
                 CategoryOverride = overrideListing?.CategoryId,
-                MappedCategoryId = MappedCategoryId,
-                MappedCategoryName = MappedCategoryName
+                MappedCategoryId = mappedCategoryId,
+                MappedCategoryName = mappedCategoryName
             };
 
             if (!listings.Any())
@@ -115,7 +115,7 @@ public class EbayProductPanelViewComponent : NopViewComponent
                     accountModel.IneligibilityReason = "The product is not mapped to this account's store.";
                 else if (string.IsNullOrEmpty(_listingBuilder.GetSku(account, product)))
                     accountModel.IneligibilityReason = "The product needs a SKU.";
-                else if (string.IsNullOrEmpty(MappedCategoryId))
+                else if (string.IsNullOrEmpty(mappedCategoryId))
                     accountModel.IneligibilityReason = "Select an eBay category map or a listing category override.";
             }
 

@@ -162,7 +162,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Controllers
                 model.IsConnected = EbayAccountService.HasCredentials(account);
 
                 var state = await _modelFactory.GetConnectionStateAsync(account);
-                model.ConnectionState = state.StateName;
+                model.ConnectionState = state.StateText;
                 model.ConnectionStateCss = state.StateCss;
 
                 model.EbayUsername = account.EbayUsername;
@@ -570,9 +570,7 @@ namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Controllers
                 return RedirectToAction("Edit", new { id = account.Id });
             }
 
-            var url = await _ebayManager.StartConsentAsync(account);
-
-            return Redirect(url);
+            return Redirect(await _ebayManager.StartConsentAsync(account));
         }
 
         [HttpPost]

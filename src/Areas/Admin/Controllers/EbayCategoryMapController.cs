@@ -92,7 +92,7 @@ public class EbayCategoryMapController : BaseAdminController
                 breadcrumb.IndexOf(searchModel.SearchCategoryName.Trim(), StringComparison.InvariantCultureIgnoreCase) < 0)
                 continue;
 
-            var (inheritedCategoryId, inheritedCategoryName, inheritedFrom) = await _listingService.GetInheritedCategoryAsync(account, category.Id);
+            var (inheritedCategoryId, inheritedCategoryName, inheritedFromId) = await _listingService.GetInheritedCategoryAsync(account, category.Id);
 
             rows.Add(new CategoryMapModel
             {
@@ -104,7 +104,7 @@ public class EbayCategoryMapController : BaseAdminController
                 EbayCategoryName = map?.EbayCategoryName,
                 InheritedCategoryId = inheritedCategoryId,
                 InheritedCategoryName = inheritedCategoryName,
-                InheritedFrom = inheritedFrom > 0 && categoriesById.TryGetValue(inheritedFrom, out var parent) ? parent.Name : defaultText
+                InheritedFrom = inheritedFromId > 0 && categoriesById.TryGetValue(inheritedFromId, out var parent) ? parent.Name : defaultText
             });
         }
 

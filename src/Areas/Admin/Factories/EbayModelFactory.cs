@@ -84,11 +84,11 @@ public class EbayModelFactory
     }
 
     /// <summary>
-    /// Gets the connection state of an account as a display text and state name
+    /// Gets the connection state of an account as a display text and a CSS class
     /// </summary>
     /// <param name="account">EBAY account</param>
-    /// <returns>Pair of display text and state name</returns>
-    public virtual async Task<(string StateName, string StateCss)> GetConnectionStateAsync(EbayAccount account)
+    /// <returns>Pair of display text and CSS class</returns>
+    public virtual async Task<(string StateText, string StateCss)> GetConnectionStateAsync(EbayAccount account)
     {
         if (!EbayAccountService.HasCredentials(account))
             return (await _localizationService.GetResourceAsync("Admin.Nop.Plugin.MelveVo.EBAY.Status.NotConnected"), "error");
@@ -102,8 +102,8 @@ public class EbayModelFactory
         if (account.RefreshTokenExpiresOnUtc.Value <= DateTime.UtcNow)
             return (string.Format(await _localizationService.GetResourceAsync("Admin.Nop.Plugin.MelveVo.EBAY.Status.Expired"), expiresOn.ToShortDateString()), "error");
 
-        var state = account.RefreshTokenExpiresOnUtc.Value < DateTime.UtcNow.Add(EbayDefaults.RefreshTokenWarningPeriod) ? "error" : "connected";
-        return (string.Format(await _localizationService.GetResourceAsync("Admin.Nop.Plugin.MelveVo.EBAY.Status.ExpiresOn"), username, expiresOn.ToShortDateString()), state);
+        var stateCss = account.RefreshTokenExpiresOnUtc.Value < DateTime.UtcNow.Add(EbayDefaults.RefreshTokenWarningPeriod) ? "error" : "connected";
+        return (string.Format(await _localizationService.GetResourceAsync("Admin.Nop.Plugin.MelveVo.EBAY.Status.ExpiresOn"), username, expiresOn.ToShortDateString()), stateCss);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public class EbayModelFactory
     public virtual async Task<ListingModel> PrepareListingModelAsync(EbayListing listing, Product product, EbayMarketplaceInfo marketplace)
     {
         var type = listing.IsParent ? "ParentListing" : (listing.CombinationId > 0 ? "ProductVariant" : "SimpleProduct");
-        var model = new ListingModel
+        return new ListingModel
         {
             Id = listing.Id,
             AccountId = listing.AccountId,
@@ -147,8 +147,6 @@ public class EbayModelFactory
             LastStatusCheck = listing.LastStatusCheckUtc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(listing.LastStatusCheckUtc.Value, DateTimeKind.Utc) : null,
             UpdatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(listing.UpdatedOnUtc, DateTimeKind.Utc)
         };
-
-        return model;
     }
 
     /// <summary>

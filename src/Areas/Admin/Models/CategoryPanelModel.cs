@@ -1,5 +1,5 @@
 /*
- * Describes one store category row in the categories panel, pairing it with a mapping entry per
+ * Describes the eBay block of a store category's edit page, pairing the category with a mapping entry per
  * account, a name lookup keyed by account id, and the ids of connected accounts.
  */
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using Nop.Web.Framework.Models;
 namespace MelveVo.Plugin.Marketplace.Ebay.Areas.Admin.Models;
 
 /// <summary>
-/// One category row of the eBay categories panel, with its mappings per eBay account.
+/// The eBay block of a category's edit page, with the category's mappings per eBay account.
 /// </summary>
 public record CategoryPanelModel : BaseNopModel
 {
@@ -36,7 +36,7 @@ public record CategoryPanelModel : BaseNopModel
 
     public CategoryPanelModel()
     {
-        // All three collections start empty, so a row with no accounts renders without null
+        // All three collections start empty, so a category with no accounts renders without null
         // checks.
         Accounts = new List<CategoryMapModel>();
         AccountNames = new Dictionary<int, string>();

@@ -29,14 +29,14 @@ public record LogSearchModel : BaseSearchModel
     #region Properties
 
     /// <summary>
-    /// Gets or sets filter start date/time by UTC
+    /// Gets or sets filter start date/time in the user's time zone
     /// </summary>
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.CreatedFrom")]
     [UIHint("DateNullable")]
     public DateTime? CreatedFrom { get; set; }
 
     /// <summary>
-    /// Gets or sets filter end date/time by UTC
+    /// Gets or sets filter end date/time in the user's time zone
     /// </summary>
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Ebay.Log.Search.CreatedTo")]
     [UIHint("DateNullable")]

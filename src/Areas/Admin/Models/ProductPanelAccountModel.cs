@@ -22,7 +22,7 @@ public record ProductPanelAccountModel : BaseNopModel
     public bool IsConnected { get; set; }
 
     /// <summary>
-    /// Account-level category override, or null.
+    /// The eBay category set on the product for this account, or null.
     /// </summary>
     public string CategoryOverride { get; set; }
 
