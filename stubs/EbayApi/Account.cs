@@ -56,13 +56,13 @@ internal static class Account
         api.On("GET", "/sell/inventory/v1/location/{key}", Access.User, r => r.Seller.Locations.TryGetValue(r.Route("key"), out var location)
             ? Api.Json(location.DeepClone()) : throw r.Fail(404, 25804, $"No location has the merchantLocationKey {r.Route("key")}."));
 
-        const string tax = "/commerce/taxonomy/v1";
-        api.On("GET", tax + "/get_default_category_tree_id", Access.Any, r => st.Trees.TryGetValue(r.Q("marketplace_id") ?? "", out var tree)
+        const string TaxonomyPath = "/commerce/taxonomy/v1";
+        api.On("GET", TaxonomyPath + "/get_default_category_tree_id", Access.Any, r => st.Trees.TryGetValue(r.Q("marketplace_id") ?? "", out var tree)
             ? Api.Json(new JsonObject { ["categoryTreeId"] = tree.CategoryTreeId, ["categoryTreeVersion"] = tree.CategoryTreeVersion })
             : throw r.Fail(400, 62004, $"The marketplace ID '{r.Q("marketplace_id")}' is not supported.", ("marketplace_id", r.Q("marketplace_id"))));
 
         // leaf categories whose name (3 points a word) or ancestors' names (1 point) hold the query's words, best first
-        api.On("GET", tax + "/category_tree/{treeId}/get_category_suggestions", Access.Any, r =>
+        api.On("GET", TaxonomyPath + "/category_tree/{treeId}/get_category_suggestions", Access.Any, r =>
         {
             var tree = FindTree(r);
             var words = (r.Q("q") ?? throw r.Fail(400, 62005, "The query parameter q is required.")).Split([' ', ',', ';', '-', '/'], StringSplitOptions.RemoveEmptyEntries);
@@ -79,7 +79,7 @@ internal static class Account
             return Api.Json(new JsonObject { ["categoryTreeId"] = tree.CategoryTreeId, ["categoryTreeVersion"] = tree.CategoryTreeVersion, ["categorySuggestions"] = new JsonArray(suggestions) });
         });
 
-        api.On("GET", tax + "/category_tree/{treeId}/get_item_aspects_for_category", Access.Any, r =>
+        api.On("GET", TaxonomyPath + "/category_tree/{treeId}/get_item_aspects_for_category", Access.Any, r =>
         {
             var tree = FindTree(r);
             var id = r.Q("category_id") ?? throw r.Fail(400, 62006, "The query parameter category_id is required.");

@@ -114,7 +114,7 @@ internal static class Auth
         });
 
         // builds, signs and (when a url is given) delivers eBay's MARKETPLACE_ACCOUNT_DELETION notification
-        api.App.MapPost("/__standin/notifications/account-deletion", async (HttpContext c) =>
+        api.WebApp.MapPost("/__standin/notifications/account-deletion", async (HttpContext c) =>
         {
             var req = await JsonNode.ParseAsync(c.Request.Body);
             string body, header;

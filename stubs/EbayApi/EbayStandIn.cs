@@ -82,7 +82,7 @@ internal sealed class Req
 internal sealed class Api(WebApplication app, State st)
 {
     public State St => st;
-    public WebApplication App => app;
+    public WebApplication WebApp => app;
 
     public static IResult Json(JsonNode node, int status = 200) => Results.Content(node.Text(), "application/json", null, status);
     public static IResult Empty(int status) => Results.StatusCode(status);

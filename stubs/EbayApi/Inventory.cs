@@ -5,13 +5,13 @@ using System.Text.Json.Nodes;
 
 internal static class Inventory
 {
-    const string Inv = "/sell/inventory/v1/";
+    const string InventoryPath = "/sell/inventory/v1/";
     const string Ended = "Listing has ended";
 
     public static void Map(Api api)
     {
         var st = api.St;
-        api.On("PUT", Inv + "inventory_item/{sku}", Access.User, r =>
+        api.On("PUT", InventoryPath + "inventory_item/{sku}", Access.User, r =>
         {
             var sku = Key(r, r.Route("sku"));
             var item = Body(r, "groupIds", "inventoryItemGroupKeys");
@@ -24,7 +24,7 @@ internal static class Inventory
         });
 
         // offset is a page index, as on eBay
-        api.On("GET", Inv + "inventory_item", Access.User, r =>
+        api.On("GET", InventoryPath + "inventory_item", Access.User, r =>
         {
             int limit = J.Int(r.Q("limit")) ?? 25, page = J.Int(r.Q("offset")) ?? 0;
             if (limit is < 1 or > 200 || page < 0) throw r.Fail(400, 25706, "limit must be 1-200 and offset (a page index) 0 or more.");
@@ -36,13 +36,13 @@ internal static class Inventory
                 if (keys.Count > 0) (o["groupIds"], o["inventoryItemGroupKeys"]) = (J.Arr(keys), J.Arr(keys));
                 return (JsonNode)o;
             }).ToArray();
-            string Href(int p) => $"{r.BaseUrl}{Inv}inventory_item?limit={limit}&offset={p}";
+            string Href(int p) => $"{r.BaseUrl}{InventoryPath}inventory_item?limit={limit}&offset={p}";
             var result = new JsonObject { ["href"] = Href(page), ["inventoryItems"] = new JsonArray(items), ["limit"] = limit, ["size"] = items.Length, ["total"] = all.Count };
             if ((page + 1) * limit < all.Count) result["next"] = Href(page + 1);
             return Api.Json(result);
         });
 
-        api.On("PUT", Inv + "inventory_item_group/{key}", Access.User, r =>
+        api.On("PUT", InventoryPath + "inventory_item_group/{key}", Access.User, r =>
         {
             var key = Key(r, r.Route("key"));
             var group = Body(r);
@@ -54,7 +54,7 @@ internal static class Inventory
             return Api.Empty(created ? 201 : 204);
         });
 
-        api.On("POST", Inv + "offer", Access.User, r =>
+        api.On("POST", InventoryPath + "offer", Access.User, r =>
         {
             var data = Body(r, "offerId", "status", "listing");
             var sku = data.S("sku");
@@ -67,7 +67,7 @@ internal static class Inventory
             return Api.Json(new JsonObject { ["offerId"] = offer.Id }, 201);
         });
 
-        api.On("PUT", Inv + "offer/{offerId}", Access.User, r =>
+        api.On("PUT", InventoryPath + "offer/{offerId}", Access.User, r =>
         {
             var offer = FindOffer(r);
             var data = Body(r, "offerId", "status", "listing");
@@ -78,7 +78,7 @@ internal static class Inventory
             return Api.Empty(204);
         });
 
-        api.On("GET", Inv + "offer", Access.User, r =>
+        api.On("GET", InventoryPath + "offer", Access.User, r =>
         {
             var sku = r.Q("sku") ?? throw r.Fail(400, 25707, "The sku query parameter is required.");
             var list = Offers(st, r.Seller).Where(o => o.Sku == sku).Select(o => (JsonNode)OfferJson(st, o)).ToArray();
@@ -86,9 +86,9 @@ internal static class Inventory
                 : Api.Json(new JsonObject { ["offers"] = new JsonArray(list), ["total"] = list.Length, ["size"] = list.Length, ["limit"] = 25 });
         });
 
-        api.On("GET", Inv + "offer/{offerId}", Access.User, r => Api.Json(OfferJson(st, FindOffer(r))));
+        api.On("GET", InventoryPath + "offer/{offerId}", Access.User, r => Api.Json(OfferJson(st, FindOffer(r))));
 
-        api.On("POST", Inv + "offer/{offerId}/publish", Access.User, r =>
+        api.On("POST", InventoryPath + "offer/{offerId}/publish", Access.User, r =>
         {
             var offer = FindOffer(r);
             NotEnded(r, offer);
@@ -99,7 +99,7 @@ internal static class Inventory
                 : Api.Json(new JsonObject { ["listingId"] = Publish(st, r.Seller, [offer], null).Id });
         });
 
-        api.On("POST", Inv + "offer/{offerId}/withdraw", Access.User, r =>
+        api.On("POST", InventoryPath + "offer/{offerId}/withdraw", Access.User, r =>
         {
             var offer = FindOffer(r);
             if (offer.Status != "PUBLISHED") throw r.Fail(400, 25002, (IsEnded(st, offer) ? Ended + ". " : "") + "The offer is not published.", ("offerId", offer.Id));
@@ -107,7 +107,7 @@ internal static class Inventory
             return Api.Json(new JsonObject { ["listingId"] = offer.ListingId });
         });
 
-        api.On("DELETE", Inv + "offer/{offerId}", Access.User, r =>
+        api.On("DELETE", InventoryPath + "offer/{offerId}", Access.User, r =>
         {
             var offer = FindOffer(r);
             End(st, [offer]);
@@ -116,7 +116,7 @@ internal static class Inventory
             return Api.Empty(204);
         });
 
-        api.On("POST", Inv + "offer/publish_by_inventory_item_group", Access.User, r =>
+        api.On("POST", InventoryPath + "offer/publish_by_inventory_item_group", Access.User, r =>
         {
             var group = Group(r, out var market);
             var (errors, offers) = (new List<JsonObject>(), new List<Offer>());
@@ -140,7 +140,7 @@ internal static class Inventory
                 : Api.Json(new JsonObject { ["listingId"] = Publish(st, r.Seller, offers, group.S("inventoryItemGroupKey")).Id });
         });
 
-        api.On("POST", Inv + "offer/withdraw_by_inventory_item_group", Access.User, r =>
+        api.On("POST", InventoryPath + "offer/withdraw_by_inventory_item_group", Access.User, r =>
         {
             var group = Group(r, out var market);
             var offers = Offers(st, r.Seller).Where(o => Variants(group).Contains(o.Sku) && o.Marketplace == market).ToList();
@@ -150,7 +150,7 @@ internal static class Inventory
             return Api.Empty(204);
         });
 
-        api.On("POST", Inv + "bulk_update_price_quantity", Access.User, r =>
+        api.On("POST", InventoryPath + "bulk_update_price_quantity", Access.User, r =>
         {
             var requests = r.Obj()["requests"]?.AsArray() ?? [];
             if (requests.Count is 0 or > 25) throw r.Fail(400, 25001, "requests must hold 1 to 25 entries.");

@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 
 internal static class Orders
 {
-    const string Ful = "/sell/fulfillment/v1/";
+    const string FulfillmentPath = "/sell/fulfillment/v1/";
 
     public static void Map(Api api)
     {
         var st = api.St;
         // getOrders: by orderIds, or filtered by creationdate/lastmodifieddate ranges, oldest first, paged by record offset
-        api.On("GET", Ful + "order", Access.User, r =>
+        api.On("GET", FulfillmentPath + "order", Access.User, r =>
         {
             var mine = st.Orders.Where(o => o.SellerId == r.Seller.UserId);
             if (r.Q("orderIds") is { } idList)
@@ -34,15 +34,15 @@ internal static class Orders
             int limit = J.Int(r.Q("limit")) ?? 50, offset = J.Int(r.Q("offset")) ?? 0;
             if (limit is < 1 or > 200 || offset < 0) throw r.Fail(400, 30900, "limit must be 1-200 and offset 0 or more.");
             var all = mine.OrderBy(o => o.Json.S("creationDate"), StringComparer.Ordinal).ToList();
-            string Href(int at) => $"{r.BaseUrl}{Ful}order?{(filter == null ? "" : "filter=" + Uri.EscapeDataString(filter) + "&")}limit={limit}&offset={at}";
+            string Href(int at) => $"{r.BaseUrl}{FulfillmentPath}order?{(filter == null ? "" : "filter=" + Uri.EscapeDataString(filter) + "&")}limit={limit}&offset={at}";
             var result = new JsonObject { ["href"] = Href(offset), ["total"] = all.Count, ["limit"] = limit, ["offset"] = offset, ["orders"] = new JsonArray(all.Skip(offset).Take(limit).Select(Summary).ToArray()) };
             if (offset + limit < all.Count) result["next"] = Href(offset + limit);
             return Api.Json(result);
         });
 
-        api.On("GET", Ful + "order/{orderId}", Access.User, r => Api.Json(FindOrder(r).Json.DeepClone()));
+        api.On("GET", FulfillmentPath + "order/{orderId}", Access.User, r => Api.Json(FindOrder(r).Json.DeepClone()));
 
-        api.On("POST", Ful + "order/{orderId}/shipping_fulfillment", Access.User, r =>
+        api.On("POST", FulfillmentPath + "order/{orderId}/shipping_fulfillment", Access.User, r =>
         {
             var order = FindOrder(r);
             var body = r.Obj();
@@ -74,11 +74,11 @@ internal static class Orders
             var statuses = Lines(order).Select(l => l.S("lineItemFulfillmentStatus")).Distinct().ToList();
             order.Json["orderFulfillmentStatus"] = statuses.Count == 1 && statuses[0] != "IN_PROGRESS" ? statuses[0] : "IN_PROGRESS";
             order.Json["lastModifiedDate"] = J.Now();
-            r.Http.Response.Headers.Location = $"{r.BaseUrl}{Ful}order/{order.Id}/shipping_fulfillment/{fulfillment.S("fulfillmentId")}";
+            r.Http.Response.Headers.Location = $"{r.BaseUrl}{FulfillmentPath}order/{order.Id}/shipping_fulfillment/{fulfillment.S("fulfillmentId")}";
             return Api.Empty(201);
         });
 
-        api.On("GET", Ful + "order/{orderId}/shipping_fulfillment", Access.User, r =>
+        api.On("GET", FulfillmentPath + "order/{orderId}/shipping_fulfillment", Access.User, r =>
         {
             var order = FindOrder(r);
             return Api.Json(new JsonObject { ["fulfillments"] = new JsonArray(order.Fulfillments.Select(f => f.DeepClone()).ToArray()), ["total"] = order.Fulfillments.Count });

@@ -17,7 +17,7 @@ internal sealed class App
 
 internal sealed class Seller
 {
-    static readonly HashSet<string> Signed = ["EBAY_DE", "EBAY_FR", "EBAY_IT", "EBAY_ES", "EBAY_GB", "EBAY_AT", "EBAY_BE", "EBAY_IE", "EBAY_NL", "EBAY_PL", "EBAY_CH"];
+    static readonly HashSet<string> SigningMarketplaces = ["EBAY_DE", "EBAY_FR", "EBAY_IT", "EBAY_ES", "EBAY_GB", "EBAY_AT", "EBAY_BE", "EBAY_IE", "EBAY_NL", "EBAY_PL", "EBAY_CH"];
     public string UserId, Username, AccountType = "BUSINESS", RegistrationMarketplaceId;
     public bool SellerRegistrationCompleted = true;
     public JsonObject SellingLimit, Policies = []; // policies: marketplace -> fulfillment/payment/return -> [{id, name}]
@@ -25,7 +25,7 @@ internal sealed class Seller
     public Dictionary<string, JsonObject> Locations = [], Groups = [];
     public SortedDictionary<string, JsonObject> Items = new(StringComparer.Ordinal);
     public string Marketplace => RegistrationMarketplaceId;
-    public bool MustSign => Signed.Contains(Marketplace ?? "");
+    public bool MustSign => SigningMarketplaces.Contains(Marketplace ?? "");
 }
 
 internal sealed class Offer

@@ -91,8 +91,7 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
     public Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, bool includeDeleted = true)
     {
         var wanted = (ids ?? []).ToHashSet();
-        IList<TEntity> rows = Snapshot(row => wanted.Contains(row.Id) && (includeDeleted || row is not ISoftDeletedEntity { Deleted: true }));
-        return Task.FromResult(rows);
+        return Task.FromResult<IList<TEntity>>(Snapshot(row => wanted.Contains(row.Id) && (includeDeleted || row is not ISoftDeletedEntity { Deleted: true })));
     }
 
     public Task InsertAsync(TEntity entity)

@@ -213,8 +213,7 @@ public class ManufacturerService(IRepository<Manufacturer> manufacturers, IRepos
     public Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId, bool showHidden = false)
     {
         var visible = manufacturers.Table.Where(m => !m.Deleted && (showHidden || m.Published)).Select(m => m.Id).ToHashSet();
-        IList<ProductManufacturer> rows = productManufacturers.Table.Where(pm => pm.ProductId == productId && visible.Contains(pm.ManufacturerId))
-            .OrderBy(pm => pm.DisplayOrder).ThenBy(pm => pm.Id).ToList();
-        return Task.FromResult(rows);
+        return productManufacturers.Table.Where(pm => pm.ProductId == productId && visible.Contains(pm.ManufacturerId))
+            .OrderBy(pm => pm.DisplayOrder).ThenBy(pm => pm.Id).ToListResult();
     }
 }

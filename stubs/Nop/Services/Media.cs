@@ -35,8 +35,7 @@ public class PictureService(IRepository<Picture> pictures, IRepository<ProductPi
         var ids = productPictures.Table.Where(pp => pp.ProductId == productId).OrderBy(pp => pp.DisplayOrder).ThenBy(pp => pp.Id)
             .Select(pp => pp.PictureId).ToList();
         var byId = pictures.Table.Where(p => ids.Contains(p.Id)).ToDictionary(p => p.Id);
-        IList<Picture> result = ids.Where(byId.ContainsKey).Select(id => byId[id])
-            .Take(recordsToReturn > 0 ? recordsToReturn : int.MaxValue).ToList();
-        return Task.FromResult(result);
+        return ids.Where(byId.ContainsKey).Select(id => byId[id])
+            .Take(recordsToReturn > 0 ? recordsToReturn : int.MaxValue).ToListResult();
     }
 }
