@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Accounts (J3-J7) through the admin pages of the host: create, edit, delete, connect through eBay's consent, test
+/// Accounts through the admin pages of the host: create, edit, delete, connect through eBay's consent, test
 /// the connection, the set-up buttons and the template preview; the rules of the OAuth state and the connection state
 /// </summary>
 public class AccountTests : IClassFixture<Standins>
@@ -59,12 +59,12 @@ public class AccountTests : IClassFixture<Standins>
     public async Task Accounts_AreCreatedListedEditedAndDeleted_AndANamelessOneIsRefused()
     {
         var account = Standins.NewAccount("us");
-        account.Name = "J3 account";
+        account.Name = "Test account";
         var created = await _standins.PostAsync("/Admin/EbayAccount/Create", Form(account));
         Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
 
         var grid = await _standins.PostJsonAsync("/Admin/EbayAccount/AccountList", [new("Start", "0"), new("Length", "100")]);
-        var row = Assert.Single(grid.GetProperty("data").EnumerateArray(), item => item.GetProperty("name").GetString() == "J3 account");
+        var row = Assert.Single(grid.GetProperty("data").EnumerateArray(), item => item.GetProperty("name").GetString() == "Test account");
         Assert.Equal("Not connected", row.GetProperty("connectionState").GetString());
         account.Id = row.GetProperty("id").GetInt32();
         var stored = await AccountAsync(account.Id);
@@ -72,11 +72,11 @@ public class AccountTests : IClassFixture<Standins>
 
         var edit = await _standins.Http.GetAsync($"/Admin/EbayAccount/Edit/{account.Id}");
         Assert.Equal(HttpStatusCode.OK, edit.StatusCode);
-        Assert.Contains("J3 account", await edit.Content.ReadAsStringAsync());
+        Assert.Contains("Test account", await edit.Content.ReadAsStringAsync());
 
-        account.Name = "J3 account renamed";
+        account.Name = "Test account renamed";
         Assert.Equal(HttpStatusCode.Redirect, (await _standins.PostAsync($"/Admin/EbayAccount/Edit/{account.Id}", Form(account))).StatusCode);
-        Assert.Equal("J3 account renamed", (await AccountAsync(account.Id)).Name);
+        Assert.Equal("Test account renamed", (await AccountAsync(account.Id)).Name);
 
         Assert.Equal(HttpStatusCode.Redirect, (await _standins.PostAsync($"/Admin/EbayAccount/Delete/{account.Id}", [])).StatusCode);
         Assert.Null(await AccountAsync(account.Id));

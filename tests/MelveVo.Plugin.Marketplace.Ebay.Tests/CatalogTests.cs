@@ -7,7 +7,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Category mapping (J8), the product panel (J9) and the listing queue (J10)
+/// Category mapping, the product panel and the listing queue
 /// </summary>
 public class CatalogTests : IClassFixture<Standins>
 {

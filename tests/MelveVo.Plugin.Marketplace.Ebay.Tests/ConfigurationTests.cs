@@ -1,3 +1,4 @@
+using System.Net;
 using MelveVo.Plugin.Marketplace.Ebay.Domain;
 using MelveVo.Plugin.Marketplace.Ebay.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -6,7 +7,7 @@ using Nop.Services.Configuration;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// The configuration page (J2) and the log page (J20)
+/// The configuration page and the log page
 /// </summary>
 public class ConfigurationTests : IClassFixture<Standins>
 {
@@ -29,7 +30,7 @@ public class ConfigurationTests : IClassFixture<Standins>
             ["showDebugInfo"] = "true", ["LogModeId"] = "1", ["LogRetentionDays"] = "0", ["PiiRetentionDays"] = "60", ["MaxAttempts"] = "3",
             ["ListingsPerRun"] = "20", ["PriceQuantityPerRun"] = "40", ["SerialNumber"] = "SERIAL-1", ["StoreUrl"] = "http://127.0.0.1:5000/"
         };
-        Assert.Equal(302, (int)(await _standins.PostAsync("/Admin/EbayConfiguration/Configure", form)).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await _standins.PostAsync("/Admin/EbayConfiguration/Configure", form)).StatusCode);
         var settings = await _standins.RunAsync(services => services.GetRequiredService<ISettingService>().LoadSettingAsync<EbayMarketplaceSettings>());
         Assert.Equal((true, 0, 60, 3, 20, 40, "SERIAL-1"), (settings.showDebugInfo, settings.LogRetentionDays, settings.PiiRetentionDays,
             settings.MaxAttempts, settings.ListingsPerRun, settings.PriceQuantityPerRun, settings.SerialNumber));
@@ -50,7 +51,7 @@ public class ConfigurationTests : IClassFixture<Standins>
             {
                 ["LogModeId"] = logModeId, ["LogRetentionDays"] = "30", ["PiiRetentionDays"] = "90", ["MaxAttempts"] = "5", ["ListingsPerRun"] = "100", ["PriceQuantityPerRun"] = "500"
             };
-            Assert.Equal(302, (int)(await _standins.PostAsync("/Admin/EbayConfiguration/Configure", form)).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, (await _standins.PostAsync("/Admin/EbayConfiguration/Configure", form)).StatusCode);
             return await _standins.RunAsync(async services =>
             {
                 var logService = services.GetRequiredService<EbayLogService>();

@@ -10,7 +10,7 @@ using Nop.Services.ScheduleTasks;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Install and uninstall of the plugin by the host (J1)
+/// Install and uninstall of the plugin by the host
 /// </summary>
 public class InstallTests : IClassFixture<Standins>
 {

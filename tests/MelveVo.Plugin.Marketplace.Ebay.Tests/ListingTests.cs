@@ -8,7 +8,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Listings (J11-J14): from their start the runs end with the licence message; behind the check the per-account work
+/// Listings: from their start the runs end with the licence message; behind the check the per-account work
 /// reaches the eBay stand-in
 /// </summary>
 public class ListingTests : IClassFixture<Standins>

@@ -15,7 +15,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// The account-deletion endpoint (J18): eBay's challenge, a signed notification erasing a buyer's data, and the
+/// The account-deletion endpoint: eBay's challenge, a signed notification erasing a buyer's data, and the
 /// deliveries it refuses
 /// </summary>
 public class NotificationTests : IClassFixture<Standins>

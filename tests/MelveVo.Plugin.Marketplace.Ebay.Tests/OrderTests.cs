@@ -11,7 +11,7 @@ using Nop.Services.Configuration;
 namespace MelveVo.Plugin.Marketplace.Ebay.Tests;
 
 /// <summary>
-/// Orders (J15-J17, J19, J21): from their start the runs stop at the licence check; behind the check the import,
+/// Orders: from their start the runs stop at the licence check; behind the check the import,
 /// buyer cancellations, tracking and cancellations reach the eBay stand-in; the host's order page raises the events
 /// </summary>
 public class OrderTests : IClassFixture<Standins>
@@ -294,7 +294,7 @@ public class OrderTests : IClassFixture<Standins>
 }
 
 /// <summary>
-/// An order search longer than a run's page limit (J15), on stand-ins of its own: the next run goes on where the last one stopped
+/// An order search longer than a run's page limit, on stand-ins of its own: the next run goes on where the last one stopped
 /// </summary>
 public class OrderSearchTests : IClassFixture<Standins>
 {
